@@ -152,7 +152,7 @@ static partial class Gui
                 File.WriteAllText(TestShot + ".txt", "menor " + best + " maior " + worst + "\r\n" + log);
             }
         }
-        Control cap = preview;
+        GlView cap = preview;
         // The editor's scene lives on a second GL control, so its snapshot has to be the one captured.
         if (Environment.GetEnvironmentVariable("NT_GUI_EDIT") != null)
         {

@@ -116,7 +116,6 @@ static partial class Gui {
     static readonly HashSet<int> edDirtyBufs = new HashSet<int>();
     static readonly System.Diagnostics.Stopwatch edApplyClock = System.Diagnostics.Stopwatch.StartNew();
     static char edModeBeforeObj = 'V';
-    static readonly HashSet<int> edPieces = new HashSet<int>();
     static List<MdlFile.MeshPart> impSrcParts = new List<MdlFile.MeshPart>();
     static List<string> impSrcTex = new List<string>();
     static List<Motion> impGameMotions = new List<Motion>();

@@ -84,7 +84,7 @@ static partial class Program {
         anySwapped|=swapped!=null;
         // The MDP is remapped only after the MDV of the same pair was swapped, which relies on
         // ".MDV" coming before ".MDP", and only when target and source differ.
-        if(ext==".MDP"){ if(anySwapped&&!string.Equals(ts[0],ts[1],StringComparison.OrdinalIgnoreCase)){ var cl=c.Files.FirstOrDefault(x=>string.Equals(x.Path,dirName+"/"+ts[0]+".MDV",StringComparison.OrdinalIgnoreCase)), cc=c.Files.FirstOrDefault(x=>string.Equals(x.Path,dirName+"/"+ts[1]+".MDV",StringComparison.OrdinalIgnoreCase)); if(cl!=null&&cc!=null){ var sMdv=Src(c,cc); int[] ridx=BoneMap(sMdv,Retargeted(c.Read(cl),sMdv,ts),out var rdef); if(ridx!=null) swapped=BodySwapMdp(sMdv,Src(c,sm),ridx,rdef);
+        if(ext==".MDP"){ if(anySwapped&&!string.Equals(ts[0],ts[1],StringComparison.OrdinalIgnoreCase)){ CpkEntry cl=c.Files.FirstOrDefault(x=>string.Equals(x.Path,dirName+"/"+ts[0]+".MDV",StringComparison.OrdinalIgnoreCase)), cc=c.Files.FirstOrDefault(x=>string.Equals(x.Path,dirName+"/"+ts[1]+".MDV",StringComparison.OrdinalIgnoreCase)); if(cl!=null&&cc!=null){ var sMdv=Src(c,cc); int[] ridx=BoneMap(sMdv,Retargeted(c.Read(cl),sMdv,ts),out var rdef); if(ridx!=null) swapped=BodySwapMdp(sMdv,Src(c,sm),ridx,rdef);
           // The game's own MDP bounds the fit: its big-endian word at 16 when it is an LZO
           // container, otherwise its length. When FitMdp returns a new array, the MDV already on
           // disk is written again from swappedMdv.
