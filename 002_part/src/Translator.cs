@@ -119,11 +119,11 @@ internal static class Translator {
     static string SafePath(string lang, string rel) {
         if (!ValidName(lang)) return null;
         string baseDir = Path.GetFullPath(Path.Combine(textRoot, lang));
-        string full = Path.GetFullPath(Path.Combine(baseDir, rel.Replace('/', '\\')));
+        string full = Path.GetFullPath(Path.Combine(baseDir, rel.Replace('/', Path.DirectorySeparatorChar)));
         // Appending the separator rejects a sibling folder that shares the prefix (base "TEXT\EN"
         // against "TEXT\EN2\a") and a path that resolves to the language folder itself. Example:
         // lang "EN", rel "../FR/a" resolves outside, so the result is null.
-        if (!full.StartsWith(baseDir + "\\", StringComparison.OrdinalIgnoreCase)) return null;
+        if (!full.StartsWith(baseDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return null;
         return full;
     }
 
@@ -184,7 +184,7 @@ internal static class Translator {
                         if (ext == ".html" || ext == ".txt" || ext == ".bak" || ext == ".png") continue;
                         // Cutting baseDir.Length + 1 characters removes the folder and its
                         // separator. Forward slashes go to the page, and SafePath turns them back
-                        // into backslashes.
+                        // into the system separator.
                         sb.Append(f.Substring(baseDir.Length + 1).Replace('\\', '/')).Append('\n');
                     }
                 }
