@@ -359,7 +359,7 @@ internal static partial class Gui
     /// Expects rgba to hold w * h * 4 bytes in R, G, B, A order. Each pixel swaps red and blue,
     /// e.g. RGBA 10,20,30,255 is written as 30,20,10,255.
     /// </summary>
-    static System.Drawing.Bitmap ToBitmap(byte[] rgba, int w, int h)
+    internal static System.Drawing.Bitmap ToBitmap(byte[] rgba, int w, int h)
     {
         var bmp = new System.Drawing.Bitmap(w, h, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
         var d = bmp.LockBits(new System.Drawing.Rectangle(0, 0, w, h),

@@ -43,13 +43,9 @@ internal static partial class Gui
             else
             {
                 // Wavefront OBJ
-                var groups = new List<string>();
-                foreach (string ln in File.ReadLines(f.FileName))
-                    if (ln.StartsWith("o ") || ln.StartsWith("g "))
-                    { string nm = ln.Substring(2).Trim(); if(!groups.Contains(nm))groups.Add(nm); }
-                var mats = ImpObjMaterials(f.FileName);
-                bool byMat = groups.Count <= 1 && mats.Count > 1;	// single-object exports still carry one usemtl per part
-                if (byMat) groups = mats.Keys.ToList();
+                var mats = Outfit.ObjMaterials(f.FileName);
+                bool byMat;
+                var groups = Outfit.ObjGroups(f.FileName, mats, out byMat);
                 foreach (string nm in groups)
                     impMeshes.Items.Add(new ImpMesh { Name = nm, Tris = -1 }, !skip.IsMatch(nm));
                 foreach (var kv in mats) ImpTexRow(kv.Key, kv.Key, kv.Value);
@@ -77,39 +73,6 @@ internal static partial class Gui
         int r = impTex.Rows.Add(label, shown, null);
         impTex.Rows[r].Tag = key;
         if (now != null && !now.StartsWith("flat:")) impTex.Rows[r].Cells[1].ToolTipText = now;
-    }
-
-    // texture file per OBJ material name, from the .mtl's map_Kd
-    static Dictionary<string, string> ImpObjMaterials(string obj)
-    {
-        var map = new Dictionary<string, string>();
-        string dir = Path.GetDirectoryName(Path.GetFullPath(obj));
-        foreach (string ln in File.ReadLines(obj))
-        {
-            string t = ln.Trim();
-            if (t.StartsWith("usemtl "))
-            {
-                // A material used with no .mtl entry is still listed, with no texture.
-                if (!map.ContainsKey(t.Substring(7).Trim())) map[t.Substring(7).Trim()] = null;
-            }
-            else if (t.StartsWith("mtllib "))
-            {
-                string mtl = Path.Combine(dir, t.Substring(7).Trim());
-                string cur = null;
-                // The .mtl is read where mtllib appears. Texture paths are combined with the OBJ's
-                // folder, and the split limit of 2 keeps spaces inside a file name.
-                if (File.Exists(mtl)) foreach (string ml in File.ReadLines(mtl))
-                {
-                    var p = ml.Trim().Split(new[] { ' ', '\t' }, 2, StringSplitOptions.RemoveEmptyEntries);
-                    if (p.Length < 2) continue;
-                    // A material named again keeps its texture, and map_Kd before any newmtl is
-                    // ignored.
-                    if (p[0] == "newmtl") { if (!map.ContainsKey(cur = p[1])) map[cur] = null; }
-                    else if (p[0] == "map_Kd" && cur != null) map[cur] = Path.Combine(dir, p[1]);
-                }
-            }
-        }
-        return map;
     }
 
     static void ImpImportTextures(DataGridViewRow[] rows)
@@ -353,52 +316,9 @@ internal static partial class Gui
     // 'o'/'g' groups (or one per material when single-object), per-material textures
     static void ImpSourceFromObj(string file, List<string> groups, Dictionary<string, string> mats, bool byMat)
     {
-        var inv = System.Globalization.CultureInfo.InvariantCulture;
-        var pos = new List<float[]>(); var uvs = new List<float[]>();
-        var parts = groups.Select(g => new { V = new List<float>(), UV = new List<float>(), F = new List<int>(), Mat = new string[1] }).ToList();
-        // Faces before the first o/g line go to the first group. With no groups at all, one part
-        // named "obj" collects everything.
-        int cur = parts.Count > 0 ? 0 : -1; string curMat = null;
-        if (cur < 0) { parts.Add(new { V = new List<float>(), UV = new List<float>(), F = new List<int>(), Mat = new string[1] }); groups = new List<string> { "obj" }; cur = 0; }
-        foreach (string ln in File.ReadLines(file))
-        {
-            var t = ln.Trim().Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-            if (t.Length == 0) continue;
-            // Parse errors throw out of here and are logged by the caller's catch.
-            if (t[0] == "v" && t.Length >= 4) pos.Add(new[] { float.Parse(t[1], inv), float.Parse(t[2], inv), float.Parse(t[3], inv) });
-            else if (t[0] == "vt" && t.Length >= 3) uvs.Add(new[] { float.Parse(t[1], inv), float.Parse(t[2], inv) });
-            else if (!byMat && (t[0] == "o" || t[0] == "g") && t.Length > 1)
-            { int k = groups.IndexOf(string.Join(" ", t.Skip(1))); if (k >= 0) cur = k; }
-            else if (t[0] == "usemtl" && t.Length > 1)
-            { curMat = t[1]; if (byMat) { int k = groups.IndexOf(curMat); if (k >= 0) cur = k; } }
-            else if (t[0] == "f")
-            {
-                var p = parts[cur];
-                // A part's material is the one active at its first face. Later usemtl lines inside
-                // the same group do not change its texture.
-                if (p.Mat[0] == null) p.Mat[0] = curMat;
-                var verts = new List<int>();
-                for (int i = 1; i < t.Length; i++)
-                {
-                    var c = t[i].Split('/');
-                    // OBJ indices are 1-based, and negatives count back from what has been read so
-                    // far (-1 is the last vertex). Corners with index 0 or out of range are
-                    // dropped.
-                    int vi = int.Parse(c[0]); vi = vi < 0 ? pos.Count + vi : vi - 1;
-                    // A missing texture index becomes -1, which gives the corner UV (0,0).
-                    int ti = c.Length > 1 && c[1] != "" ? int.Parse(c[1]) : 0; ti = ti < 0 ? uvs.Count + ti : ti - 1;
-                    if (vi < 0 || vi >= pos.Count) continue;
-                    verts.Add(p.V.Count / 3);
-                    p.V.AddRange(pos[vi]);
-                    if (ti >= 0 && ti < uvs.Count) { p.UV.Add(uvs[ti][0]); p.UV.Add(1f - uvs[ti][1]); }	 // OBJ V is up: flipped
-                    else { p.UV.Add(0); p.UV.Add(0); }
-                }
-                for (int k = 1; k + 1 < verts.Count; k++)
-                { p.F.Add(verts[0]); p.F.Add(verts[k]); p.F.Add(verts[k + 1]); }
-            }
-        }
-        impSrcParts = parts.Select(p => new MdlFile.MeshPart { V = p.V.ToArray(), UV = p.UV.ToArray(), F = p.F.ToArray(), N = p.V.Count / 3 }).ToList();
-        impSrcTex = parts.Select(p => { string tex; return p.Mat[0] != null && mats.TryGetValue(p.Mat[0], out tex) ? tex : null; }).ToList();
+        List<string> partMat;
+        impSrcParts = Outfit.ObjParts(file, groups, byMat, out partMat);
+        impSrcTex = partMat.Select(m => { string tex; return m != null && mats.TryGetValue(m, out tex) ? tex : null; }).ToList();
         impSrcJoints = null;	// no skeleton
     }
 

@@ -165,7 +165,7 @@ internal static partial class Outfit {
         log("auto-rig: "+string.Join(", ",J.SelectMany(x=>x).GroupBy(x=>x).OrderByDescending(g=>g.Count()).Select(g=>sk.Names[g.Key]+" "+g.Count())));
         if(crossed>0) log("auto-rig: "+crossed+" pontos das pernas ficaram com a perna do seu lado (a outra estava mais perto)");
     }
-    // modifica uma parte: os pontos em volta do centro dela passam por rotacao em tres eixos
+    // modifica uma parte: os pontos em volta do centro dela passam por rotacao em tres eixos, escala e deslocamento
     public static List<float[]> PartXform(List<float[]> pts, string spec)
     {
         // float.Parse throws on a token that is not a number.
@@ -182,7 +182,7 @@ internal static partial class Outfit {
             double y1=y*Math.Cos(rx)-z*Math.Sin(rx), z1=y*Math.Sin(rx)+z*Math.Cos(rx); // eixo x
             double x2=x*Math.Cos(ry)+z1*Math.Sin(ry), z2=-x*Math.Sin(ry)+z1*Math.Cos(ry); // eixo y
             double x3=x2*Math.Cos(rz)-y1*Math.Sin(rz), y3=x2*Math.Sin(rz)+y1*Math.Cos(rz); // eixo z
-            return new float[]{(float)(x3+c[0]),(float)(y3+c[1]),(float)(z2+c[2])};
+            return new float[]{(float)(x3*v[6]+c[0]+v[0]),(float)(y3*v[6]+c[1]+v[1]),(float)(z2*v[6]+c[2]+v[2])}; // escala em volta do centro, depois desloca
         }).ToList();
     }
     private static Func<byte[], string, byte[]> AnimationsOf(Cpk[] cpks, Dictionary<string, string> texMap, Action<string> log)

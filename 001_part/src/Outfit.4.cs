@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 static partial class Outfit
 {
-    static readonly string[] RigNames = { "HIPSBONE", "SPINE", "SPINE1", "SPINE2", "NECK", "HEAD",
+    internal static readonly string[] RigNames = { "HIPSBONE", "SPINE", "SPINE1", "SPINE2", "NECK", "HEAD",
         "LEFTSHOULDER", "LEFTARM", "LEFTFOREARM", "LEFTHAND", "RIGHTSHOULDER", "RIGHTARM", "RIGHTFOREARM", "RIGHTHAND",
         "LEFTUPLEG", "LEFTLEG", "LEFTFOOT", "LEFTTOEBASE", "RIGHTUPLEG", "RIGHTLEG", "RIGHTFOOT", "RIGHTTOEBASE" };
 

@@ -194,8 +194,7 @@ internal static partial class Outfit {
             map[spine[s]] = ji;
             if (!primary.ContainsKey(ji)) primary[ji] = spine[s];
         }
-        string[] need = { "HIPSBONE", "HEAD", "LEFTARM", "RIGHTARM", "LEFTFOREARM", "RIGHTFOREARM",
-                          "LEFTUPLEG", "RIGHTUPLEG", "LEFTLEG", "RIGHTLEG" };
+        string[] need = Humanoid.Required;
         // If any required human bone has no name match, matching falls back to the outfit's shape.
         var missing = need.Where(n => !primary.ContainsKey(Idx(n))).ToList();
         if (missing.Count > 0) {

@@ -279,10 +279,10 @@ static partial class Program {
         {
             // teste da interface sem clicar
             if (args.Length == 3 && args[0] == "--gui-test")
-            { if (Environment.GetEnvironmentVariable("NT_ANIMSCREEN") != null) SetProcessDPIAware(); Gui.TestModel = args[1]; Gui.TestShot = args[2]; return Gui.Run(); }
+            { if (Environment.GetEnvironmentVariable("NT_ANIMSCREEN") != null && Environment.OSVersion.Platform == PlatformID.Win32NT) SetProcessDPIAware(); Gui.TestModel = args[1]; Gui.TestShot = args[2]; return Gui.Run(); }
             if (args.Length == 0) return Gui.Run();      // sem parametros: interface grafica
             // -1 attaches to the parent process console, so output goes to the calling terminal.
-            AttachConsole(-1);                            // com parametros: fica no terminal
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) AttachConsole(-1);   // com parametros: fica no terminal
             return Run(args);
         }
         catch (Exception ex) { Console.WriteLine("erro: " + ex.Message); return 2; }

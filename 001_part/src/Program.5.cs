@@ -21,7 +21,7 @@ internal static partial class Program {
     // Strips the four characters of "." plus VExt, so "hero.2DV" gives "hero". This breaks if VExt
     // changes length.
     string baseN=f.Name.Substring(0,f.Name.Length-4);
-    if(filter!=null&&(f.Dir+"/"+baseN).IndexOf(filter,StringComparison.OrdinalIgnoreCase)<0)continue;
+    if(filter!=null&&!PackMatch(f.Dir,baseN,filter))continue;
     CpkEntry fp;
     if(!dic.TryGetValue(f.Dir+"/"+baseN+"."+PExt,out fp))continue;
     Pack2D pk=null;
@@ -33,4 +33,8 @@ internal static partial class Program {
    }
   }
  }
+ // Program.Packs walks AllPacks one CPK at a time and filters by the same test.
+ static class Emb{internal static IEnumerable<PackRef> List(Cpk cpk){return AllPacks(new[]{cpk},null);}}
+ static bool Filter(PackRef pk,string filter){return PackMatch(pk.Dir,pk.Pack.Name,filter);}
+ static bool PackMatch(string dir,string name,string filter){return (dir+"/"+name).IndexOf(filter,StringComparison.OrdinalIgnoreCase)>=0;}
 }

@@ -40,6 +40,13 @@ public class Skeleton
             s.RestWorld[i] = Floats(c, rest + 64 * i, 16);
             s.InvRest[i] = Floats(c, inv + 64 * i, 16);
         }
+        s.Order = OrderOf(s.Parent);
+        return s;
+    }
+
+    internal static Int32[] OrderOf(Int32[] parent)
+    {
+        Int32 joints = parent.Length;
         // The names and parents may not be in order; build a parent-first
         // order from whatever hierarchies are found.
         List<Int32> order = new List<Int32>();
@@ -50,7 +57,7 @@ public class Skeleton
             for (Int32 i = 0; i < joints; i++)
             {
                 if (done[i]) continue;
-                Int32 p = s.Parent[i];
+                Int32 p = parent[i];
                 // A joint waits only for a valid parent not yet placed; a parent index outside
                 // 0..joints-1 is treated like a root.
                 if (p >= 0 && p < joints && !done[p]) continue;
@@ -60,8 +67,7 @@ public class Skeleton
             // left out, so Order can then be shorter than the joint count.
             if (!any) break;
         }
-        s.Order = order.ToArray();
-        return s;
+        return order.ToArray();
     }
 
     internal static Single[] Floats(Byte[] d, Int32 at, Int32 count)

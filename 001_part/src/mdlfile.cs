@@ -406,14 +406,7 @@ public class MdlFile
             for (int i = 0; i < p.N; i++)
             {
                 double x = p.V[i * 3], y = p.V[i * 3 + 1], z = p.V[i * 3 + 2];
-                x -= cx; z -= cz;
-                // Yaw rotates about the model's vertical axis, then pitch tilts about the screen x
-                // axis.
-                double rx = x * cosy + z * siny; double rz = -x * siny + z * cosy;
-                double ry = y - cy; double ry2 = ry * cosp - rz * sinp; double rz2 = ry * sinp + rz * cosp;
-                // Screen y grows downward, so model y is negated. Pan is a fraction of the
-                // viewport size.
-                sx[i] = (float)(W / 2 + rx * scale + panX * W); sy[i] = (float)(H / 2 - ry2 * scale + panY * H); sz[i] = (float)rz2;
+                Project(x, y, z, cx, cy, cz, scale, cosy, siny, cosp, sinp, W, H, panX, panY, out sx[i], out sy[i], out sz[i]);
             }
             for (int f = 0; f + 2 < p.F.Length; f += 3)
             {
@@ -493,6 +486,23 @@ public class MdlFile
             }
         }
         return rgb;
+    }
+
+    // Render's camera for one point: centre (cx, cy, cz), scale in pixels per unit, pan as a
+    // fraction of the W x H viewport. sz is the depth, larger is nearer. GlView projects with it
+    // too, so a point it picks is where Render drew it.
+    internal static void Project(double x, double y, double z, double cx, double cy, double cz, double scale,
+        double cosy, double siny, double cosp, double sinp, int W, int H, double panX, double panY,
+        out float sx, out float sy, out float sz)
+    {
+        x -= cx; z -= cz;
+        // Yaw rotates about the model's vertical axis, then pitch tilts about the screen x
+        // axis.
+        double rx = x * cosy + z * siny; double rz = -x * siny + z * cosy;
+        double ry = y - cy; double ry2 = ry * cosp - rz * sinp; double rz2 = ry * sinp + rz * cosp;
+        // Screen y grows downward, so model y is negated. Pan is a fraction of the
+        // viewport size.
+        sx = (float)(W / 2 + rx * scale + panX * W); sy = (float)(H / 2 - ry2 * scale + panY * H); sz = (float)rz2;
     }
 
     public static MdlFile LoadHeader(string name, byte[] vir) { return Load(name, vir, new byte[64]); }
