@@ -25,7 +25,7 @@ static partial class Gui
     // The helper lambdas read y when they run, so each row bumps y after its controls are placed.
     int y = 8;
     Func<string, Control> aeLbl = t => { Label lb = new Label { Left = 8, Top = y, Width = 280,
-      Text = t }; aePanel.Controls.Add(lb); return lb; };
+      Text = t }; aePanel.Controls.Add(lb); y += 20; return lb; };
     Func<string, int, int, Button> aeBtn = (t, x, w) => {
       Button b = new Button { Left = x, Top = y, Width = w, Height = 26, FlatStyle = FlatStyle.Flat, Text = t };
       aePanel.Controls.Add(b); return b; };

@@ -348,6 +348,9 @@ internal static partial class Gui
             edPack = p;
             edSel.Clear(); edFaces.Clear(); edUndoStack.Clear(); edRedoStack.Clear();
             edDirty = false; edMode = '\0';
+            // The page is shown before its piece list is filled: Mono's list box fails to paint
+            // a list filled while its page was never shown.
+            tabs.SelectedTab = edPage;
             // edLoading stays raised while the piece list is filled and is cleared afterwards.
             edLoading = true;
             edParts.BeginUpdate(); edParts.Items.Clear();
@@ -358,7 +361,6 @@ internal static partial class Gui
             edLoading = false;
             edView.Fly = IsMap(p);
             if (edPlayBtn != null) edPlayBtn.Visible = !IsMap(p) && EdIsCharacter(p);
-            tabs.SelectedTab = edPage;
             edImgCache = null;
             edPieces.Clear();
             // A full rebuild without keeping the camera, since a different model was loaded.

@@ -13,7 +13,7 @@ static partial class Gui
         var left = new Panel { Dock = DockStyle.Left, Width = 430, Padding = new Padding(8), BackColor = SystemColors.Control };
         int y = 8;
         // The lambda reads y when it is called, so each label takes the current row position.
-        Func<string, Label> lbl = (t) => { var l = new Label { Left = 8, Top = y, AutoSize = true, Text = t, Font = new Font(SystemFonts.DefaultFont, FontStyle.Bold) }; left.Controls.Add(l); return l; };
+        Func<string, Label> lbl = (t) => { var l = new Label { Left = 8, Top = y, AutoSize = true, Text = t, Font = new Font(SystemFonts.DefaultFont, FontStyle.Bold) }; left.Controls.Add(l); y += 18; return l; };
 
         lbl(E("1. Modelo (FBX com esqueleto, ou OBJ):", "1. Model (FBX with a skeleton, or OBJ):", "1. Modelo (FBX con esqueleto, u OBJ):"));
         impFile = new TextBox { Left = 8, Top = y, Width = 310, ReadOnly = true };
