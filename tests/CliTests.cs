@@ -103,20 +103,32 @@ public class CliTests
         Assert.NotEqual(panel(0), panel(2));
     }
 
-    [Fact]
-    public void GuiTestShowsTheModel()
+    // --gui-test opens the model in the 3D tab (its black triangle in the shot); with NT_GUI_EDIT=2 it
+    // then opens it in the editor with every vertex selected (yellow dots).
+    [Theory]
+    [InlineData(null)]
+    [InlineData("2")]
+    public void GuiTestShowsTheModel(string edit)
     {
         string dir = Fixtures.TempDir(), shot = Path.Combine(dir, "shot.png");
         Fixtures.GameFolder(dir);
         File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TextureTool.exe"), Path.Combine(dir, "TextureTool.exe"));
-        var p = Process.Start(new ProcessStartInfo("mono", "TextureTool.exe --gui-test NIER030 " + shot) { WorkingDirectory = dir, UseShellExecute = false });
-        Assert.True(p.WaitForExit(120000));
+        var si = new ProcessStartInfo("mono", "TextureTool.exe --gui-test NIER030 " + shot) { WorkingDirectory = dir, UseShellExecute = false };
+        if (edit != null) si.EnvironmentVariables["NT_GUI_EDIT"] = edit;
+        var p = Process.Start(si);
+        bool done = p.WaitForExit(120000);
+        if (!done) p.Kill();
+        Assert.True(done);
         using (var bmp = new Bitmap(shot))
         {
             int model = 0;
             for (int y = 0; y < bmp.Height; y++)
-                for (int x = 0; x < bmp.Width; x++) { var c = bmp.GetPixel(x, y); if (c.R + c.G + c.B < 30) model++; }
-            Assert.True(model > 1000, model + " pixels");
+                for (int x = 0; x < bmp.Width; x++)
+                {
+                    var c = bmp.GetPixel(x, y);
+                    if (edit == null ? c.R + c.G + c.B < 30 : c.R > 200 && c.G > 200 && c.B < 100) model++;
+                }
+            Assert.True(model > (edit == null ? 1000 : 20), model + " pixels");
         }
     }
 }
