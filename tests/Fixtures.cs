@@ -123,19 +123,9 @@ static class Fixtures
         Le(o, at + 4, sector); Le(o, at + 8, size); o[at + 12] = attr; o[at + 13] = (byte)name.Length; PS(o, at + 14, name);
     }
 
-    // ---- KPKy, as Program's (private) writer makes it: 128-aligned header and items, null = empty slot ----
+    // ---- KPKy: Program's own writer, null = empty slot ----
 
-    public static byte[] Kpk(params byte[][] items)
-    {
-        int n = items.Length, total = Al(8 + 8 * n, 128);
-        var offs = new int[n];
-        for (int i = 0; i < n; i++) if (items[i] != null) { offs[i] = total; total += Al(items[i].Length, 128); }
-        var o = new byte[total];
-        PS(o, 0, "KPKy"); P32(o, 4, n);
-        for (int i = 0; i < n; i++)
-            if (items[i] != null) { P32(o, 8 + 4 * i, offs[i]); P32(o, 8 + 4 * n + 4 * i, items[i].Length); items[i].CopyTo(o, offs[i]); }
-        return o;
-    }
+    public static byte[] Kpk(params byte[][] items) { return Program.Kpk(items); }
 
     // ---- CJF skeleton and CMF motion ----
 

@@ -131,14 +131,14 @@ public static class Anim
         Func<int, float[]> at = i => map[i] < 0 ? null : Pos(sk.RestWorld[map[i]]);
         if (at(14) != null && at(18) != null)
         {
-            float[] lr = Sub(at(14), at(18)); lr[1] = 0; lr = Unit(lr);
-            float[] up = at(0) != null && at(5) != null ? Unit(Sub(at(5), at(0))) : new float[] { 0, 1, 0 };
+            float[] lr = Outfit.Sub(at(14), at(18)); lr[1] = 0; lr = Unit(lr);
+            float[] up = at(0) != null && at(5) != null ? Unit(Outfit.Sub(at(5), at(0))) : new float[] { 0, 1, 0 };
             // The limb's first joint turns about d x s, which moves d (first joint to the end) towards s.
             Action<int, int, int, float[], float> limb = (first, end, alt, s, deg) =>
             {
                 float[] e = at(end) ?? at(alt);
                 if (deg == 0 || at(first) == null || e == null) return;
-                delta[map[first]] = Axis(Unit(Cross(Sub(e, at(first)), s)), deg);
+                delta[map[first]] = Axis(Unit(Cross(Outfit.Sub(e, at(first)), s)), deg);
             };
             limb(14, 16, 15, lr, legsDeg); limb(18, 20, 19, Scale(lr, -1), legsDeg);
             limb(7, 9, 8, up, armsDeg); limb(11, 13, 12, up, armsDeg);
@@ -207,7 +207,7 @@ public static class Anim
         for (int f = 1; f + 1 < m.Frames; f++)
             foreach (int j in cand)
             {
-                float v = Len(Sub(Pos(w[f + 1][j]), Pos(w[f - 1][j])));
+                float v = Outfit.Len(Outfit.Sub(Pos(w[f + 1][j]), Pos(w[f - 1][j])));
                 if (v > top) { top = v; best = j; frame = f; }
             }
         return best;
@@ -243,10 +243,9 @@ public static class Anim
         Motion body = Strip(srcMo, sHold);
         List<int> paired = Enumerable.Range(0, n).Where(j => pair[j] >= 0).ToList();
         Dictionary<int, Motion.Track> rot = new Dictionary<int, Motion.Track>(gameMo.Rot), pos = new Dictionary<int, Motion.Track>(gameMo.Pos);
-        Func<Motion.Track> dense = () => new Motion.Track { Keys = Enumerable.Range(0, F).ToArray(), Vals = new float[F][] };
-        foreach (int j in paired) rot[j] = dense();
-        if (hips) pos[gHip] = dense();
-        if (leftWeapon) pos[gWeapon] = dense();
+        foreach (int j in paired) rot[j] = Dense(F);
+        if (hips) pos[gHip] = Dense(F);
+        if (leftWeapon) pos[gWeapon] = Dense(F);
         for (int f = 0; f < F; f++)
         {
             float st = warp != null && f < warp.Length ? warp[f] : F > 1 ? f * (srcMo.Frames - 1f) / (F - 1) : 0;
@@ -254,8 +253,8 @@ public static class Anim
             float[][] want = new float[n][], at = new float[n][];
             foreach (int j in paired)
                 want[j] = QMul(QMul(QOf(sw[pair[j]]), QInv(QOf(sRest[pair[j]]))), QOf(gRest[j]));
-            if (hips) at[gHip] = Madd(Pos(gRest[gHip]), Sub(Pos(sw[sHip]), Pos(sRest[sHip])), hipScale);
-            if (leftWeapon) at[gWeapon] = Madd(at[gHip], Sub(Pos(sw[sWeapon]), Pos(sw[sHip])), hipScale);
+            if (hips) at[gHip] = Madd(Pos(gRest[gHip]), Outfit.Sub(Pos(sw[sHip]), Pos(sRest[sHip])), hipScale);
+            if (leftWeapon) at[gWeapon] = Madd(at[gHip], Outfit.Sub(Pos(sw[sWeapon]), Pos(sw[sHip])), hipScale);
             float[][] loc = Solve(gameSk, gameMo, f, want, at, gHold);
             foreach (int j in paired) rot[j].Vals[f] = QPart(loc[j]);
             if (hips) pos[gHip].Vals[f] = TPart(loc[gHip]);
@@ -286,6 +285,12 @@ public static class Anim
             w[j] = pw == null ? lm : MMul(lm, pw);
         }
         return loc;
+    }
+
+    // a track keyed on every one of the frames, its values to fill
+    internal static Motion.Track Dense(int frames)
+    {
+        return new Motion.Track { Keys = Enumerable.Range(0, frames).ToArray(), Vals = new float[frames][] };
     }
 
     // the hips' ancestors (roots, N_ALL), held in character space
@@ -431,10 +436,8 @@ public static class Anim
     // rotation and translation of a local
     internal static float[] QPart(float[] l) { return new[] { l[0], l[1], l[2], l[3] }; }
     internal static float[] TPart(float[] l) { return new[] { l[4], l[5], l[6] }; }
-    internal static float[] Sub(float[] a, float[] b) { return new[] { a[0] - b[0], a[1] - b[1], a[2] - b[2] }; }
     internal static float[] Madd(float[] a, float[] b, float s) { return new[] { a[0] + b[0] * s, a[1] + b[1] * s, a[2] + b[2] * s }; }
     internal static float[] Scale(float[] a, float s) { return new[] { a[0] * s, a[1] * s, a[2] * s }; }
     static float[] Cross(float[] a, float[] b) { return new[] { a[1] * b[2] - a[2] * b[1], a[2] * b[0] - a[0] * b[2], a[0] * b[1] - a[1] * b[0] }; }
-    static float Len(float[] a) { return (float)Math.Sqrt(a[0] * a[0] + a[1] * a[1] + a[2] * a[2]); }
-    static float[] Unit(float[] a) { float l = Len(a); return l < 1e-12f ? new float[] { 0, 1, 0 } : Scale(a, 1 / l); }
+    static float[] Unit(float[] a) { float l = Outfit.Len(a); return l < 1e-12f ? new float[] { 0, 1, 0 } : Scale(a, 1 / l); }
 }

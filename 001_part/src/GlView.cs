@@ -101,16 +101,6 @@ public class GlView : Control
         return vis;
     }
 
-    // The centre and largest side Render takes from the parts it is given: min and max over every
-    // V value, as in MdlFile.Render.
-    static void Extent(List<MdlFile.MeshPart> ps, double[] c, out double d)
-    {
-        float[] mn = { 1e9f, 1e9f, 1e9f }, mx = { -1e9f, -1e9f, -1e9f };
-        foreach (var p in ps) for (int i = 0; i < p.V.Length; i++) { int a = i % 3; mn[a] = Math.Min(mn[a], p.V[i]); mx[a] = Math.Max(mx[a], p.V[i]); }
-        for (int a = 0; a < 3; a++) c[a] = (mn[a] + mx[a]) / 2;
-        d = Math.Max(mx[1] - mn[1], Math.Max(mx[0] - mn[0], mx[2] - mn[2]));
-    }
-
     // ---- Camera ----------------------------------------------------------------------------------
 
     int Wd { get { return Math.Max(1, ClientSize.Width); } }
@@ -165,7 +155,7 @@ public class GlView : Control
     {
         var vis = Shown();
         if (vis.Count == 0) vis = draw.Where(p => p != null).ToList();
-        if (vis.Count == 0) { ctr = new double[3]; dia = 1; } else Extent(vis, ctr, out dia);
+        if (vis.Count == 0) { ctr = new double[3]; dia = 1; } else MdlFile.Extent(vis, ctr, out dia);
         yaw = 0; pitch = Fly ? 0.6 : 0.2; zoom = 1; panX = panY = 0; framed = true;
         Invalidate();
     }
@@ -176,7 +166,7 @@ public class GlView : Control
     public void Frame(float[] min, float[] max)
     {
         double[] c = new double[3]; double scene, diag = 0;
-        Extent(Shown(), c, out scene);
+        MdlFile.Extent(Shown(), c, out scene);
         for (int a = 0; a < 3; a++) { ctr[a] = (min[a] + (double)max[a]) / 2; diag += ((double)max[a] - min[a]) * ((double)max[a] - min[a]); }
         dia = Math.Max(scene / 100, Math.Sqrt(diag) * Math.Max(1, (double)Ht / Wd));
         zoom = 1; panX = panY = 0; framed = true;
@@ -200,7 +190,7 @@ public class GlView : Control
             // Render centres on the parts it gets, not on the frame. Its zoom is set so its scale
             // is the camera's, and its pan so its centre lands where the camera puts that point.
             double[] c = new double[3]; double d; float cx, cy, cz;
-            Extent(vis, c, out d);
+            MdlFile.Extent(vis, c, out d);
             double s = PerUnit();
             Place(c[0], c[1], c[2], s, W, H, panX, panY, out cx, out cy, out cz);
             z = s * Math.Max(0.001, d) / (H * 0.9); px = (cx - W / 2) / (double)W; py = (cy - H / 2) / (double)H;

@@ -95,7 +95,7 @@ public static class Humanoid
             float[][] w = Anim.World(sk, body, f, true);
             for (int i = 0; i < Bones.Length; i++)
                 if (map[i] >= 0) c.Rot[i][f] = Anim.Norm(Anim.QMul(Anim.QOf(w[map[i]]), Anim.QInv(Anim.QOf(rest[map[i]]))));
-            c.Hips[f] = Anim.Scale(Anim.Sub(Anim.Pos(w[hip]), Anim.Pos(rest[hip])), 1 / H);
+            c.Hips[f] = Anim.Scale(Outfit.Sub(Anim.Pos(w[hip]), Anim.Pos(rest[hip])), 1 / H);
         }
         return c;
     }
@@ -152,9 +152,8 @@ public static class Humanoid
         };
         Dictionary<int, Motion.Track> rot = m.Rot.ToDictionary(kv => kv.Key, kv => cut(kv.Value)),
             pos = m.Pos.ToDictionary(kv => kv.Key, kv => cut(kv.Value));
-        Func<Motion.Track> dense = () => new Motion.Track { Keys = Enumerable.Range(0, F).ToArray(), Vals = new float[F][] };
-        foreach (int i in bones) rot[map[i]] = dense();
-        pos[hip] = dense();
+        foreach (int i in bones) rot[map[i]] = Anim.Dense(F);
+        pos[hip] = Anim.Dense(F);
         for (int f = 0; f < F; f++)
         {
             float[][] loc = Pose(c, f, sk, map, m, Math.Min(f, m.Frames - 1));
@@ -319,8 +318,8 @@ public static class Humanoid
         Motion src = new Motion { Frames = N };
         for (int j = 0; j < n; j++)
         {
-            src.Rot[j] = new Motion.Track { Keys = Enumerable.Range(0, N).ToArray(), Vals = new float[N][] };
-            src.Pos[j] = new Motion.Track { Keys = Enumerable.Range(0, N).ToArray(), Vals = new float[N][] };
+            src.Rot[j] = Anim.Dense(N);
+            src.Pos[j] = Anim.Dense(N);
         }
         for (int f = 0; f < N; f++)
         {
@@ -342,8 +341,8 @@ public static class Humanoid
         Motion mo = new Motion { Frames = F };
         for (int j = 0; j < n; j++)
         {
-            mo.Rot[j] = new Motion.Track { Keys = Enumerable.Range(0, F).ToArray(), Vals = new float[F][] };
-            mo.Pos[j] = new Motion.Track { Keys = Enumerable.Range(0, F).ToArray(), Vals = new float[F][] };
+            mo.Rot[j] = Anim.Dense(F);
+            mo.Pos[j] = Anim.Dense(F);
             for (int f = 0; f < F; f++)
             {
                 mo.Rot[j].Vals[f] = Anim.Sample(src.Rot, j, f / (30 * ft));
@@ -369,7 +368,7 @@ public static class Humanoid
         Action<int, string> joint = null;
         joint = (i, ind) =>
         {
-            float[] off = i == 0 ? rest(0) : Anim.Sub(rest(i), rest(up(i)));
+            float[] off = i == 0 ? rest(0) : Outfit.Sub(rest(i), rest(up(i)));
             sb.Append(ind + (i == 0 ? "ROOT " : "JOINT ") + Bones[i] + "\n" + ind + "{\n" + ind + "\tOFFSET " + Text(off) + "\n"
                 + ind + "\tCHANNELS " + (i == 0 ? "6 Xposition Yposition Zposition " : "3 ") + "Zrotation Xrotation Yrotation\n");
             order.Add(i);
@@ -425,8 +424,8 @@ public static class Humanoid
         Motion m = new Motion { Name = take.Name, Frames = take.Frames };
         for (int b = 0; b < sk.Names.Length; b++)
         {
-            m.Rot[b] = new Motion.Track { Keys = Enumerable.Range(0, take.Frames).ToArray(), Vals = new float[take.Frames][] };
-            m.Pos[b] = new Motion.Track { Keys = Enumerable.Range(0, take.Frames).ToArray(), Vals = new float[take.Frames][] };
+            m.Rot[b] = Anim.Dense(take.Frames);
+            m.Pos[b] = Anim.Dense(take.Frames);
             for (int f = 0; f < take.Frames; f++)
             {
                 float[] l = Game(take.Local[f][b]);

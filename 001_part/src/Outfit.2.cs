@@ -5,9 +5,9 @@ using System.IO;
 using System.Globalization;
 
 internal static partial class Outfit {
-    private static float[] Sub(float[] a, float[] b) { return new float[]{a[0]-b[0],a[1]-b[1],a[2]-b[2]}; }
+    internal static float[] Sub(float[] a, float[] b) { return new float[]{a[0]-b[0],a[1]-b[1],a[2]-b[2]}; }
     private static float Dot(float[] a, float[] b) { return a[0]*b[0]+a[1]*b[1]+a[2]*b[2]; }
-    private static float Len(float[] a) { return (float)Math.Sqrt(Dot(a,a)); }
+    internal static float Len(float[] a) { return (float)Math.Sqrt(Dot(a,a)); }
     // rotacao (matriz 9 floats, por linhas) que leva a direcao a ate a direcao b
     private static float[] Turn(float[] a, float[] b){
         float la=Len(a),lb=Len(b);

@@ -101,7 +101,7 @@ internal static partial class Program
         }
         return items;
     }
-    static byte[] Kpk(byte[][] items)
+    internal static byte[] Kpk(byte[][] items)
     {
         // The header (tag, count, N offsets, N sizes) is rounded up to 128 bytes. For example, n=3
         // gives 8+24=32, which becomes 128, and n=20 gives 168, which becomes 256. Each item is

@@ -386,11 +386,9 @@ public class MdlFile
         // Opaque dark grey background.
         for (int i = 0; i < rgb.Length; i += 4) { rgb[i] = 30; rgb[i + 1] = 30; rgb[i + 2] = 34; rgb[i + 3] = 255; }
         if (parts.Count == 0) return rgb;
-        float[] mn = { 1e9f, 1e9f, 1e9f }, mx = { -1e9f, -1e9f, -1e9f };
-        // Bounds are taken over all parts together, so every part shares one centre and scale.
-        foreach (var p in parts) for (int i = 0; i < p.V.Length; i++) { int a = i % 3; mn[a] = Math.Min(mn[a], p.V[i]); mx[a] = Math.Max(mx[a], p.V[i]); }
-        double cx = (mn[0] + mx[0]) / 2, cy = (mn[1] + mx[1]) / 2, cz = (mn[2] + mx[2]) / 2;
-        double dia = Math.Max(mx[1] - mn[1], Math.Max(mx[0] - mn[0], mx[2] - mn[2]));
+        double[] ctr = new double[3]; double dia;
+        Extent(parts, ctr, out dia);
+        double cx = ctr[0], cy = ctr[1], cz = ctr[2];
         // The largest extent fills 90% of the height. For example, H=600 and an extent of 2 give
         // 270 px per unit at zoom 1. The 0.001 floor guards a flat or single-point model.
         double scale = (H * 0.9) / Math.Max(0.001, dia) * zoom;
@@ -486,6 +484,17 @@ public class MdlFile
             }
         }
         return rgb;
+    }
+
+    // Render's frame of the parts: the centre of their bounds and their largest side. GlView frames
+    // with it too.
+    internal static void Extent(List<MeshPart> parts, double[] c, out double dia)
+    {
+        float[] mn = { 1e9f, 1e9f, 1e9f }, mx = { -1e9f, -1e9f, -1e9f };
+        // Bounds are taken over all parts together, so every part shares one centre and scale.
+        foreach (var p in parts) for (int i = 0; i < p.V.Length; i++) { int a = i % 3; mn[a] = Math.Min(mn[a], p.V[i]); mx[a] = Math.Max(mx[a], p.V[i]); }
+        for (int a = 0; a < 3; a++) c[a] = (mn[a] + mx[a]) / 2;
+        dia = Math.Max(mx[1] - mn[1], Math.Max(mx[0] - mn[0], mx[2] - mn[2]));
     }
 
     // Render's camera for one point: centre (cx, cy, cz), scale in pixels per unit, pan as a
