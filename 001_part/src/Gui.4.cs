@@ -39,7 +39,7 @@ static partial class Gui {
         EdBtn(tb, () => E("Desfazer", "Undo", "Deshacer"), EdUndo);
         EdBtn(tb, () => E("Refazer", "Redo", "Rehacer"), EdRedo);
         EdChk(tb, () => E("Aramado", "Wireframe", "Alambre"), v => { edView.Wire = v; edView.Invalidate(); }, false);
-        EdChk(tb, () => E("Sólido", "Solid", "Sólido"), v => { edSolid = v; EdRefresh(); }, false);
+        EdChk(tb, () => E("Sólido", "Solid", "Sólido"), v => { edSolid = v; EdRefresh(true); }, false);
         EdChk(tb, () => E("Através", "X-ray", "A través"), v => { edView.XRay = v; edView.Invalidate(); }, false);
         EdChk(tb, () => E("Vértices", "Vertices", "Vértices"), v => { edShowVerts = v; EdPoints(); }, true);
         // LMB+RMB brush size

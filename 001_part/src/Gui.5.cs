@@ -440,8 +440,9 @@ internal static partial class Gui
         for (int i = 0; i < edModel.Buffers.Count && i < edParts.Items.Count; i++)
         {
             string l = EdLabel(edModel.Buffers[i]);
-            // Only changed rows are replaced, so the list does not flicker.
-            if ((string)edParts.Items[i] != l) edParts.Items[i] = l;
+            // Only changed rows are replaced, so the list does not flicker. Mono drops a replaced
+            // row's tick (Windows keeps it): it is set back under edLoading, so nothing syncs.
+            if ((string)edParts.Items[i] != l) { bool on = edParts.GetItemChecked(i); edLoading = true; edParts.Items[i] = l; edParts.SetItemChecked(i, on); edLoading = false; }
         }
         edParts.EndUpdate();
     }
