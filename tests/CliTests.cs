@@ -71,6 +71,29 @@ public class CliTests
         Assert.Contains(lines, l => l.EndsWith(" SWAP\\KAINE010.MDP"));
     }
 
+    // The body swap's joint names: a source joint the target lacks goes to the nearest one, and the
+    // mesh's bone lists, nested PACK in PACK, are renamed into the target's names once each.
+    [Fact]
+    public void SwapMapsTheSourceJointsOntoTheTargets()
+    {
+        BindingFlags f = BindingFlags.NonPublic | BindingFlags.Static;
+        var known = new HashSet<string>(new[] { "Hips", "Spine", "Head" }, StringComparer.OrdinalIgnoreCase);
+        Assert.Equal("Hips", typeof(Program).GetMethod("Nearest", f).Invoke(null, new object[] { "HipsBone", known }));
+
+        // source NODE after its 84-byte header: an INST holding a PACK with a list (0x20000, then
+        // where its name index is) and a PACK with a list; the two name indices, both "A", at the end
+        var body = new byte[144];
+        foreach (var ch in new[] { Tuple.Create("INST", 84, 52), Tuple.Create("PACK", 92, 32), Tuple.Create("PACK", 108, 16) })
+        { System.Text.Encoding.ASCII.GetBytes(ch.Item1).CopyTo(body, ch.Item2); Be.Put32(body, ch.Item2 + 4, (uint)ch.Item3); }
+        Be.Put32(body, 100, 0x20000); Be.Put32(body, 104, 140); Be.Put32(body, 116, 0x20000); Be.Put32(body, 120, 144);
+        Func<string, byte[], byte[]> nodt = (names, n) => Fixtures.Ch("NODT",
+            Fixtures.Ch("STRB", Fixtures.W(2), Fixtures.Ch("STRL", System.Text.Encoding.ASCII.GetBytes(names))), Fixtures.Ch("NODE", n));
+        byte[] target = nodt("B\0A\0", new byte[84]);
+        var mixed = (byte[])typeof(Program).GetMethod("MixNodt", f).Invoke(null, new object[] { target, nodt("A\0B\0", body) });
+        int node = target.Length - 92;
+        Assert.Equal(new uint[] { 1, 1 }, new[] { 140, 144 }.Select(o => Be.U32(mixed, node + o)));
+    }
+
     [Fact]
     public void ImportObjWritesTheMovedVertices()
     {
@@ -81,6 +104,16 @@ public class CliTests
         byte[] mdp = File.ReadAllBytes(Path.Combine(dir, "mod", "SWAP", "NIER030-EDIT.MDP"));
         Assert.Equal(2f, BitConverter.ToSingle(mdp.Skip(16 + 24).Take(4).Reverse().ToArray(), 0));
         Assert.EndsWith(" SWAP\\NIER030-EDIT.MDP", File.ReadAllLines(Path.Combine(dir, "mod", "swap.txt")).Last());
+    }
+
+    // importobj reads <model>_<part>.obj by the part numbers of the OBJ export, counted across heaps.
+    [Fact]
+    public void ObjPartsOfTwoHeapsGetTheirOwnNumbers()
+    {
+        byte[][] p = Fixtures.ModelParts(18, 4, 4, false, null, null, null);
+        var md = MdlFile.Load("m", p[0].Concat(p[0]).Concat(p[1]).ToArray(), p[2]);
+        Assert.Equal(new[] { "m_0.obj", "m_1.obj" }, md.ExportObj().Select(kv => kv.Key).Where(k => k.EndsWith(".obj")));
+        Assert.Equal(new[] { 0, 1 }, md.VertexParts().Select(t => t.Item1));
     }
 
     [Fact]

@@ -245,7 +245,7 @@ static class Fixtures
         return new[] { Kpk(p[0], Kpk(null, Kpk(p[1])), Kpk(cjf, Kpk(cmfs))), p[2] };
     }
 
-    static byte[][] ModelParts(int format, int w, int h, bool tiled, byte[] tex, byte[] bones, byte[] weights)
+    internal static byte[][] ModelParts(int format, int w, int h, bool tiled, byte[] tex, byte[] bones, byte[] weights)
     {
         bool sk = bones != null;
         int stride = sk ? 24 : 16, na = sk ? 4 : 2;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using Xunit;
 
@@ -96,5 +97,32 @@ public class OutfitTests
         var p = Outfit.PartXform(new List<float[]> { new[] { 0f, 0, 0 }, new[] { 1f, 0, 0 } }, "0.1 0 0 0 0 90 2");
         Assert.Equal(new[] { 0.6f, -1f, 0f }, p[0].Select(x => (float)Math.Round(x, 4)));
         Assert.Equal(new[] { 0.6f, 1f, 0f }, p[1].Select(x => (float)Math.Round(x, 4)));
+    }
+
+    [Fact]
+    public void SlotReadsSidePrefixesAndLeavesOutIkBones()
+    {
+        int side;
+        Assert.Equal("SHOULDER", Outfit.Slot("R_Shoulder", out side));
+        Assert.Equal(-1, side);
+        Assert.Null(Outfit.Slot("左つま先ＩＫ", out side));
+        Assert.Equal("TOEBASE", Outfit.Slot("左つま先", out side));
+    }
+
+    // The source's bones by name: every required bone is there, the hands are not (they have no slot).
+    [Fact]
+    public void TranslateBonesRigsAnOutfitWithoutHands()
+    {
+        Skeleton sk = Skeleton.Read(Fixtures.Rig());
+        var fbx = new FbxModel();
+        var P = new List<float[]> { new float[] { 0, 1, 0 } };
+        for (int j = 0; j < sk.Names.Length; j++)
+        {
+            fbx.Bones.Add(new FbxModel.Bone { Name = sk.Names[j].Replace("HAND", "PALM"), Parent = sk.Parent[j] });
+            P.Add(sk.RestWorld[j].Skip(12).Take(3).ToArray());
+        }
+        var args = new object[] { fbx, P, 1, new List<Dictionary<int, double>> { new Dictionary<int, double> { { 1, 1 } } }, sk, null, null, (Action<string>)(s => { }) };
+        Assert.True((bool)typeof(Outfit).GetMethod("TranslateBones", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args));
+        Assert.Equal(new[] { 1 }, ((int[][])args[5])[0]);
     }
 }

@@ -188,6 +188,44 @@ public class TranslatorTests : IDisposable
         Assert.Equal(404, code);
     }
 
+    // Translator.exe itself, started as the README starts it (the browser stand-in prints its address):
+    // a client that leaves in the middle of a long reply does not end the server.
+    [Fact]
+    public void Server_OutlivesAClientThatLeavesMidReply()
+    {
+        File.WriteAllBytes(Path.Combine(root, "EXAMPLE", "grande.bin"), new byte[64 << 20]);
+        string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
+        var si = new System.Diagnostics.ProcessStartInfo("mono", "Translator.exe \"" + root + "\"")
+            { WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory, UseShellExecute = false, RedirectStandardOutput = true };
+        si.EnvironmentVariables["ProgramFiles"] = stubs;
+        si.EnvironmentVariables["MONO_IOMAP"] = "all";
+        using (var p = System.Diagnostics.Process.Start(si))
+        {
+            try
+            {
+                string line = p.StandardOutput.ReadLine();
+                string page = line.Substring(line.IndexOf("http")), token = page.Substring(page.IndexOf("?t=") + 3);
+                string site = page.Substring(0, page.IndexOf('?'));
+                var uri = new Uri(site);
+                using (var c = new TcpClient(uri.Host, uri.Port))
+                {
+                    byte[] get = Encoding.ASCII.GetBytes("GET /api/file?lang=EXAMPLE&path=grande.bin HTTP/1.1\r\nHost: " + uri.Authority + "\r\nX-Token: " + token + "\r\n\r\n");
+                    c.GetStream().Write(get, 0, get.Length);
+                    c.GetStream().Read(new byte[1000], 0, 1000);
+                }
+                Thread.Sleep(2000);
+                var req = (HttpWebRequest)WebRequest.Create(site + "api/langs");
+                req.Headers["X-Token"] = token;
+                req.Timeout = 10000;
+                using (var res = req.GetResponse())
+                using (var r = new StreamReader(res.GetResponseStream()))
+                    Assert.Equal("EXAMPLE\n", r.ReadToEnd());
+                Assert.False(p.HasExited);
+            }
+            finally { if (!p.HasExited) p.Kill(); }
+        }
+    }
+
     static string[] Sorted(string lines)
     {
         string[] a = lines.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);

@@ -19,9 +19,9 @@ public class Cpk
 	public long Base, Length;          // o CPK pode estar embutido num arquivo maior (DLC .bin)
 	public string Name;
 
-	// estado da ultima tabela lida
-	static bool lastEncrypted, lastChunkEncrypted;
-	static long lastChunkTableAt;
+	// estado da ultima tabela lida (por thread, como cpkBase)
+	[ThreadStatic] static bool lastEncrypted, lastChunkEncrypted;
+	[ThreadStatic] static long lastChunkTableAt;
 
 	// offset absoluto do CPK dentro do arquivo (thread-local)
 	[ThreadStatic] static long cpkBase;

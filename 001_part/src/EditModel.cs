@@ -336,9 +336,9 @@ public class EditModel {
         for (int i = 0; i < nt.Count; i++) { int to; if (into.TryGetValue(nt[i], out to)) nt[i] = to; }
         b.Users[0].Tris = nt;
         Sync(b, before);
-        var used = new HashSet<int>(nt);
+        var used = new HashSet<int>(b.Users.SelectMany(u => u.Tris));
         // This runs after Sync, so DeleteVertices renumbers the copied lists as well. Only
-        // vertices of the chosen faces that no face uses any more are removed.
+        // vertices of the chosen faces that no face of any list uses any more are removed.
         DeleteVertices(b, new HashSet<int>(verts.Where(v => !used.Contains(v))));
         return Tuple.Create(oldTris, Tris(b).Count / 3);
     }
@@ -1058,7 +1058,16 @@ public class EditModel {
         // fim dos dados de malha originais; o que houver entre ele e as texturas vai junto
         int oldEnd = 0;
         foreach (HeapRec r in heap.Recs)
-            if ((r.Tag == "IXBF" || r.Tag == "VXBF") && r.C + r.D > oldEnd) oldEnd = (int)(r.C + r.D);
+            if ((r.Tag == "IXBF" || r.Tag == "VXBF") && r.C != uint.MaxValue && r.C + r.D > oldEnd) oldEnd = (int)(r.C + r.D);
+        // Data before the old mesh end that no loaded part rewrote (an index or vertex list no part
+        // links, or another record's data) is copied after the new mesh data, once per position.
+        var kept = new Dictionary<uint, int>();
+        foreach (HeapRec r in heap.Recs)
+            if (r.Tag != "TX2D" && r.C != uint.MaxValue && r.D != 0 && r.C < oldEnd && !kept.ContainsKey(r.C)
+                && !((r.Tag == "IXBF" || r.Tag == "VXBF") && placed.ContainsKey((int)r.Off))) {
+                kept[r.C] = align(128);
+                for (long i = r.C; i < r.C + r.D && i < Pix.Length; i++) outp.Add(Pix[i]);
+            }
         int midShift = 0;
         if (oldEnd < texStart) {
             // Bytes between the old mesh end and the first texture are kept in order after the new
@@ -1085,10 +1094,13 @@ public class EditModel {
                 continue;
             }
             // Records with no data (C all ones or D zero) are not moved unless they are TX2D.
+            int at;
             if (r.Tag == "TX2D" || (r.C != uint.MaxValue && r.D != 0 && r.C >= texStart))
                 Be.Put32(mdv, r.Pos + 20, (uint)(r.C + texShift));
             else if (r.C != uint.MaxValue && r.D != 0 && r.C >= oldEnd && r.C < texStart)
                 Be.Put32(mdv, r.Pos + 20, (uint)(r.C + midShift));
+            else if (r.D != 0 && kept.TryGetValue(r.C, out at))
+                Be.Put32(mdv, r.Pos + 20, (uint)at);
         }
         // quantidade de indices por parte e esfera de contorno
         foreach (IBuf ib in Indices) {

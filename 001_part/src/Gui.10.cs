@@ -226,9 +226,10 @@ internal static partial class Gui {
     static Image ImpLoadImage(string path) {
         if (!File.Exists(path)) return null;
         // Image.FromStream needs its stream for as long as the image lives, so the image is copied
-        // into a new Bitmap before the stream is disposed.
+        // into a new Bitmap before the stream and the image are disposed.
         using (MemoryStream ms = new MemoryStream(File.ReadAllBytes(path)))
-            return new Bitmap(Image.FromStream(ms));
+        using (Image im = Image.FromStream(ms))
+            return new Bitmap(im);
     }
 
     static bool ImpIsBodyMod(string dir) {

@@ -259,8 +259,8 @@ static partial class Gui
             sceneFresh = true;
             modelCards.SuspendLayout();
             // Controls.Clear does not dispose what it removes, so the old cards are disposed
-            // first.
-            foreach (Control c in modelCards.Controls) c.Dispose();
+            // first, from a copy: each Dispose takes its card out of the collection.
+            foreach (Control c in modelCards.Controls.Cast<Control>().ToList()) c.Dispose();
             modelCards.Controls.Clear();
             foreach (var t in curModelTex.Textures)
             {

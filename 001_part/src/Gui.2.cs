@@ -407,8 +407,8 @@ internal static partial class Gui
             currentPack = Pack2D.Load(p.Name, p.Cpk.Read(p.V), p.Cpk.Read(p.P));
             cards.SuspendLayout();
             // Cards of the previous pack are disposed, not only removed, so their controls are
-            // released.
-            foreach (System.Windows.Forms.Control c in cards.Controls) c.Dispose();
+            // released; from a copy, since each Dispose takes its card out of the collection.
+            foreach (System.Windows.Forms.Control c in cards.Controls.Cast<System.Windows.Forms.Control>().ToList()) c.Dispose();
             cards.Controls.Clear();
             foreach (Tex2D t in currentPack.Textures) cards.Controls.Add(MakeCard(p, currentPack, t));
             cards.ResumeLayout();

@@ -223,7 +223,8 @@ static partial class Gui {
         EdBtn(expRow, () => E("OBJ de tudo", "OBJ of everything", "OBJ de todo"), () => EdExportObj(true));
         EdLbl(ip, () => E("Importar OBJ (Blender etc.) na peça", "Import OBJ (Blender...) into the piece", "Importar OBJ (Blender...) en la pieza"), true);
         var iob = EdRow(ip);
-        iob.Controls.Add(new Label { Text = E("Escala", "Scale", "Escala"), AutoSize = true, Margin = new Padding(2, 6, 0, 0) });
+        var osl = new Label { AutoSize = true, Margin = new Padding(2, 6, 0, 0) };
+        edTextUpdates.Add(() => osl.Text = E("Escala", "Scale", "Escala")); iob.Controls.Add(osl);
         // The minimum of 0.0001 keeps the import scale positive.
         NumericUpDown os = EdNum(iob, 1, 0.0001M, 1000, 4, 0.1M, 70);
         CheckBox oz = EdChk(iob, () => E("Z para cima", "Z up", "Z arriba"), v => { }, false);

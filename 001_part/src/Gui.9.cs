@@ -19,6 +19,8 @@ internal static partial class Gui
         // Cached game parts and the last view mode are dropped so the scene is rebuilt for the new
         // model.
         impGameParts = null; impGameSkel = null; impSceneShown = false; impLastMode = -1;
+        // The previous model's parts go too, so a file that fails to load shows none of them.
+        impSrcParts = new List<MdlFile.MeshPart>();
         impShowGame.Enabled = false; impAnims.Enabled = false; impShowSrc.Checked = true;
         // parts matching the skip pattern start unticked
         var skip = new Regex(kDefaultSkip, RegexOptions.IgnoreCase);

@@ -229,8 +229,8 @@ static partial class Outfit
         if (slp >= 0) nm = nm.Substring(slp + 1);
         if (Regex.IsMatch(nm, "[\u3040-\u30ff\u4e00-\u9fff]"))              // nomes em japones (MMD/VRM)
         {
-            // つま先 is kept even though it contains 先.
-            if (Regex.IsMatch(nm, "捩|ＩＫ|IK|親指|人指|中指|薬指|小指|指|先|ダミー|D$") && !nm.Contains("つま先")) { side = 0; return null; }
+            // つま先 is kept even though it contains 先, but not its IK bone (つま先ＩＫ).
+            if (Regex.IsMatch(nm.Replace("つま先", ""), "捩|ＩＫ|IK|親指|人指|中指|薬指|小指|指|先|ダミー|D$")) { side = 0; return null; }
             string c = nm;
             // Order matters: longer names come before the ones they contain (上半身2 before 上半身, 足首
             // before 足). Otherwise the short one would be replaced first.
@@ -265,9 +265,10 @@ static partial class Outfit
         {
             string ob = orig.ToLowerInvariant();
             // For "Bip01 L Thigh", nm is "lthigh" and loses its leading l, giving "thigh" on side
-            // 1. Only one l or r is removed.
-            if (ob.EndsWith("_l") || ob.EndsWith(".l") || ob.EndsWith(" l") || ob.StartsWith("l_") || ob.StartsWith("bip01 l") || ob.StartsWith("bip001 l")) { side = 1; if (nm.EndsWith("l")) nm = nm.Substring(0, nm.Length - 1); else if (nm.StartsWith("l")) nm = nm.Substring(1); }
-            else if (ob.EndsWith("_r") || ob.EndsWith(".r") || ob.EndsWith(" r") || ob.StartsWith("r_") || ob.StartsWith("bip01 r") || ob.StartsWith("bip001 r")) { side = -1; if (nm.EndsWith("r")) nm = nm.Substring(0, nm.Length - 1); else if (nm.StartsWith("r")) nm = nm.Substring(1); }
+            // 1. Only one l or r is removed: the trailing one for a suffix, else the leading one
+            // ("R_Shoulder" keeps its last r).
+            if (ob.EndsWith("_l") || ob.EndsWith(".l") || ob.EndsWith(" l") || ob.StartsWith("l_") || ob.StartsWith("bip01 l") || ob.StartsWith("bip001 l")) { side = 1; if (ob.EndsWith("_l") || ob.EndsWith(".l") || ob.EndsWith(" l")) nm = nm.Substring(0, nm.Length - 1); else if (nm.StartsWith("l")) nm = nm.Substring(1); }
+            else if (ob.EndsWith("_r") || ob.EndsWith(".r") || ob.EndsWith(" r") || ob.StartsWith("r_") || ob.StartsWith("bip01 r") || ob.StartsWith("bip001 r")) { side = -1; if (ob.EndsWith("_r") || ob.EndsWith(".r") || ob.EndsWith(" r")) nm = nm.Substring(0, nm.Length - 1); else if (nm.StartsWith("r")) nm = nm.Substring(1); }
         }
 
         if (nm.EndsWith("end") || nm.Contains("top") || nm.Contains("nub")) return null;

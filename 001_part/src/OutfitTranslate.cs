@@ -211,7 +211,9 @@ internal static partial class Outfit {
         }
         log("tradutor de ossos: " + string.Join(", ", primary.OrderBy(kv => kv.Key).Select(kv => sk.Names[kv.Key] + "=" + fbx.Bones[kv.Value].Name)));
         if (missing.Count > 0) { log("tradutor de ossos: faltam " + string.Join(", ", missing) + " (nomes desconhecidos): auto-rig"); return false; }
-        if ((sp(primary[Idx("LEFTHAND")])[0] - sp(primary[Idx("RIGHTHAND")])[0]) * side < 0) log("tradutor de ossos: atencao, esquerda e direita trocadas no modelo");
+        // The hands are not required, so the sides are compared only when both were matched.
+        int lhand, rhand;
+        if (primary.TryGetValue(Idx("LEFTHAND"), out lhand) && primary.TryGetValue(Idx("RIGHTHAND"), out rhand) && (sp(lhand)[0] - sp(rhand)[0]) * side < 0) log("tradutor de ossos: atencao, esquerda e direita trocadas no modelo");
         for (int b = 0; b < C; ++b) if (map[b] < 0) {
             int t = fbx.Bones[b].Parent;
             while (t >= 0 && map[t] < 0) t = fbx.Bones[t].Parent;

@@ -46,8 +46,9 @@ internal static partial class Program
         string n = name.ToLowerInvariant();
         string[] pref;
         // Branch order matters, because a name matching several groups takes the first one. For
-        // example "leftweaponback" goes to the left hand, not the spine.
-        if (n.Contains("epron") || n.Contains("apron") || n.Contains("skirt"))
+        // example "leftweaponback" goes to the left hand, not the spine, and "HipsBone" to the hips,
+        // not the head.
+        if (n.StartsWith("hip") || n.Contains("epron") || n.Contains("apron") || n.Contains("skirt"))
             pref = new[] { "HipsBone", "Hips" };
         else if (n.Contains("hair") || n.Contains("meziri") || n.Contains("eye") || n.Contains("kuti") || n.Contains("bone") ||
             // rosto do mesh: cabeca, nao o corpo

@@ -26,7 +26,7 @@ static partial class Program {
         // Dados de vertices/indices depois das texturas nao podem ser movidos.
         foreach (Heap h in q.Heaps)
             foreach (HeapRec r in h.Recs)
-                if ((r.Tag == "VXBF" || r.Tag == "IXBF") && (long)(r.C + r.D) > front)
+                if ((r.Tag == "VXBF" || r.Tag == "IXBF") && r.C != uint.MaxValue && (long)(r.C + r.D) > front)
                 { Log("   MDP: dados depois das texturas, nao reduzi"); return plain; }
         // Tamanho alinhado do nivel seguinte, em blocos de 4x4: 8 ou 16 bytes por bloco conforme o formato.
         Func<Tex2D, int> halfSize = t =>

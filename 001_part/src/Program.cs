@@ -218,8 +218,8 @@ internal static partial class Program
             int list = 0; if (vr + 4 <= end && Be.U32(geom, vr) == 0x20000) list = 4; else if (vr + 24 <= end && Be.U32(geom, vr) >= 16 && Be.U32(geom, vr + 4) == 0x20000) list = 24;
             if (list > 0 && vr + list + 4 <= end) rename((int)Be.U32(geom, vr + list));   // it is the list's own offset at vr+list (4 or 24)
             // Scans byte by byte for PACK/PACH and recurses into a body only if its size fits
-            // before `end`.
-            for (int p = vr + 8; p <= end - 8; p++) if ((Encoding.ASCII.GetString(geom, p, 4) == "PACK" || Encoding.ASCII.GetString(geom, p, 4) == "PACH") && Be.U32(geom, p + 4) < (ulong)(end - p)) walk(p + 8, p + 8 + (int)Be.U32(geom, p + 4)); };
+            // before `end`; the scan then goes on past that body, which the recursion has walked.
+            for (int p = vr + 8; p <= end - 8; p++) if ((Encoding.ASCII.GetString(geom, p, 4) == "PACK" || Encoding.ASCII.GetString(geom, p, 4) == "PACH") && Be.U32(geom, p + 4) < (ulong)(end - p)) { walk(p + 8, p + 8 + (int)Be.U32(geom, p + 4)); p += 7 + (int)Be.U32(geom, p + 4); } };
         for (int i = 0; i < starts.Count; i++)
         {
             int rec = starts[i], recEnd = i + 1 < starts.Count ? starts[i + 1] : geom.Length;

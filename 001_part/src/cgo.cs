@@ -18,7 +18,7 @@ public class Skeleton
         if (c == null || c.Length < 68 || c[0] != 'C' || c[1] != 'J' || c[2] != 'F') return null;
         Int32 joints = (Int32)Be.U32(c, 36), names = (Int32)Be.U32(c, 44), parents = (Int32)Be.U32(c, 52);
         Int32 rest = (Int32)Be.U32(c, 56), inv = (Int32)Be.U32(c, 60), bind = (Int32)Be.U32(c, 64);
-        if (joints <= 0 || joints > 1024 || bind + 48 * joints > c.Length || inv + 64 * joints > c.Length) return null;
+        if (joints <= 0 || joints > 1024 || bind + 48 * joints > c.Length || inv + 64 * joints > c.Length || rest + 64 * joints > c.Length) return null;
         Skeleton s = new Skeleton
         {
             Names = new String[joints],

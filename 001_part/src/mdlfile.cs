@@ -216,7 +216,8 @@ public class MdlFile
                 }
                 // Flushes the final run, since the buffer need not end with a restart marker.
                 flush();
-                files.Add(new KeyValuePair<string, string>(Name + "_" + pn + ".obj", fo.ToString()));
+                // Named by the global part number, so parts of different heaps get their own files.
+                files.Add(new KeyValuePair<string, string>(Name + "_" + (vari + pn) + ".obj", fo.ToString()));
             }
         }
         // The .mtl is emitted only when at least one part had a texture.
@@ -228,13 +229,16 @@ public class MdlFile
     public List<Tuple<int, int, int, int>> VertexParts()
     {
         var parts = new List<Tuple<int, int, int, int>>();
+        int pi = 0;
         foreach (Heap h in Heaps)
         {
             List<HeapRec> idx = h.Recs.Where(r => r.Tag == "IXBF").ToList(), vtx = h.Recs.Where(r => r.Tag == "VXBF").ToList();
+            int vari = pi;
+            pi += Math.Min(idx.Count, vtx.Count);
             for (int n = 0; n < idx.Count && n < vtx.Count; n++)
             {
                 // Uses the same vertex count and stride derivation as ExportObj. The tuple's part
-                // number is per heap, not global.
+                // number is global across heaps, as in ExportObj's file names.
                 int i = (int)idx[n].D / 2, ioff = (int)idx[n].C;
                 if (i <= 0 || !Fits(Pix.Length, ioff, i * 2L)) continue;
                 int nv = 0;
@@ -242,7 +246,7 @@ public class MdlFile
                 nv++;
                 int stride = (int)vtx[n].D / nv, off = (int)vtx[n].C;
                 if (!Fits(Pix.Length, off, (int)vtx[n].D) || stride < 12) continue;
-                parts.Add(Tuple.Create(n, off, nv, stride));
+                parts.Add(Tuple.Create(vari + n, off, nv, stride));
             }
         }
         return parts;

@@ -63,10 +63,11 @@ internal static class Translator {
             try { ctx = listener.GetContext(); }
             catch { break; }
             // Requests are handled one at a time on this thread. An exception turns into a 500
-            // with its message.
+            // with its message, unless the reply had already started (the client left while it was
+            // being written): then the 500 fails too and is dropped, and the server goes on.
             try { Handle(ctx); }
             catch (Exception ex) {
-                Reply(ctx, 500, "text/plain", Encoding.UTF8.GetBytes(ex.Message));
+                try { Reply(ctx, 500, "text/plain", Encoding.UTF8.GetBytes(ex.Message)); } catch { }
             }
         }
         return 0;
