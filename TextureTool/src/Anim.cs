@@ -215,8 +215,8 @@ public static class Anim
 
     // the source's motion on the game skeleton: joints of the same name take the source's world turn
     // from rest, the hips its movement scaled by the hip heights; the frame count, the other joints
-    // and the hips' ancestors stay the game motion's. rc = joints that got source tracks.
-    public static byte[] Convert(byte[] cmf, Skeleton gameSk, Motion gameMo, Skeleton srcSk, Motion srcMo, float[] warp, bool dualSrc, out int rc)
+    // and the hips' ancestors stay the game motion's. converted = joints that got source tracks.
+    public static byte[] Convert(byte[] cmf, Skeleton gameSk, Motion gameMo, Skeleton srcSk, Motion srcMo, float[] warp, bool dualSrc, out int converted)
     {
         int n = gameSk.Names.Length, F = Math.Max(1, gameMo.Frames);
         int[] gMap = Humanoid.Map(gameSk), sMap = Humanoid.Map(srcSk);
@@ -260,7 +260,7 @@ public static class Anim
             if (hips) pos[gHip].Vals[f] = TPart(loc[gHip]);
             if (leftWeapon) pos[gWeapon].Vals[f] = TPart(loc[gWeapon]);
         }
-        rc = paired.Count;
+        converted = paired.Count;
         return WriteCmf(cmf, Math.Max(n, Be.U16(cmf, 6)), rot, pos);
     }
 

@@ -132,7 +132,7 @@ public class FbxModel
             case 'f': return Enumerable.Range(0, count).Select(i => (double)BitConverter.ToSingle(raw, i * 4)).ToArray();
             case 'd': return Enumerable.Range(0, count).Select(i => BitConverter.ToDouble(raw, i * 8)).ToArray();
             case 'l': return Enumerable.Range(0, count).Select(i => BitConverter.ToInt64(raw, i * 8)).ToArray();
-            case 'i': return Enumerable.Range(0, count).Select(i => (int)BitConverter.ToInt32(raw, i * 4)).ToArray();
+            case 'i': return Enumerable.Range(0, count).Select(i => BitConverter.ToInt32(raw, i * 4)).ToArray();
             case 'b': return raw;
             default: throw new Exception("FBX: propriedade desconhecida " + t);
           }
@@ -223,8 +223,8 @@ public class FbxModel
     Dictionary<long, List<long>> parentOf = new Dictionary<long, List<long>>();
     Dictionary<Tuple<long, long>, string> linkProp = new Dictionary<Tuple<long, long>, string>();
     var childrenOf = new Dictionary<long, List<long>>();
-    FbxNode ces = root["Connections"];
-    if (ces != null) foreach (var c in ces.All("C"))
+    FbxNode conns = root["Connections"];
+    if (conns != null) foreach (var c in conns.All("C"))
     {
       if (c.P.Count < 3) continue;
       // P[1] is the child id and P[2] the parent id. An optional P[3] names the property that the
@@ -250,9 +250,9 @@ public class FbxModel
       double[] hit;
       if (world.TryGetValue(id, out hit)) return hit;
       FbxNode o = map[id];
-      FbxNode ppa = parents(id).FirstOrDefault(p => p.Name == "Model");
+      FbxNode parentModel = parents(id).FirstOrDefault(p => p.Name == "Model");
       double[] m = LocalOf(o);
-      if (ppa != null) m = Mul(W((long)ppa.P[0]), m);
+      if (parentModel != null) m = Mul(W((long)parentModel.P[0]), m);
       world[id] = m;
       return m;
     };
@@ -275,8 +275,8 @@ public class FbxModel
     // parent, or identity, in Outer.
     foreach (var b in Bones)
     {
-      var ppa = parents(b.Id).FirstOrDefault(p => p.Name == "Model" && boneIx.ContainsKey((long)p.P[0]));
-      if (ppa != null) b.Parent = boneIx[(long)ppa.P[0]];
+      var parentModel = parents(b.Id).FirstOrDefault(p => p.Name == "Model" && boneIx.ContainsKey((long)p.P[0]));
+      if (parentModel != null) b.Parent = boneIx[(long)parentModel.P[0]];
       else { var ext = parents(b.Id).FirstOrDefault(p => p.Name == "Model"); b.Outer = ext != null ? W((long)ext.P[0]) : Ident(); }
     }
 
@@ -341,7 +341,7 @@ public class FbxModel
       };
       for (int f = 0; f < fr; f++)
       {
-        long tw = gmin + (long)Math.Round(f * ktPerSec / 30.0);
+        long tick = gmin + (long)Math.Round(f * ktPerSec / 30.0);
         tk.Local[f] = new double[Bones.Count][];
         for (int b = 0; b < Bones.Count; b++)
         {
@@ -355,7 +355,7 @@ public class FbxModel
             r = new double[3]; tr = new double[3];
             // An axis without a curve falls back to the static Lcl value. A bone with no curves at
             // all passes nulls, and LocalWith then reads the static values itself.
-            for (int a = 0; a < 3; a++) { r[a] = cs[a] != null ? smp(cs[a], tw) : r0[a]; tr[a] = cs[3 + a] != null ? smp(cs[3 + a], tw) : t0[a]; }
+            for (int a = 0; a < 3; a++) { r[a] = cs[a] != null ? smp(cs[a], tick) : r0[a]; tr[a] = cs[3 + a] != null ? smp(cs[3 + a], tick) : t0[a]; }
           }
           double[] lc = LocalWith(obj, tr, r);
           // Only root bones are premultiplied by Outer, so their take matrices already include any
@@ -475,8 +475,7 @@ public class FbxModel
               // the search, and full stays null if none has one.
               if (!File.Exists(cand))
               {
-                string onlyName = Path.GetFileName(fn);
-                cand = Path.Combine(dir, onlyName);
+                cand = Path.Combine(dir, Path.GetFileName(fn));
               }
               full = cand; break;
             }

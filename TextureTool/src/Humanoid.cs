@@ -70,13 +70,13 @@ public static class Humanoid
 
     public static int[] JointsOf(Skeleton sk) { return sk == null ? null : Map(sk); }
 
-    // height of the hips over the lowest foot or toe (knee without feet) at rest; usedUp = that ground
-    public static float HipHeight(Skeleton sk, int[] map, out float usedUp)
+    // height of the hips over the lowest foot or toe (knee without feet) at rest; ground = the height of that lowest joint
+    public static float HipHeight(Skeleton sk, int[] map, out float ground)
     {
         List<int> low = new[] { 16, 17, 20, 21 }.Where(i => map[i] >= 0).ToList();
         if (low.Count == 0) low = new[] { 15, 19 }.Where(i => map[i] >= 0).ToList();
-        usedUp = low.Count == 0 ? 0 : low.Min(i => sk.RestWorld[map[i]][13]);
-        return Math.Max(1e-4f, sk.RestWorld[map[0]][13] - usedUp);
+        ground = low.Count == 0 ? 0 : low.Min(i => sk.RestWorld[map[i]][13]);
+        return Math.Max(1e-4f, sk.RestWorld[map[0]][13] - ground);
     }
 
     // the motion as a clip; null when the skeleton lacks master bones

@@ -40,8 +40,7 @@ internal static partial class Outfit {
         // t is clamped to [0,1] so the nearest point stays on the segment. A zero-length segment
         // measures to a.
         float t=l2>0?Math.Max(0f,Math.Min(1f,Dot(ap,ab)/l2)):0f;
-        float[] pq=new float[]{a[0]+ab[0]*t-p[0],a[1]+ab[1]*t-p[1],a[2]+ab[2]*t-p[2]};
-        return Len(pq);
+        return Len(new float[]{a[0]+ab[0]*t-p[0],a[1]+ab[1]*t-p[1],a[2]+ab[2]*t-p[2]});
     }
     // ossos que controlam cada parte: o braco gira pelo ombro ate a mao, a perna pelo quadril ate
     // o pe. J[i]=ossos que mandam, W[i]=peso de cada um
@@ -130,18 +129,18 @@ internal static partial class Outfit {
         foreach(int j in js){ string n=sk.Names[j]; if(!System.Text.RegularExpressions.Regex.IsMatch(n,"UPLEG|LEG|FOOT|TOE")) continue; if(n.StartsWith("LEFT")) legSide[j]=1; else if(n.StartsWith("RIGHT")) legSide[j]=-1; }
         int crossed=0;
         for(int i=0;i<P.Count;i++){
-            float[] z=P[i];
+            float[] pt=P[i];
             // Above the crotch mySide is 0 and every bone is allowed. Below it, px makes the left
             // leg side 1, matching legSide.
-            int mySide = z[1]<crotch ? (((z[0]-hipX)*px>=0)?1:-1) : 0;
+            int mySide = pt[1]<crotch ? (((pt[0]-hipX)*px>=0)?1:-1) : 0;
             Func<int,bool> side = j=>{ int s; return mySide==0 || !legSide.TryGetValue(j,out s) || s==mySide; };
             // osso mais proximo pela distancia ao segmento entre a junta e a ponta, so entre os do lado do ponto
             int best=js[0]; float dbest=float.MaxValue,dglob=float.MaxValue;
-            foreach(int j in js){ float dd=SegDist(z,m0[j],m[j]); if(dd<dglob) dglob=dd; if(side(j) && dd<dbest){ dbest=dd; best=j; } }
+            foreach(int j in js){ float dd=SegDist(pt,m0[j],m[j]); if(dd<dglob) dglob=dd; if(side(j) && dd<dbest){ dbest=dd; best=j; } }
             // Counts points whose closest bone overall sat on the other leg.
             if(dbest>dglob) crossed++;
             int sec=-1; float sd=float.MaxValue;
-            foreach(int c in chain[best]) if(side(c)){ float dd=SegDist(z,m0[c],m[c]); if(dd<sd){sd=dd;sec=c;} } // dedo: na mao; coxa: no joelho
+            foreach(int c in chain[best]) if(side(c)){ float dd=SegDist(pt,m0[c],m[c]); if(dd<sd){sd=dd;sec=c;} } // dedo: na mao; coxa: no joelho
             // Weights fall with the fourth power of distance, and the 1e-4 floor keeps a point
             // lying on a bone from dividing by zero. Example: dbest 0.1 gives w 10000; sd 0.12
             // gives 4823, scaled by (1.6-1.2)/0.6=0.67 to 3215, so the weights come out 0.76 and
@@ -158,7 +157,7 @@ internal static partial class Outfit {
             // Each point is moved back by the inverse rotation of its bones, blended by weight, so
             // the outfit returns to the master pose even though its bones were picked in the
             // model's tilted pose.
-            for(int k=0;k<J[i].Length;k++){ var tn=T(J[i][k]); float[] q=tn==null?z:RotP(tn.Item1,tn.Item2,z,true); nv[0]+=q[0]*W[i][k]; nv[1]+=q[1]*W[i][k]; nv[2]+=q[2]*W[i][k]; }
+            for(int k=0;k<J[i].Length;k++){ var tn=T(J[i][k]); float[] q=tn==null?pt:RotP(tn.Item1,tn.Item2,pt,true); nv[0]+=q[0]*W[i][k]; nv[1]+=q[1]*W[i][k]; nv[2]+=q[2]*W[i][k]; }
             // P is overwritten in place, so the caller gets the re-posed points.
             P[i][0]=nv[0]; P[i][1]=nv[1]; P[i][2]=nv[2];
         }
@@ -227,10 +226,10 @@ internal static partial class Outfit {
         var loaded=new Dictionary<string, Humanoid.Clip>(StringComparer.OrdinalIgnoreCase);
         // o modelo volta pronto: proporcoes do personagem e as animacoes escolhidas
         return (mdv,target)=>{
-            byte[] srcOfTarget=null;
-            foreach(Cpk c in cpks){ var f=c.Files.FirstOrDefault(x=>string.Equals(x.Path,"CHARA/"+target+".MDV",StringComparison.OrdinalIgnoreCase)); if(f!=null){ srcOfTarget=c.Read(f);break;} }
+            byte[] targetMdv=null;
+            foreach(Cpk c in cpks){ var f=c.Files.FirstOrDefault(x=>string.Equals(x.Path,"CHARA/"+target+".MDV",StringComparison.OrdinalIgnoreCase)); if(f!=null){ targetMdv=c.Read(f);break;} }
             // If no archive holds the target's MDV, proportions are left as they are.
-            Skeleton tgt=srcOfTarget!=null?Anim.Load(srcOfTarget, new List<Motion>()):null;
+            Skeleton tgt=targetMdv!=null?Anim.Load(targetMdv, new List<Motion>()):null;
             if(tgt!=null){ mdv=Program.OwnProportions(mdv,tgt,s=>log(target+": "+s)); }
             if(clips.Count>0){ int rep; mdv=Program.MapMotions(mdv,(sk,m,file)=>{string c; if(!clips.TryGetValue(suffix(m.Name),out c)) return file; Humanoid.Clip cl; if(!loaded.TryGetValue(c,out cl)) loaded[c]=cl=Humanoid.Read(c); int converted; return Humanoid.ToCmf(cl,file,sk,m,out converted);},out rep); log(target+": "+rep+" animacoes do esqueleto mestre"); }
             if(srcMdv!=null){ mdv=Program.OwnAnimations(mdv,srcMdv,target,anims.ToUpperInvariant()); log(target+": "+Program.LastOwnAnims+" animacoes de "+anims.ToUpperInvariant()); }

@@ -52,7 +52,7 @@ static partial class Outfit
             {
                 // Cand is a readable texture of the mesh whose average colour stands in when none is plain colour.
                 var pc = new Piece { Name = m.Name, Slot = "mesh:" + m.Name, Tex = auto[m.Name], VW = m.Weights,
-                    Cand = m.MatTexAll.SelectMany(t => t).FirstOrDefault(t => File.Exists(t) && Look(t) != 3) };
+                    Cand = m.MatTexAll.SelectMany(t => t).FirstOrDefault(t => File.Exists(t) && TextureKind(t) != 3) };
                 for (int i = 0; i + 2 < m.Pos.Length; i += 3) pc.P.Add(new[] { (float)m.Pos[i], (float)m.Pos[i + 1], (float)m.Pos[i + 2] });
                 for (int q = 0; q < m.Polys.Count; q++)
                 {

@@ -31,7 +31,7 @@ static partial class Outfit
             mirPair[i] = n.StartsWith("LEFT") ? I("RIGHT" + n.Substring(4)) : n.StartsWith("RIGHT") ? I("LEFT" + n.Substring(5)) : -1; }
         var sOf = new Dictionary<int, int>();      // ponto de meio -> lado (+1 esq., -1 dir.)
         var dup = new Dictionary<int, int>();      // ponto de meio -> o seu par do outro lado
-        int zigz = 0, orig = P.Count;
+        int trisBelow = 0, orig = P.Count;
         var newRig = new List<int[]>(); var newRigW = new List<float[]>();
         foreach (var fa in faces)
         {
@@ -42,14 +42,14 @@ static partial class Outfit
             // Triangles are sorted by their centroid. A centroid exactly on the middle counts as
             // the +1 side.
             int s = (zx - midX) * leftSign >= 0 ? 1 : -1;
-            zigz++;
+            trisBelow++;
             for (int v = 0; v < 6; v += 2)
             {
                 int j = fa[v];
                 // The first face below the hips that touches a point claims it for its side. Later
                 // faces from the other side get the twin instead.
-                if (!sOf.TryGetValue(j, out var js)) { sOf[j] = s; continue; }   // primeira vez: fica com este lado
-                if (js == s) continue;                                 // mesmo lado: ja eh o ponto dessa perna
+                if (!sOf.TryGetValue(j, out var firstSide)) { sOf[j] = s; continue; }   // primeira vez: fica com este lado
+                if (firstSide == s) continue;                                 // mesmo lado: ja eh o ponto dessa perna
                 if (!dup.TryGetValue(j, out var nj))
                 {
                     // There is only one twin per point. It is made the first time the other side
@@ -68,27 +68,27 @@ static partial class Outfit
             }
         }
         // With nothing below the hips, no twin was made, so the rig arrays need no resize.
-        if (zigz == 0) { log("separar pernas: nada abaixo do quadril"); return; }
+        if (trisBelow == 0) { log("separar pernas: nada abaixo do quadril"); return; }
         // o gêmeo segue o osso da sua perna (peso: tudo do lado oposto passa pro lado de cá)
         Array.Resize(ref rigJ, P.Count); Array.Resize(ref rigW, P.Count);
         // Twins were appended to P in the same order as newRig, so twin k sits at index orig + k.
         for (int k = 0; k < newRig.Count; k++) { rigJ[orig + k] = newRig[k]; rigW[orig + k] = newRigW[k]; }
-        int bt = 0;
+        int movedCount = 0;
         foreach (var kv in sOf)                                   // todo ponto segue o osso do seu lado
         {
             int p = kv.Key;
             if (rigJ[p] == null) continue;
-            // sideTag is the opposite side's prefix. A point on the +1 (LEFTUPLEG) side has its
+            // otherSide is the opposite side's prefix. A point on the +1 (LEFTUPLEG) side has its
             // weights on RIGHT leg bones moved to the mirrored LEFT bone, and the -1 side works
             // the other way round.
-            string sideTag = kv.Value > 0 ? "RIGHT" : "LEFT";
+            string otherSide = kv.Value > 0 ? "RIGHT" : "LEFT";
             var w2 = new Dictionary<int, float>();
             bool moved = false;
             for (int i = 0; i < rigJ[p].Length; i++)
             {
                 int j = rigJ[p][i];
                 string nm = sk.Names[j];
-                if (Regex.IsMatch(nm, @"UPLEG|LEG|FOOT|TOE|KNEE|PANTS") && nm.StartsWith(sideTag) && mirPair[j] >= 0)
+                if (Regex.IsMatch(nm, @"UPLEG|LEG|FOOT|TOE|KNEE|PANTS") && nm.StartsWith(otherSide) && mirPair[j] >= 0)
                 { j = mirPair[j]; moved = true; }
                 // Weights that land on the same bone are summed, so the total is kept. LEFTLEG 0.6
                 // plus a moved RIGHTLEG 0.4 gives LEFTLEG 1.0.
@@ -96,7 +96,7 @@ static partial class Outfit
             }
             // Points with nothing moved keep their original arrays and order.
             if (!moved) continue;
-            rigJ[p] = w2.Keys.ToArray(); rigW[p] = w2.Values.ToArray(); bt++;
+            rigJ[p] = w2.Keys.ToArray(); rigW[p] = w2.Values.ToArray(); movedCount++;
         }
         // espalha: cada ponto das pernas anda em X até spreadM para o seu lado,
         // cheio abaixo da virilha e zero ja a ~8cm acima; a espessura ja
@@ -119,7 +119,7 @@ static partial class Outfit
             }
             if (nSpread > 0) log("pernas afastadas: " + nSpread + " pontos do meio levados para o seu lado");
         }
-        log("separar pernas: " + zigz + " triangulos abaixo do quadril, " + dup.Count + " pontos do meio duplicados, " + bt + " pontos passados para a perna do seu lado");
+        log("separar pernas: " + trisBelow + " triangulos abaixo do quadril, " + dup.Count + " pontos do meio duplicados, " + movedCount + " pontos passados para a perna do seu lado");
     }
     private static int[] ShadeValues(string kind)
     {
@@ -225,8 +225,8 @@ static partial class Outfit
     {
         string nm = name;                                                  // tira o prefixo antes do último ':' ou '|'
         // For example, "mixamorig:LeftArm" keeps "LeftArm".
-        int slp = Math.Max(nm.LastIndexOf(':'), nm.LastIndexOf('|'));
-        if (slp >= 0) nm = nm.Substring(slp + 1);
+        int sep = Math.Max(nm.LastIndexOf(':'), nm.LastIndexOf('|'));
+        if (sep >= 0) nm = nm.Substring(sep + 1);
         if (Regex.IsMatch(nm, "[\u3040-\u30ff\u4e00-\u9fff]"))              // nomes em japones (MMD/VRM)
         {
             // つま先 is kept even though it contains 先, but not its IK bone (つま先ＩＫ).

@@ -205,13 +205,13 @@ static partial class Outfit
         { "CAPE",  new[] { "SPINE2", "CLOTH", "CLOTH1", "CLOTH2", "CLOTH3", "CLOTH4", "CLOTH5" } },
     };
 
-    static readonly Dictionary<string, int> lookCache = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+    static readonly Dictionary<string, int> kindCache = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
     // o tipo da textura: 0 cor lisa, 1 saturada ou azulada, 2 normal map, 3 ilegível
-    static int Look(string file)
+    static int TextureKind(string file)
     {
         int got;
-        if (lookCache.TryGetValue(file, out got)) return got;
+        if (kindCache.TryGetValue(file, out got)) return got;
         try
         {
             int W, H; var px = PngIo.Load(file, out W, out H);
@@ -226,11 +226,11 @@ static partial class Outfit
             r /= n; g /= n; b /= n; sat /= n;
             // A normal map averages strong blue with red and green near mid-grey. Saturated or
             // clearly blue images give 1.
-            lookCache[file] = (b > 190 && Math.Abs(r - 128) < 45 && Math.Abs(g - 128) < 45) ? 2 : // normal map
+            kindCache[file] = (b > 190 && Math.Abs(r - 128) < 45 && Math.Abs(g - 128) < 45) ? 2 : // normal map
                 (sat > 110 || b > r + 40) ? 1 : 0;
         }
-        catch { lookCache[file] = 3; }
-        return lookCache[file];
+        catch { kindCache[file] = 3; }
+        return kindCache[file];
     }
 
     static string AverageColour(string file)
@@ -264,8 +264,8 @@ static partial class Outfit
         var direct = hit(linked);
         // The linked texture wins only when it is plain colour. Otherwise the largest plain-colour
         // file by byte size is used, or null if there is none.
-        if (direct != null && Look(direct) == 0) return direct;
-        return cand.Where(f => Look(f) == 0).OrderByDescending(f => new FileInfo(f).Length).FirstOrDefault();
+        if (direct != null && TextureKind(direct) == 0) return direct;
+        return cand.Where(f => TextureKind(f) == 0).OrderByDescending(f => new FileInfo(f).Length).FirstOrDefault();
     }
 
     static bool Pack(List<Mat> mats, int AW, int AH, float f, int gap)

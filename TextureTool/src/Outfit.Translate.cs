@@ -7,12 +7,12 @@ internal static partial class Outfit {
     // Their common roots give the hip and the chest. Spine, arm, leg and neck chains are then spread over the human bones by arc length.
     /// <summary>Ties each clothing bone to a human bone by reading the outfit's shape.</summary>
     static void ShapeMap(FbxModel fbx, Func<int, float[]> sp, List<float[]> mesh, HashSet<int> used,
-                         Skeleton sk, float lx, Dictionary<int, int> primary, int[] map, Action<string> log) {
+                         Skeleton sk, float leftSign, Dictionary<int, int> primary, int[] map, Action<string> log) {
         int C = fbx.Bones.Count;
-        float top = mesh.Min(q => q[1]), half = mesh.Max(q => q[1]);
+        float minY = mesh.Min(q => q[1]), maxY = mesh.Max(q => q[1]);
         // cx is the mean x of vertices between 45% and 60% of the height. Average throws if no
         // vertex lies in that band.
-        float h = half - top, cx = mesh.Where(q => q[1] > top + h * 0.45f && q[1] < top + h * 0.6f).Average(q => q[0]);
+        float h = maxY - minY, cx = mesh.Where(q => q[1] > minY + h * 0.45f && q[1] < minY + h * 0.6f).Average(q => q[0]);
         Func<int, int> par = b => fbx.Bones[b].Parent;
         Func<int, List<int>> up = b => { var a = new List<int>(); for (int t = b; t >= 0; t = par(t)) a.Add(t); return a; };
         // up includes the bone itself, so a bone that is an ancestor of the other is its own join.
@@ -44,21 +44,21 @@ internal static partial class Outfit {
         var feet = new int[2];
         var hands = new int[2];
         for (int s = 0; s < 2; ++s) {
-            float side = s == 0 ? lx : -lx;
+            float side = s == 0 ? leftSign : -leftSign;
             // These are bones on side s, more than 2% of the height away from cx.
             var tips = owned.Where(b => (sp(b)[0] - cx) * side > h * 0.02f).ToList();
             if (tips.Count == 0) { log("forma: nenhum osso de um dos lados"); return; }
             feet[s] = tips.OrderBy(b => sp(b)[1]).First();                       // lowest end
             // Only bone ends between 30% and 85% of the height can be hands.
-            hands[s] = tips.Where(b => sp(b)[1] > top + h * 0.3f && sp(b)[1] < top + h * 0.85f)
+            hands[s] = tips.Where(b => sp(b)[1] > minY + h * 0.3f && sp(b)[1] < minY + h * 0.85f)
                            .OrderByDescending(b => (sp(b)[0] - cx) * side).FirstOrDefault();   // outermost end
         }
         int hipR = join(feet[0], feet[1]);
         int chest = join(hands[0], hands[1]);
         if (hipR < 0 || chest < 0) { log("forma: pernas ou bracos sem raiz comum"); return; }
-        var z = new Func<int, string>(b => fbx.Bones[b].Name + "(" + string.Join(",", sp(b).Select(v => v.ToString("F2"))) + ")");
-        log("forma: pes " + z(feet[0]) + " " + z(feet[1]) + ", maos " + z(hands[0]) + " " + z(hands[1]) +
-            ", quadril " + z(hipR) + ", peito " + z(chest));
+        var describe = new Func<int, string>(b => fbx.Bones[b].Name + "(" + string.Join(",", sp(b).Select(v => v.ToString("F2"))) + ")");
+        log("forma: pes " + describe(feet[0]) + " " + describe(feet[1]) + ", maos " + describe(hands[0]) + " " + describe(hands[1]) +
+            ", quadril " + describe(hipR) + ", peito " + describe(chest));
         int pelvis = hipR;
         // If the feet's root is not an ancestor of the chest, chain(hipR, chest) would return
         // null. The hip then climbs to the root shared with the chest, while pelvis keeps the
@@ -76,20 +76,20 @@ internal static partial class Outfit {
             for (int i = 0; i < t.Length; ++i) t[i] = u > 0 ? t[i] / u : 0;
             return t;
         };
-        Action<List<int>, List<int>, string> steer = (src, tgt, label) => {
+        Action<List<int>, List<int>, string> spreadChain = (src, tgt, label) => {
             tgt = tgt.Where(t => t >= 0).ToList();
             if (src == null || src.Count == 0 || tgt.Count == 0) return;
-            var h2 = shares(tgt);
-            var mesh2 = new float[src.Count];
+            var tgtShare = shares(tgt);
+            var srcShare = new float[src.Count];
             float u = 0;
-            for (int i = 1; i < src.Count; ++i) { u += Len(Sub(sp(src[i]), sp(src[i - 1]))); mesh2[i] = u; }
-            for (int i = 0; i < mesh2.Length; ++i) mesh2[i] = u > 0 ? mesh2[i] / u : 0;
+            for (int i = 1; i < src.Count; ++i) { u += Len(Sub(sp(src[i]), sp(src[i - 1]))); srcShare[i] = u; }
+            for (int i = 0; i < srcShare.Length; ++i) srcShare[i] = u > 0 ? srcShare[i] / u : 0;
             // Each source bone takes the target with the nearest share. Because the comparison is
             // strict, ties keep the earlier target.
             for (int i = 0; i < src.Count; ++i) {
                 int k = 0;
                 for (int r = 1; r < tgt.Count; ++r)
-                    if (Math.Abs(h2[r] - mesh2[i]) < Math.Abs(h2[k] - mesh2[i])) k = r;
+                    if (Math.Abs(tgtShare[r] - srcShare[i]) < Math.Abs(tgtShare[k] - srcShare[i])) k = r;
                 map[src[i]] = tgt[k];
             }
             // Each target's primary is the source bone with the nearest share. An existing primary
@@ -97,7 +97,7 @@ internal static partial class Outfit {
             for (int r = 0; r < tgt.Count; ++r) {
                 int k = 0;
                 for (int i = 1; i < src.Count; ++i)
-                    if (Math.Abs(mesh2[i] - h2[r]) < Math.Abs(mesh2[k] - h2[r])) k = i;
+                    if (Math.Abs(srcShare[i] - tgtShare[r]) < Math.Abs(srcShare[k] - tgtShare[r])) k = i;
                 if (!primary.ContainsKey(tgt[r])) primary[tgt[r]] = src[k];
             }
             log("forma: " + label + " " + src.Count + " ossos -> " + string.Join(" ", tgt.Select(t => sk.Names[t])));
@@ -109,7 +109,7 @@ internal static partial class Outfit {
         int up0 = sk.Parent[Idx("NECK")];
         while (up0 >= 0 && up0 != Idx("HIPSBONE")) { if (sk.Names[up0].StartsWith("SPINE")) trail.Insert(0, up0); up0 = sk.Parent[up0]; }
         trail.Insert(0, Idx("HIPSBONE"));
-        steer(spine, trail, "coluna");
+        spreadChain(spine, trail, "coluna");
 
         var arms = new HashSet<int>();
         for (int s = 0; s < 2; ++s) {
@@ -120,12 +120,12 @@ internal static partial class Outfit {
             int end = arm.FindIndex(b => below(b).Max(q => Len(Sub(sp(q), sp(b)))) < h * 0.12f);   // stop at the hand
             if (end >= 0) arm = arm.Take(end + 1).ToList();
             if (arm.Count > 0) arms.Add(arm[0]);
-            steer(arm, new List<int> { Idx(pre + "SHOULDER"), Idx(pre + "ARM"), Idx(pre + "FOREARM"), Idx(pre + "HAND") }, pre.ToLower() + " braco");
+            spreadChain(arm, new List<int> { Idx(pre + "SHOULDER"), Idx(pre + "ARM"), Idx(pre + "FOREARM"), Idx(pre + "HAND") }, pre.ToLower() + " braco");
             var leg = chain(pelvis, feet[s]);
             // The leg stops at the first bone within the lowest 12% of the height.
-            int q2 = leg.FindIndex(b => sp(b)[1] < top + h * 0.12f);                 // stop at the first bone near the ground
-            if (q2 >= 0) leg = leg.Take(q2 + 1).ToList();
-            steer(leg, new List<int> { Idx(pre + "UPLEG"), Idx(pre + "LEG"), Idx(pre + "FOOT") }, pre.ToLower() + " perna");
+            int legEnd = leg.FindIndex(b => sp(b)[1] < minY + h * 0.12f);                 // stop at the first bone near the ground
+            if (legEnd >= 0) leg = leg.Take(legEnd + 1).ToList();
+            spreadChain(leg, new List<int> { Idx(pre + "UPLEG"), Idx(pre + "LEG"), Idx(pre + "FOOT") }, pre.ToLower() + " perna");
         }
         // Neck candidates are skinned bones under the chest, outside both arm subtrees, highest
         // first.
@@ -136,10 +136,10 @@ internal static partial class Outfit {
             var ch = chain(chest, neck[0]);
             // This works out to the HEAD rest height whenever h is nonzero. The neck chain is cut
             // at the bone closest to it.
-            float headAt = top + h * ((at(Idx("HEAD"))[1] - top) / h);
+            float headAt = minY + h * ((at(Idx("HEAD"))[1] - minY) / h);
             int j = ch.Count == 0 ? -1 : ch.Select((b, i) => new { b, i }).OrderBy(x => Math.Abs(sp(x.b)[1] - headAt)).First().i;
             if (j >= 0) ch = ch.Take(j + 1).ToList();
-            steer(ch, new List<int> { Idx("NECK"), Idx("HEAD") }, "pescoco");
+            spreadChain(ch, new List<int> { Idx("NECK"), Idx("HEAD") }, "pescoco");
         }
         // Unmapped bones take the mapping of their nearest mapped ancestor, or the hips if none
         // exists.
@@ -220,16 +220,16 @@ internal static partial class Outfit {
             map[b] = t >= 0 ? map[t] : hips;
         }
 
-        var set = new HashSet<int>(primary.Keys);
+        var matched = new HashSet<int>(primary.Keys);
         // This returns the nearest human ancestor that has a matched outfit bone.
-        Func<int, int> bpar = j => { int p = sk.Parent[j]; while (p >= 0 && !set.Contains(p)) p = sk.Parent[p]; return p; };
+        Func<int, int> bpar = j => { int p = sk.Parent[j]; while (p >= 0 && !matched.Contains(p)) p = sk.Parent[p]; return p; };
         var R = new Dictionary<int, float[]>();
         var scale = new Dictionary<int, float>();
-        var coleft = new Dictionary<int, float[]>();     // unit direction from the clothing bone to its child's clothing bone
-        foreach (int t in sk.Order.Where(set.Contains)) {
+        var childDir = new Dictionary<int, float[]>();     // unit direction from the clothing bone to its child's clothing bone
+        foreach (int t in sk.Order.Where(matched.Contains)) {
             // The matched child nearest in x is taken as the direction child, and UPLEG children
             // get a penalty of 1. From the hips the spine is chosen over a leg.
-            int c = set.Where(j => bpar(j) == t).OrderBy(j => Math.Abs(at(j)[0] - at(t)[0]) + (sk.Names[j].Contains("UPLEG") ? 1 : 0)).DefaultIfEmpty(-1).First();
+            int c = matched.Where(j => bpar(j) == t).OrderBy(j => Math.Abs(at(j)[0] - at(t)[0]) + (sk.Names[j].Contains("UPLEG") ? 1 : 0)).DefaultIfEmpty(-1).First();
             bool ok = c >= 0;
             float[] dm = null, dh = null;
             if (ok) {
@@ -242,7 +242,7 @@ internal static partial class Outfit {
             if (ok) {
                 R[t] = Turn(dm, dh);
                 float lm = Len(dm);
-                coleft[t] = new[] { dm[0] / lm, dm[1] / lm, dm[2] / lm };
+                childDir[t] = new[] { dm[0] / lm, dm[1] / lm, dm[2] / lm };
                 // The length ratio is clamped to 0.5..2, so a human length of 30 against an outfit
                 // length of 10 gives 2.
                 scale[t] = Math.Max(0.5f, Math.Min(2f, Len(dh) / lm));
@@ -252,13 +252,13 @@ internal static partial class Outfit {
                 // identity.
                 R[t] = p >= 0 && R.ContainsKey(p) ? R[p] : new[] { 1f, 0f, 0f, 0f, 1f, 0f, 0f, 0f, 1f };
                 scale[t] = 1;
-                coleft[t] = new[] { 0f, 1f, 0f };     // no usable child: point up
+                childDir[t] = new[] { 0f, 1f, 0f };     // no usable child: point up
             }
         }
 
         // Each human bone's place: the parent's place plus the clothing offset turned by the parent's rotation.
         var place = new Dictionary<int, float[]>();
-        foreach (int t in sk.Order.Where(set.Contains)) {
+        foreach (int t in sk.Order.Where(matched.Contains)) {
             int p = bpar(t);
             // Roots, and bones whose parent has no place yet, keep their outfit position.
             if (p < 0 || !place.ContainsKey(p)) { place[t] = sp(primary[t]); continue; }
@@ -279,16 +279,16 @@ internal static partial class Outfit {
         J = new int[nMesh][]; W = new float[nMesh][];
         for (int n = 0; n < nMesh; ++n) {
             // Weights are summed per human bone; the four largest are kept and normalized.
-            var trade = new Dictionary<int, float>();
+            var perHuman = new Dictionary<int, float>();
             foreach (KeyValuePair<int, double> kv in VW[n]) {
                 // Several outfit bones can map to one human bone, and their weights add up.
                 int owner = map[kv.Key];
-                trade.TryGetValue(owner, out float acc);
-                trade[owner] = acc + (float)kv.Value;
+                perHuman.TryGetValue(owner, out float acc);
+                perHuman[owner] = acc + (float)kv.Value;
             }
             // A vertex with no weights is bound fully to the hips.
-            if (trade.Count == 0) trade[hips] = 1;
-            var top = trade.OrderByDescending(kv => kv.Value).Take(4).ToList();
+            if (perHuman.Count == 0) perHuman[hips] = 1;
+            var top = perHuman.OrderByDescending(kv => kv.Value).Take(4).ToList();
             float sum = top.Sum(kv => kv.Value);
             J[n] = top.Select(kv => kv.Key).ToArray();
             W[n] = top.Select(kv => kv.Value / sum).ToArray();

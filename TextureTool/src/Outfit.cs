@@ -12,7 +12,7 @@ internal static partial class Outfit {
   /// looked up in the folder of <paramref name="file"/>; null when none is found.</summary>
   public static Dictionary<string, string> AutoTextures(FbxModel fbx, string file) {
     string folder = Path.GetDirectoryName(Path.GetFullPath(file));
-    var plan = new Dictionary<string, string>();
+    var textures = new Dictionary<string, string>();
     foreach (FbxModel.Mesh m in fbx.Meshes) {
       string tex = null;
       // Stops at the first material texture that yields a colour texture; MatTex may be shorter
@@ -20,8 +20,8 @@ internal static partial class Outfit {
       for (int i = 0; i < m.MatTexAll.Count && tex == null; i++)
         tex = ColourOf(m.MatTexAll[i], i < m.MatTex.Count ? m.MatTex[i] : null, folder);
       // Meshes sharing a name overwrite each other, so the last one wins.
-      plan[m.Name] = tex;
+      textures[m.Name] = tex;
     }
-    return plan;
+    return textures;
   }
 }
