@@ -219,24 +219,24 @@ static partial class Gui
     {
       List<float> pts = new List<float>(), lines = new List<float>();
       List<float> sel = new List<float>();
-      int sb = AeBone();
+      int selBone = AeBone();
       for (int i = 0; i < Humanoid.Bones.Length; i++)
       {
         // aeJoints maps a master bone to a joint of this skeleton, or below 0 when the skeleton
         // lacks it.
-        int free = aeJoints[i];
-        if (free < 0) continue;
+        int joint = aeJoints[i];
+        if (joint < 0) continue;
         // Elements 12 to 14 of the world matrix are read as the joint's position.
-        pts.Add(world[free][12]); pts.Add(world[free][13]); pts.Add(world[free][14]);
-        if (i == sb)
-        { sel.Add(world[free][12]); sel.Add(world[free][13]); sel.Add(world[free][14]); }
+        pts.Add(world[joint][12]); pts.Add(world[joint][13]); pts.Add(world[joint][14]);
+        if (i == selBone)
+        { sel.Add(world[joint][12]); sel.Add(world[joint][13]); sel.Add(world[joint][14]); }
         int p = Humanoid.ParentOf[i];
         while (p >= 0 && aeJoints[p] < 0) p = Humanoid.ParentOf[p];
         if (p >= 0)
         {
-          int fp = aeJoints[p];
-          lines.Add(world[fp][12]); lines.Add(world[fp][13]); lines.Add(world[fp][14]);
-          lines.Add(world[free][12]); lines.Add(world[free][13]); lines.Add(world[free][14]);
+          int parentJoint = aeJoints[p];
+          lines.Add(world[parentJoint][12]); lines.Add(world[parentJoint][13]); lines.Add(world[parentJoint][14]);
+          lines.Add(world[joint][12]); lines.Add(world[joint][13]); lines.Add(world[joint][14]);
         }
       }
       preview.Points = pts.ToArray(); preview.Lines = lines.ToArray();
@@ -258,11 +258,11 @@ static partial class Gui
     int best = -1; float d = 400;
     for (int i = 0; i < Humanoid.Bones.Length; i++)
     {
-      int free = aeJoints[i];
-      if (free < 0 || aeClip.Rot[i] == null) continue;
+      int joint = aeJoints[i];
+      if (joint < 0 || aeClip.Rot[i] == null) continue;
       float sx, sy, dep;
       // Joints that cannot be projected to the screen are skipped.
-      if (!preview.Project(world[free][12], world[free][13], world[free][14],
+      if (!preview.Project(world[joint][12], world[joint][13], world[joint][14],
           out sx, out sy, out dep)) continue;
       float dd = (sx - at.X) * (sx - at.X) + (sy - at.Y) * (sy - at.Y);
       if (dd < d) { d = dd; best = i; }

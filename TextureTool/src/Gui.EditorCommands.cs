@@ -172,7 +172,7 @@ internal static partial class Gui
         if (edMode != (char)0)
         {
             if (k == Keys.Escape) { EdCancel(); return true; }
-            if (k == Keys.Return || k == Keys.Enter) { EdConfirm(); return true; }
+            if (k == Keys.Enter) { EdConfirm(); return true; }
             if (k == Keys.X || k == Keys.Y || k == Keys.Z)
             {
                 int a = k == Keys.X ? 0 : (k == Keys.Y ? 1 : 2);
@@ -217,9 +217,9 @@ internal static partial class Gui
             var sb = new StringBuilder();
             // o OBJ é um formato de texto, aberto em Blender/3ds Max/MeshLab
             sb.AppendLine("# " + edPack.Key + " (NieR), NierTextureTool 3D Editor");
-            // OBJ indices are 1-based and global across all "o" groups, so part is the base for
+            // OBJ indices are 1-based and global across all "o" groups, so baseIdx is the base for
             // the current buffer. If part0 has 10 vertices, part1's vertex 0 is written as 11.
-            int part = 1;
+            int baseIdx = 1;
             for (int i = 0; i < edModel.Buffers.Count; i++)
             {
                 if (!all && i != edActive) continue;
@@ -243,10 +243,10 @@ internal static partial class Gui
                 for (int t = 0; t + 2 < tris.Count; t += 3)
                 {
                     // One vt is written per v, so the same index serves both.
-                    int a = tris[t] + part, c = tris[t + 1] + part, d = tris[t + 2] + part;
+                    int a = tris[t] + baseIdx, c = tris[t + 1] + baseIdx, d = tris[t + 2] + baseIdx;
                     sb.AppendLine("f " + a + "/" + a + " " + c + "/" + c + " " + d + "/" + d);
                 }
-                part += b.Count;
+                baseIdx += b.Count;
             }
             File.WriteAllText(dlg.FileName, sb.ToString());
             status.Text = T("exported", dlg.FileName);
@@ -390,9 +390,9 @@ internal static partial class Gui
             {
                 var p = edOther.Pos(src, v);
                 var t = edOther.Uv(src, v);
-                pos[v * 3] = (float)(p[0] * scale + d[0]);
-                pos[v * 3 + 1] = (float)(p[1] * scale + d[1]);
-                pos[v * 3 + 2] = (float)(p[2] * scale + d[2]);
+                pos[v * 3] = p[0] * scale + d[0];
+                pos[v * 3 + 1] = p[1] * scale + d[1];
+                pos[v * 3 + 2] = p[2] * scale + d[2];
                 // UVs are copied as stored, since both sides use the game's buffer layout.
                 uv[v * 2] = t[0]; uv[v * 2 + 1] = t[1];
             }
@@ -417,12 +417,12 @@ internal static partial class Gui
         form.Cursor = Cursors.WaitCursor;
         try
         {
-            var fix = edModel.Build(0, _ => { });
+            var built = edModel.Build(0, _ => { });
             // o Swap usa o .mdv/.mdp editados no lugar dos do pacote
             Program.SwapSource.Clear();
             // Keys are upper-case paths, and the package entries must map to the edited bytes.
-            Program.SwapSource[edPack.V.Path.ToUpperInvariant()] = fix.Item1;
-            Program.SwapSource[edPack.P.Path.ToUpperInvariant()] = fix.Item2;
+            Program.SwapSource[edPack.V.Path.ToUpperInvariant()] = built.Item1;
+            Program.SwapSource[edPack.P.Path.ToUpperInvariant()] = built.Item2;
             // The mod folder is wiped first, so no stale files from an earlier run remain.
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
             Directory.CreateDirectory(dir);

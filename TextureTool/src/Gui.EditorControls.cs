@@ -19,13 +19,13 @@ static partial class Gui
       string outDir;
       if (asMod.Checked)
       {
-        string modName = Gui.modName.Text.Trim();
+        string name = Gui.modName.Text.Trim();
         // The name becomes a folder under MODS, so it is rejected if it is empty or has a
         // character a file name cannot hold.
-        if (modName == "" || modName.IndexOfAny(
+        if (name == "" || name.IndexOfAny(
               System.IO.Path.GetInvalidFileNameChars()) >= 0)
         { MessageBox.Show(T("noname")); return; }
-        outDir = System.IO.Path.Combine(exeDir, "MODS", modName);
+        outDir = System.IO.Path.Combine(exeDir, "MODS", name);
       }
       else
       {

@@ -346,7 +346,7 @@ internal static partial class Gui
     static void EdPush()
     {
         // Keep at most 40 snapshots and about 400 MB; the oldest are dropped.
-        edUndoStack.Add(edActive >= 0 ? (object)edModel.Snapshot(edActive) : edModel.Snapshot());
+        edUndoStack.Add(edActive >= 0 ? edModel.Snapshot(edActive) : edModel.Snapshot());
         long bytes = edUndoStack.Sum(s => EditModel.SnapshotBytes(s));
         // At least one snapshot always stays, even if it alone is over 400 MB. For example, a 41st
         // entry drops the oldest.
@@ -380,7 +380,7 @@ internal static partial class Gui
     {
         var ids = EditModel.SnapshotBuffers(other);
         // Null ids means a whole-model snapshot.
-        if (ids != null) return ids.Count == 1 ? (object)edModel.Snapshot(ids[0]) : (object)edModel.Snapshot(ids);
+        if (ids != null) return ids.Count == 1 ? edModel.Snapshot(ids[0]) : edModel.Snapshot(ids);
         return edModel.Snapshot();
     }
 

@@ -59,9 +59,8 @@ static partial class Gui {
         EdBtn(tb, () => E("Ver seleção", "View selection", "Ver selección"), EdFrameSel);
         Button saveBtn = EdBtn(tb, () => E("Salvar no jogo (mod)...", "Save to the game (mod)...", "Guardar en el juego (mod)..."), EdSave);
         saveBtn.Font = new Font(SystemFonts.DefaultFont, FontStyle.Bold);
-        Button playBtn = EdBtn(tb, () => E("Jogar com este corpo...", "Play with this body...", "Jugar con este cuerpo..."), EdPlayAs);
-        playBtn.Font = new Font(SystemFonts.DefaultFont, FontStyle.Bold);
-        edPlayBtn = playBtn;
+        edPlayBtn = EdBtn(tb, () => E("Jogar com este corpo...", "Play with this body...", "Jugar con este cuerpo..."), EdPlayAs);
+        edPlayBtn.Font = new Font(SystemFonts.DefaultFont, FontStyle.Bold);
         // the parts tab
         var parts = new TabPage(); edTextUpdates.Add(() => parts.Text = E("Peças", "Pieces", "Piezas")); edTabs.TabPages.Add(parts);
         FlowLayoutPanel partBtns = new FlowLayoutPanel {
@@ -78,8 +77,8 @@ static partial class Gui {
         // The whole piece is selected first so duplicate, delete and mirror act on all of it.
         EdBtn(partBtns, () => E("Duplicar peça", "Duplicate piece", "Duplicar pieza"), () => { EdSelectPiece(); EdDuplicate(); });
         EdBtn(partBtns, () => E("Apagar peça", "Delete piece", "Borrar pieza"), () => { EdSelectPiece(); EdDelete(false); });
-        foreach (int axm in new[] { 0, 1, 2 })
-            { int a = axm; EdBtn(partBtns, () => E("Espelhar ", "Mirror ", "Espejar ") + "XYZ"[a], () => { EdSelectPiece(); EdMirror(a, false); }); }
+        foreach (int a in new[] { 0, 1, 2 })
+            { EdBtn(partBtns, () => E("Espelhar ", "Mirror ", "Espejar ") + "XYZ"[a], () => { EdSelectPiece(); EdMirror(a, false); }); }
         // This one skips EdSelectPiece and acts on the current selection.
         EdBtn(partBtns, () => E("Cópia espelhada X", "Mirrored copy X", "Copia espejada X"), () => EdMirror(0, true));
         edParts.ItemCheck += (s, e) => {
@@ -112,10 +111,10 @@ static partial class Gui {
         };
         edit.Controls.Add(edPanel);
         FlowLayoutPanel p = edPanel;
-        var pr0 = EdRow(p);
-        EdLbl(pr0, () => E("Pivô", "Pivot", "Pivote"));
+        var pivotRow = EdRow(p);
+        EdLbl(pivotRow, () => E("Pivô", "Pivot", "Pivote"));
         ComboBox piv = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 160 };
-        pr0.Controls.Add(piv);
+        pivotRow.Controls.Add(piv);
         // The items are rebuilt when the language changes, and the chosen index is restored
         // afterwards. Math.Max turns the −1 of the first build into item 0.
         edTextUpdates.Add(() => { int si = Math.Max(0, piv.SelectedIndex); piv.Items.Clear();
@@ -123,16 +122,16 @@ static partial class Gui {
             piv.Items.Add(E("Origem (0,0,0)", "Origin (0,0,0)", "Origen (0,0,0)")); piv.SelectedIndex = si; });
         // Only the second item means origin; anything else pivots on the selection centre.
         piv.SelectedIndexChanged += (s, e) => edPivot = piv.SelectedIndex == 1 ? "world" : "sel";
-        var pr1 = EdRow(p);
-        EdLbl(pr1, () => E("Passo", "Step", "Paso"));
+        var stepRow = EdRow(p);
+        EdLbl(stepRow, () => E("Passo", "Step", "Paso"));
         ComboBox stp = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 70 };
-        pr1.Controls.Add(stp);
+        stepRow.Controls.Add(stp);
         foreach (string n in new[] { "0.005", "0.01", "0.05", "0.1", "0.5", "1" }) stp.Items.Add(n);
         stp.SelectedIndex = 2;
         // The items are written with '.', so parsing must be culture-invariant. Under a
         // comma-decimal culture, "0.05" would otherwise be misread or rejected.
         stp.SelectedIndexChanged += (s, e) => edStep = double.Parse((string)stp.SelectedItem, CultureInfo.InvariantCulture);
-        EdChk(pr1, () => E("Simetria X", "X symmetry", "Simetría X"), v => edSym = v, false);
+        EdChk(stepRow, () => E("Simetria X", "X symmetry", "Simetría X"), v => edSym = v, false);
         // selection
         EdLbl(p, () => E("Seleção", "Selection", "Selección"), true);
         var selRow = EdRow(p);
@@ -164,10 +163,10 @@ static partial class Gui {
         // nudge buttons (in steps)
         var nudge = EdRow(p);
         for (int a = 0; a < 3; a++) foreach (int d in new[] { -1, 1 })
-            { int ax = a, sign = d;
+            { int ax = a;
               // The vertex array is cloned so the transform returns a new array instead of editing
               // its input.
-              EdBtn(nudge, () => "XYZ"[ax] + (sign < 0 ? "−" : "+"), () => EdTransform(v => { var w = (double[])v.Clone(); w[ax] += sign * edStep; return w; }), 38); }
+              EdBtn(nudge, () => "XYZ"[ax] + (d < 0 ? "−" : "+"), () => EdTransform(v => { var w = (double[])v.Clone(); w[ax] += d * edStep; return w; }), 38); }
         // rotate / scale
         EdLbl(p, () => E("Girar", "Rotate", "Girar"), true);
         var rotRow = EdRow(p);
@@ -181,10 +180,10 @@ static partial class Gui {
         for (int i = 0; i < 3; i++) { scaRow.Controls.Add(new Label { Text = "XYZ"[i].ToString(), AutoSize = true, Margin = new Padding(2, 6, 0, 0) }); sc[i] = EdNum(scaRow, 100, -1000, 1000, 1, 5, 62); }
         // Percent becomes a factor: 150 gives 1.5 and −100 gives −1.
         EdBtn(scaRow, () => E("Aplicar", "Apply", "Aplicar"), () => EdScale(new[] { (double)sc[0].Value / 100, (double)sc[1].Value / 100, (double)sc[2].Value / 100 }));
-        var sca2 = EdRow(p);
-        EdBtn(sca2, () => "×0,9", () => EdScale(new[] { 0.9, 0.9, 0.9 }));
-        EdBtn(sca2, () => "×1,1", () => EdScale(new[] { 1.1, 1.1, 1.1 }));
-        for (int a = 0; a < 3; a++) { int ax = a; EdBtn(sca2, () => E("Achatar ", "Flatten ", "Aplanar ") + "XYZ"[ax],
+        var scaleRow2 = EdRow(p);
+        EdBtn(scaleRow2, () => "×0,9", () => EdScale(new[] { 0.9, 0.9, 0.9 }));
+        EdBtn(scaleRow2, () => "×1,1", () => EdScale(new[] { 1.1, 1.1, 1.1 }));
+        for (int a = 0; a < 3; a++) { int ax = a; EdBtn(scaleRow2, () => E("Achatar ", "Flatten ", "Aplanar ") + "XYZ"[ax],
             () => { var f = new double[] { 1, 1, 1 }; f[ax] = 0; EdScale(f); }); }
         // mesh edits
         EdLbl(p, () => E("Malha", "Mesh", "Malla"), true);
@@ -198,9 +197,9 @@ static partial class Gui {
         EdBtn(meshRow, () => E("Desconectar", "Detach", "Desconectar"), () => EdMesh(b => edModel.Detach(b, EdFaceSet()), true));
         var smoothRow = EdRow(p);
         // Smoothing runs 1 to 50 passes, with strength between 0 and 1.
-        NumericUpDown it = EdNum(smoothRow, 3, 1, 50, 0, 1, 45);
-        NumericUpDown fa = EdNum(smoothRow, 0.5M, 0, 1, 2, 0.1M, 52);
-        EdBtn(smoothRow, () => E("Alisar (passos, força)", "Smooth (steps, strength)", "Suavizar (pasos, fuerza)"), () => EdMesh(b => edModel.Smooth(b, EdVerts(), (int)it.Value, (float)fa.Value), false));
+        NumericUpDown passes = EdNum(smoothRow, 3, 1, 50, 0, 1, 45);
+        NumericUpDown strength = EdNum(smoothRow, 0.5M, 0, 1, 2, 0.1M, 52);
+        EdBtn(smoothRow, () => E("Alisar (passos, força)", "Smooth (steps, strength)", "Suavizar (pasos, fuerza)"), () => EdMesh(b => edModel.Smooth(b, EdVerts(), (int)passes.Value, (float)strength.Value), false));
         var inflRow = EdRow(p);
         // Negative amounts shrink, positive amounts inflate, within ±1.
         NumericUpDown inf = EdNum(inflRow, 0.01M, -1, 1, 3, 0.005M, 62);
@@ -222,32 +221,32 @@ static partial class Gui {
         EdBtn(expRow, () => E("OBJ da peça", "OBJ of the piece", "OBJ de la pieza"), () => EdExportObj(false));
         EdBtn(expRow, () => E("OBJ de tudo", "OBJ of everything", "OBJ de todo"), () => EdExportObj(true));
         EdLbl(ip, () => E("Importar OBJ (Blender etc.) na peça", "Import OBJ (Blender...) into the piece", "Importar OBJ (Blender...) en la pieza"), true);
-        var iob = EdRow(ip);
+        var objRow = EdRow(ip);
         var osl = new Label { AutoSize = true, Margin = new Padding(2, 6, 0, 0) };
-        edTextUpdates.Add(() => osl.Text = E("Escala", "Scale", "Escala")); iob.Controls.Add(osl);
+        edTextUpdates.Add(() => osl.Text = E("Escala", "Scale", "Escala")); objRow.Controls.Add(osl);
         // The minimum of 0.0001 keeps the import scale positive.
-        NumericUpDown os = EdNum(iob, 1, 0.0001M, 1000, 4, 0.1M, 70);
-        CheckBox oz = EdChk(iob, () => E("Z para cima", "Z up", "Z arriba"), v => { }, false);
-        CheckBox of = EdChk(iob, () => E("Inverter faces", "Flip faces", "Invertir caras"), v => { }, false);
-        var iof = EdRow(ip);
-        NumericUpDown[] od = new NumericUpDown[3];
+        NumericUpDown objScale = EdNum(objRow, 1, 0.0001M, 1000, 4, 0.1M, 70);
+        CheckBox objZUp = EdChk(objRow, () => E("Z para cima", "Z up", "Z arriba"), v => { }, false);
+        CheckBox objFlip = EdChk(objRow, () => E("Inverter faces", "Flip faces", "Invertir caras"), v => { }, false);
+        var offsetRow = EdRow(ip);
+        NumericUpDown[] objOffset = new NumericUpDown[3];
         // The offsets range over ±100 in steps of 0.005.
-        for (int i = 0; i < 3; i++) { iof.Controls.Add(new Label { Text = "Δ" + "XYZ"[i], AutoSize = true, Margin = new Padding(2, 6, 0, 0) }); od[i] = EdNum(iof, 0, -100, 100, 3, 0.005M, 62); }
-        var impBtn = EdRow(ip);
-        EdBtn(impBtn, () => E("Escolher .obj e importar...", "Pick .obj and import...", "Elegir .obj e importar..."),
-            () => EdImportObj((float)os.Value, oz.Checked, of.Checked, new[] { (float)od[0].Value, (float)od[1].Value, (float)od[2].Value }));
+        for (int i = 0; i < 3; i++) { offsetRow.Controls.Add(new Label { Text = "Δ" + "XYZ"[i], AutoSize = true, Margin = new Padding(2, 6, 0, 0) }); objOffset[i] = EdNum(offsetRow, 0, -100, 100, 3, 0.005M, 62); }
+        var importRow = EdRow(ip);
+        EdBtn(importRow, () => E("Escolher .obj e importar...", "Pick .obj and import...", "Elegir .obj e importar..."),
+            () => EdImportObj((float)objScale.Value, objZUp.Checked, objFlip.Checked, new[] { (float)objOffset[0].Value, (float)objOffset[1].Value, (float)objOffset[2].Value }));
         // pieces of another NieR model, brought into the selected piece
         EdLbl(ip, () => E("Peças de outro modelo do NieR", "Pieces of another NieR model", "Piezas de otro modelo de NieR"), true);
         edOtherBox = new ComboBox { Width = 290, DropDownStyle = ComboBoxStyle.DropDown,
             AutoCompleteMode = AutoCompleteMode.SuggestAppend, AutoCompleteSource = AutoCompleteSource.ListItems };
         ip.Controls.Add(edOtherBox);
-        var opn = EdRow(ip);
-        EdBtn(opn, () => E("Abrir modelo", "Open model", "Abrir modelo"), EdOpenOther);
+        var openRow = EdRow(ip);
+        EdBtn(openRow, () => E("Abrir modelo", "Open model", "Abrir modelo"), EdOpenOther);
         edOtherParts = new CheckedListBox { Width = 290, Height = 170, CheckOnClick = true, IntegralHeight = false };
         ip.Controls.Add(edOtherParts);
-        var oim = EdRow(ip);
-        EdBtn(oim, () => E("Trazer marcadas para a peça", "Bring the ticked into the piece", "Traer las marcadas a la pieza"),
-            () => EdImportOther((float)os.Value, new[] { (float)od[0].Value, (float)od[1].Value, (float)od[2].Value }));
+        var bringRow = EdRow(ip);
+        EdBtn(bringRow, () => E("Trazer marcadas para a peça", "Bring the ticked into the piece", "Traer las marcadas a la pieza"),
+            () => EdImportOther((float)objScale.Value, new[] { (float)objOffset[0].Value, (float)objOffset[1].Value, (float)objOffset[2].Value }));
         EdLbl(ip, () => E("As peças trazidas ficam na peça selecionada: seguem os ossos mais próximos dela e usam a textura dela (ajuste as UVs ou troque a textura na aba Imagens).",
             "Brought pieces go into the selected piece: they follow its nearest bones and use its texture.",
             "Las piezas traídas quedan en la pieza seleccionada: siguen sus huesos más cercanos y usan su textura."), false).MaximumSize = new Size(290, 0);

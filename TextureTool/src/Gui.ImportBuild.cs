@@ -122,17 +122,17 @@ internal static partial class Gui {
         if (string.IsNullOrEmpty(mediaBox.Text)) { MessageBox.Show(T("nomedia"), form.Text); return; }
         Dictionary<string, string> map = new Dictionary<string, string>();
         // Names are regex-escaped so dots and brackets in mesh names match literally.
-        List<string> unchecked_ = impMeshes.Items.Cast<ImpMesh>()
+        List<string> untickedNames = impMeshes.Items.Cast<ImpMesh>()
             .Where((m, i) => !impMeshes.GetItemChecked(i))
             .Select(m => Regex.Escape(m.Name)).ToList();
         // The count check lets a model with no listed parts build; otherwise 0 unchecked equals 0
         // items and would block it.
-        if (impMeshes.Items.Count > 0 && unchecked_.Count == impMeshes.Items.Count) {
+        if (impMeshes.Items.Count > 0 && untickedNames.Count == impMeshes.Items.Count) {
             MessageBox.Show(E("Marque pelo menos uma parte.", "Tick at least one part.", "Marca al menos una parte."), form.Text);
             return;
         }
         // With every part ticked the pattern is ^$, which no non-empty name matches.
-        map["sem"] = unchecked_.Count > 0 ? "^(" + string.Join("|", unchecked_) + ")$" : "^$";
+        map["sem"] = untickedNames.Count > 0 ? "^(" + string.Join("|", untickedNames) + ")$" : "^$";
         foreach (ImpMesh m in impMeshes.Items) if (m.Follow != null) map["follow:" + m.Name] = m.Follow;
         foreach (ImpMesh m in impMeshes.Items) if (m.Shade != null) map["shade:" + m.Name] = m.Shade;
         if (impSplitLegs.Checked) map["splitlegs"] = "1";

@@ -10,10 +10,9 @@ internal static partial class Gui
 {
     static void ImpLoadFile(string fileName)
     {
-        var f = new { FileName = fileName };
-        impFile.Text = f.FileName;
+        impFile.Text = fileName;
         // "Sak Engineer_v2.fbx" becomes "corpo-sak-engineer-v2".
-        impName.Text = "corpo-" + Regex.Replace(Path.GetFileNameWithoutExtension(f.FileName).ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
+        impName.Text = "corpo-" + Regex.Replace(Path.GetFileNameWithoutExtension(fileName).ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
         impMeshes.Items.Clear(); impTex.Rows.Clear(); impInstall.Enabled = false;
         impPreview.Image = null; impAtlas.Image = null;
         // Cached game parts and the last view mode are dropped so the scene is rebuilt for the new
@@ -26,15 +25,15 @@ internal static partial class Gui
         var skip = new Regex(kDefaultSkip, RegexOptions.IgnoreCase);
         try
         {
-            if (f.FileName.EndsWith(".fbx", StringComparison.OrdinalIgnoreCase))
+            if (fileName.EndsWith(".fbx", StringComparison.OrdinalIgnoreCase))
             {
                 FbxModel model;
                 form.Cursor = Cursors.WaitCursor;
-                model = FbxModel.Load(f.FileName);
+                model = FbxModel.Load(fileName);
                 form.Cursor = Cursors.Default;
                 foreach (var m in model.Meshes)
                     impMeshes.Items.Add(new ImpMesh { Name = m.Name, Tris = m.Polys.Sum(p => Math.Max(0, p.Length - 2)) }, !skip.IsMatch(m.Name));
-                var auto = Outfit.AutoTextures(model, f.FileName);
+                var auto = Outfit.AutoTextures(model, fileName);
                 foreach (var m in model.Meshes) ImpTexRow(m.Name, "mesh:" + m.Name, auto[m.Name]);
                 ImpSourceFromFbx(model, auto);
                 int weighted = model.Meshes.Count(m => m.Weights != null && m.Weights.Any(w => w != null && w.Count > 0));
@@ -45,21 +44,21 @@ internal static partial class Gui
             else
             {
                 // Wavefront OBJ
-                var mats = Outfit.ObjMaterials(f.FileName);
+                var mats = Outfit.ObjMaterials(fileName);
                 bool byMat;
-                var groups = Outfit.ObjGroups(f.FileName, mats, out byMat);
+                var groups = Outfit.ObjGroups(fileName, mats, out byMat);
                 foreach (string nm in groups)
                     impMeshes.Items.Add(new ImpMesh { Name = nm, Tris = -1 }, !skip.IsMatch(nm));
                 foreach (var kv in mats) ImpTexRow(kv.Key, kv.Key, kv.Value);
-                ImpSourceFromObj(f.FileName, groups, mats, byMat);
+                ImpSourceFromObj(fileName, groups, mats, byMat);
                 impInfo.Text = E("OBJ não tem esqueleto: ele é montado automaticamente (fique em pé, braços abertos ajuda).", "OBJ has no skeleton: one is fitted automatically (standing, arms out helps).", "OBJ no tiene esqueleto: se ajusta uno automáticamente (de pie, brazos abiertos ayuda).");
             }
-            ImpLogLine(Path.GetFileName(f.FileName) + ": " + impMeshes.Items.Count + E(" partes", " parts", " partes"));
+            ImpLogLine(Path.GetFileName(fileName) + ": " + impMeshes.Items.Count + E(" partes", " parts", " partes"));
         }
         catch (Exception ex) { form.Cursor = Cursors.Default; ImpLogLine(T("err", ex.Message)); }
         // The fit runs even if loading failed above.
         form.Cursor = Cursors.WaitCursor;
-        ImpAlignSource(f.FileName);		// fit the model onto Tight's body
+        ImpAlignSource(fileName);		// fit the model onto Tight's body
         form.Cursor = Cursors.Default;
         ImpShowScene(false);
     }
@@ -132,14 +131,14 @@ internal static partial class Gui
         // impFatherTris marks the body as loaded. If the model is not found it stays null, so the
         // next call tries again.
         if (impFatherTris != null || string.IsNullOrEmpty(mediaBox.Text)) return;
-        CpkEntry d, file;
-        var father = Program.FindModel(ImpGetCpks(), "CHARA/NIER030", out d, out file);
-        if (father == null) return;
-        byte[] dat = father.Read(d);
-        var fm = MdlFile.Load("NIER030", dat, father.Read(file));
+        CpkEntry vEntry, pEntry;
+        var fatherCpk = Program.FindModel(ImpGetCpks(), "CHARA/NIER030", out vEntry, out pEntry);
+        if (fatherCpk == null) return;
+        byte[] mdv = fatherCpk.Read(vEntry);
+        var fm = MdlFile.Load("NIER030", mdv, fatherCpk.Read(pEntry));
         // Tight's body triangles (the preview outline), minus the giant sword
         var body = fm.Parts().Where(p => p.Tex == null || p.Tex.IndexOf("SWORD", StringComparison.OrdinalIgnoreCase) < 0)
-            .GroupBy(p => p.Tex ?? "").Select(gq => gq.OrderByDescending(p => p.F.Length).First()).ToList();
+            .GroupBy(p => p.Tex ?? "").Select(g => g.OrderByDescending(p => p.F.Length).First()).ToList();
         var tri = new List<float>();
         foreach (var p in body)
             for (int i = 0; i + 2 < p.F.Length; i += 3)
@@ -150,14 +149,14 @@ internal static partial class Gui
                 }
         impFatherTris = tri.ToArray();
         // Tight's skeleton (outline + alignment reference)
-        var fs = Anim.Load(dat, new List<Motion>());
-        var tors = new Regex("^(HIPSBONE|SPINE\\d*|NECK|HEAD|(LEFT|RIGHT)(SHOULDER|ARM|FOREARM|HAND|UPLEG|LEG|FOOT|TOEBASE))$");
+        var fs = Anim.Load(mdv, new List<Motion>());
+        var mainJoints = new Regex("^(HIPSBONE|SPINE\\d*|NECK|HEAD|(LEFT|RIGHT)(SHOULDER|ARM|FOREARM|HAND|UPLEG|LEG|FOOT|TOEBASE))$");
         var line = new List<float>();
         for (int i = 0; i < fs.Names.Length; i++)
-            if (tors.IsMatch(fs.Names[i]))
+            if (mainJoints.IsMatch(fs.Names[i]))
             {
                 int p = fs.Parent[i];
-                while (p >= 0 && !tors.IsMatch(fs.Names[p])) p = fs.Parent[p];
+                while (p >= 0 && !mainJoints.IsMatch(fs.Names[p])) p = fs.Parent[p];
                 if (p < 0) continue;
                 // Each segment is six floats: the joint position, then its ancestor's. Elements 12
                 // to 14 are the translation.
@@ -248,9 +247,9 @@ internal static partial class Gui
         // The order is fixed: fit to the body first, then the part's own transform, then the leg
         // spread, which only moves X.
         if (im != null && im.Xform != null) pts = Outfit.PartXform(pts, im.Xform);
-        float sp_ = (float)impSpread.Value / 100f;
-        if (sp_ != 0 && impHaveCrotch)
-            foreach (var p in pts) p[0] += Outfit.SpreadOffset(p[0], p[1], impCx, impCrotch, sp_);
+        float spread = (float)impSpread.Value / 100f;
+        if (spread != 0 && impHaveCrotch)
+            foreach (var p in pts) p[0] += Outfit.SpreadOffset(p[0], p[1], impCx, impCrotch, spread);
         var o = new float[sp.N * 3];
         for (int v = 0; v < sp.N; v++)
         {

@@ -35,7 +35,7 @@ static partial class Gui
         {
             // While the selection handler is filling this box from the selected part, the flag is
             // up. Without this check, that fill would be written back to every selected part.
-            if (impFollowSetting) return;
+            if (impOptionSetting) return;
             string shade = ImpShadeOptions()[impShadeBox.SelectedIndex][0];
             // The indices are copied first because replacing Items[idx] inside the loop alters the
             // live SelectedIndices collection.
@@ -58,9 +58,8 @@ static partial class Gui
         {
             // Same guard as the shade box: a programmatic SelectedIndex change must not overwrite
             // the parts' Follow values.
-            if (impFollowSetting) return;
-            int sel = impFollowBox.SelectedIndex;
-            string name = ImpFollowOptions()[sel][0];
+            if (impOptionSetting) return;
+            string name = ImpFollowOptions()[impFollowBox.SelectedIndex][0];
             // Copied to a list for the same reason: the loop replaces items while it walks the
             // selection.
             foreach (int idx in impMeshes.SelectedIndices.Cast<int>().ToList())
@@ -105,14 +104,13 @@ static partial class Gui
         impMeshes.SelectedIndexChanged += (s, e) =>
         {
             ImpMesh sm = impMeshes.SelectedItem as ImpMesh;
-            impFollowSetting = true;
+            impOptionSetting = true;
             // Array.FindIndex gives -1 when the part's stored setting is not among the options,
             // and Math.Max turns that into entry 0. A null setting matches the "" key of the first
             // entry.
-            int fi = sm == null ? 0 : Math.Max(0, Array.FindIndex(ImpFollowOptions(), o => o[0] == (sm.Follow ?? "")));
-            impFollowBox.SelectedIndex = fi;
+            impFollowBox.SelectedIndex = sm == null ? 0 : Math.Max(0, Array.FindIndex(ImpFollowOptions(), o => o[0] == (sm.Follow ?? "")));
             impShadeBox.SelectedIndex = sm == null ? 0 : Math.Max(0, Array.FindIndex(ImpShadeOptions(), o => o[0] == (sm.Shade ?? "")));
-            impFollowSetting = false;
+            impOptionSetting = false;
             // The flag is raised around the seven writes, as Reset does, so ValueChanged does not
             // run ImpXformChanged on a half-loaded set.
             impXformSetting = true;
@@ -222,9 +220,9 @@ static partial class Gui
         middle.Controls.Add(viewHost, 0, 0); middle.Controls.Add(impAtlas, 1, 0);
         // A radio switch fires CheckedChanged on both buttons. Skipping the one being cleared
         // redraws once. Check boxes redraw on both states.
-        EventHandler souChange = (s, e) => { if (s is RadioButton rb && !rb.Checked) return; ImpShowScene(false); };
-        impShowSrc.CheckedChanged += souChange; impShowTex.CheckedChanged += souChange; impShowGame.CheckedChanged += souChange; impBones.CheckedChanged += souChange;
-        impFatherBody.CheckedChanged += souChange; impFatherSkel.CheckedChanged += souChange;
+        EventHandler viewOptionChanged = (s, e) => { if (s is RadioButton rb && !rb.Checked) return; ImpShowScene(false); };
+        impShowSrc.CheckedChanged += viewOptionChanged; impShowTex.CheckedChanged += viewOptionChanged; impShowGame.CheckedChanged += viewOptionChanged; impBones.CheckedChanged += viewOptionChanged;
+        impFatherBody.CheckedChanged += viewOptionChanged; impFatherSkel.CheckedChanged += viewOptionChanged;
         // A new animation starts again from frame 0.
         impAnims.SelectedIndexChanged += (s, e) => { impAnimAt = 0f; if (impShowGame.Checked) ImpShowScene(false); };
         impAnimTimer = new Timer { Interval = 33 };

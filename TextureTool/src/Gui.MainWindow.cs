@@ -9,7 +9,7 @@ internal static partial class Gui
     /// Writes into L["pt"], L["en"] and L["es"], so those tables must already exist. A key set
     /// twice keeps its later value, which leaves mdlhint as the list hint assigned below.
     /// </summary>
-    static void AddMore()
+    static void AddModelTabTexts()
     {
         L["pt"]["tab2d"] = "Imagens 2D";
         L["pt"]["tabmdl"] = "Modelos 3D";
@@ -107,9 +107,9 @@ internal static partial class Gui
     public static int Run()
     {
         System.Windows.Forms.Application.EnableVisualStyles();
-        // AddMore runs before any text is applied, so ApplyText and the tab builders find these
+        // AddModelTabTexts runs before any text is applied, so ApplyText and the tab builders find these
         // keys.
-        AddMore();
+        AddModelTabTexts();
 
         exeDir = AppDomain.CurrentDomain.BaseDirectory;
         projectDir = IO.Path.Combine(exeDir, "TEXTURAS");
@@ -160,17 +160,17 @@ internal static partial class Gui
         bottom.Controls.AddRange(new System.Windows.Forms.Control[] { destLabel, asMod, modName, asLang, langBox, build, openProj, status });
 
         tabs = new System.Windows.Forms.TabControl { Dock = System.Windows.Forms.DockStyle.Fill };
-        var tab2 = new System.Windows.Forms.TabPage();
-        var tab3 = new System.Windows.Forms.TabPage();
-        var tab4 = new System.Windows.Forms.TabPage();
-        var tab5 = new System.Windows.Forms.TabPage();
+        var textureTab = new System.Windows.Forms.TabPage();
+        var modelTab = new System.Windows.Forms.TabPage();
+        var editorTab = new System.Windows.Forms.TabPage();
+        var importTab = new System.Windows.Forms.TabPage();
         // The Fill control goes in before the Left panel so the cards take only the space the
         // panel leaves.
-        tab2.Controls.Add(cards); tab2.Controls.Add(left);
-        tabs.TabPages.Add(tab2); tabs.TabPages.Add(tab3); tabs.TabPages.Add(tab4); tabs.TabPages.Add(tab5);
-        BuildModelTab(tab3);
-        BuildEditorTab(tab4);
-        BuildImportTab(tab5);
+        textureTab.Controls.Add(cards); textureTab.Controls.Add(left);
+        tabs.TabPages.Add(textureTab); tabs.TabPages.Add(modelTab); tabs.TabPages.Add(editorTab); tabs.TabPages.Add(importTab);
+        BuildModelTab(modelTab);
+        BuildEditorTab(editorTab);
+        BuildImportTab(importTab);
 
         // The Fill tab control is added before the Top and Bottom panels for the same docking
         // reason.

@@ -87,35 +87,35 @@ internal static partial class Gui
             var buf = edModel.Buffers[b];
             var tris = edModel.Tris(buf);
             var sx = new float[buf.Count]; var sy = new float[buf.Count]; var sz = new float[buf.Count];
-            var inw = new bool[buf.Count];
+            var onScreen = new bool[buf.Count];
             for (int i = 0; i < buf.Count; i++)
             {
                 var v = edModel.Pos(buf, i);
-                inw[i] = edView.Project(v[0], v[1], v[2], out sx[i], out sy[i], out sz[i]);
+                onScreen[i] = edView.Project(v[0], v[1], v[2], out sx[i], out sy[i], out sz[i]);
             }
             for (int t = 0; t < tris.Count / 3; t++)
             {
-                int a = tris[t * 3], bb = tris[t * 3 + 1], c = tris[t * 3 + 2];
+                int i0 = tris[t * 3], i1 = tris[t * 3 + 1], i2 = tris[t * 3 + 2];
                 // A vertex that Project rejects has no usable screen position, so the whole
                 // triangle is left out.
-                if (!inw[a] || !inw[bb] || !inw[c]) continue;
+                if (!onScreen[i0] || !onScreen[i1] || !onScreen[i2]) continue;
                 // Screen-space barycentric weights. A denominator near zero means the triangle is
                 // seen edge-on or has collapsed to a line, so it cannot hold the cursor and is
                 // skipped before dividing.
-                float den = (sy[bb] - sy[c]) * (sx[a] - sx[c]) + (sx[c] - sx[bb]) * (sy[a] - sy[c]);
+                float den = (sy[i1] - sy[i2]) * (sx[i0] - sx[i2]) + (sx[i2] - sx[i1]) * (sy[i0] - sy[i2]);
                 if (Math.Abs(den) < 1e-6f) continue;
-                float u = ((sy[bb] - sy[c]) * (at.X - sx[c]) + (sx[c] - sx[bb]) * (at.Y - sy[c])) / den;
-                float v = ((sy[c] - sy[a]) * (at.X - sx[c]) + (sx[a] - sx[c]) * (at.Y - sy[c])) / den;
+                float u = ((sy[i1] - sy[i2]) * (at.X - sx[i2]) + (sx[i2] - sx[i1]) * (at.Y - sy[i2])) / den;
+                float v = ((sy[i2] - sy[i0]) * (at.X - sx[i2]) + (sx[i0] - sx[i2]) * (at.Y - sy[i2])) / den;
                 float w = 1 - u - v;
                 // A negative weight means the cursor lies outside the triangle. Points exactly on
                 // an edge count as hits.
                 if (u < 0 || v < 0 || w < 0) continue;
                 // Depth is blended with the same weights. Only a smaller depth replaces the
                 // current hit, so the triangle nearest the eye wins.
-                float z = u * sz[a] + v * sz[bb] + w * sz[c];
+                float z = u * sz[i0] + v * sz[i1] + w * sz[i2];
                 if (z >= bestZ) continue; // o mais perto do olho
                 bestZ = z;
-                var pa = edModel.Pos(buf, a); var pb = edModel.Pos(buf, bb); var pc = edModel.Pos(buf, c);
+                var pa = edModel.Pos(buf, i0); var pb = edModel.Pos(buf, i1); var pc = edModel.Pos(buf, i2);
                 // The model-space point reuses the screen weights, so the result lies on the
                 // triangle in world coordinates.
                 best = new[] { u * pa[0] + v * pb[0] + w * pc[0], u * pa[1] + v * pb[1] + w * pc[1], u * pa[2] + v * pb[2] + w * pc[2] };
@@ -266,18 +266,18 @@ internal static partial class Gui
         if (targets.Count == 0) return;
         // Every targeted buffer is snapshotted together so one undo reverts the whole reduction.
         EdPushMany(targets.Keys);
-        int fa = 0, fb = 0;
+        int facesBefore = 0, facesAfter = 0;
         foreach (var pair in targets)
         {
             var b = edModel.Buffers[pair.Key];
             var f = edModel.FacesOfVerts(b, pair.Value, true);
             var r = edModel.Decimate(b, f, cell);
-            fa += r.Item1; fb += r.Item2;
+            facesBefore += r.Item1; facesAfter += r.Item2;
             edDirtyBufs.Add(pair.Key);
         }
         edSel.Clear(); edFaces.Clear(); EdRefresh();
         // The face count replaces the first part of the info text, and its last line is kept.
-        edInfo.Text = E("Faces: ", "Faces: ", "Caras: ") + fa + " → " + fb + "\n"
+        edInfo.Text = E("Faces: ", "Faces: ", "Caras: ") + facesBefore + " → " + facesAfter + "\n"
             + edInfo.Text.Split('\n').Last();
     }
 
@@ -286,34 +286,34 @@ internal static partial class Gui
     {
         var log = new System.Text.StringBuilder();
         var sw = System.Diagnostics.Stopwatch.StartNew();
-        Action<string> st = delegate(string s) { log.AppendLine(sw.ElapsedMilliseconds + " ms  " + s); sw.Restart(); };
+        Action<string> logStep = delegate(string s) { log.AppendLine(sw.ElapsedMilliseconds + " ms  " + s); sw.Restart(); };
         // Tab index 3 is taken to be the map tab. A snapshot is rendered and thrown away so the
         // view has been drawn before picking.
         edTabs.SelectedIndex = 3; Application.DoEvents(); edView.Snapshot().Dispose();
-        int cx = edView.ClientSize.Width, cz = edView.ClientSize.Height;
-        var hit = EdPickPoint(new Point(cx / 2, cz * 2 / 3));
-        st("pick " + (hit == null ? "none" : string.Join(",", hit.Select(x => x.ToString("0.00")).ToArray())));
+        int cx = edView.ClientSize.Width, cy = edView.ClientSize.Height;
+        var hit = EdPickPoint(new Point(cx / 2, cy * 2 / 3));
+        logStep("pick " + (hit == null ? "none" : string.Join(",", hit.Select(x => x.ToString("0.00")).ToArray())));
         edSculpt = true; edSculptMode = 'U'; edSculptRadius = 8; edSculptStrength = 1.5;
-        EdSculptDrag(new Point(cx / 3, cz * 2 / 3), true);
-        for (int i = 0; i <= 10; i++) EdSculptDrag(new Point(cx / 3 + i * cx / 30, cz * 2 / 3), false);
-        int made = edStroke == null ? 0 : edStroke.Count;
-        EdSculptEnd(); st("sculpt stroke: " + made + " pieces, undo " + edUndoStack.Count);
+        EdSculptDrag(new Point(cx / 3, cy * 2 / 3), true);
+        for (int i = 0; i <= 10; i++) EdSculptDrag(new Point(cx / 3 + i * cx / 30, cy * 2 / 3), false);
+        int strokePieces = edStroke == null ? 0 : edStroke.Count;
+        EdSculptEnd(); logStep("sculpt stroke: " + strokePieces + " pieces, undo " + edUndoStack.Count);
         edSculpt = false;
         EdSetMode('P'); edPieces.Clear();
         // Picks the first drawn piece with more than 100 vertices.
         int a = edModel.Buffers.FindIndex(b => b.Drawn && b.Count > 100);
         edActive = a; edParts.SelectedIndex = a;
         EdSelectNearby(20);
-        st("nearby: " + edPieces.Count + " pieces");
+        logStep("nearby: " + edPieces.Count + " pieces");
         EdTransform(p => new double[] { p[0], p[1] + 3, p[2] });
-        st("multi move up 3");
+        logStep("multi move up 3");
         EdSetMode('V'); EdSelectPiece();
         var bf = EdBuf();
-        int before = edModel.FaceCount(bf); EdDecimate(1f); st("reduce piece " + edActive + ": " + before + " -> " + edModel.FaceCount(bf) + " faces");
-        int n0 = EdBuf().Count; EdCreatePrimitive("box", 4); st("box: vertices " + n0 + " -> " + EdBuf().Count);
-        EdUndo(); st("undo box: vertices " + EdBuf().Count);
+        int before = edModel.FaceCount(bf); EdDecimate(1f); logStep("reduce piece " + edActive + ": " + before + " -> " + edModel.FaceCount(bf) + " faces");
+        int n0 = EdBuf().Count; EdCreatePrimitive("box", 4); logStep("box: vertices " + n0 + " -> " + EdBuf().Count);
+        EdUndo(); logStep("undo box: vertices " + EdBuf().Count);
         long mb = System.Diagnostics.Process.GetCurrentProcess().WorkingSet64 >> 20;
-        st("memory " + mb + " MB, undo steps " + edUndoStack.Count);
+        logStep("memory " + mb + " MB, undo steps " + edUndoStack.Count);
         // Failing to write the log is silently ignored.
         try { File.WriteAllText(Path.Combine(Path.GetDirectoryName(TestShot), "nt-maptest.txt"), log.ToString()); } catch { }
         EdSetMode('P');

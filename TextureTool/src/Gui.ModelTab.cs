@@ -23,10 +23,10 @@ static partial class Gui
             modelSearch.Text = rp[0];
             if (modelList.Items.Count > 0) modelList.SelectedIndex = 0;
             Application.DoEvents();
-            System.IO.Directory.CreateDirectory(rp[1]);
+            Directory.CreateDirectory(rp[1]);
             // Every player model is mapped to the searched text, as "a=x,b=x,…".
-            var rm = string.Join(",", kPlayerModels.Select(m => m + "=" + rp[0]));
-            Program.Swap(Program.OpenCpks(mediaBox.Text), rm, rp[1], "CHARA");
+            var map = string.Join(",", kPlayerModels.Select(m => m + "=" + rp[0]));
+            Program.Swap(Program.OpenCpks(mediaBox.Text), map, rp[1], "CHARA");
             Application.DoEvents();
         }
         modelSearch.Text = TestModel;
@@ -113,7 +113,7 @@ static partial class Gui
                 if (best != null) { best.Save(TestShot + "-max.png"); best.Dispose(); }
                 // NT_ANIMSTRESS writes to the same .txt below, so when both variables are set, the
                 // stress log replaces this one.
-                System.IO.File.WriteAllText(TestShot + ".txt", n + " capturas, maior " + peak + "\r\n" + log);
+                File.WriteAllText(TestShot + ".txt", n + " capturas, maior " + peak + "\r\n" + log);
             }
             int stress;
             if (int.TryParse(Environment.GetEnvironmentVariable("NT_ANIMSTRESS") ?? "", out stress)
@@ -322,7 +322,7 @@ static partial class Gui
         foreach (var name in wanted)
         {
             string key = "lib/" + name;
-            System.Tuple<long, MdlFile.Img> hit;
+            Tuple<long, MdlFile.Img> hit;
             // Shared entries are cached with stamp 0. A cached null marks a texture already known
             // to be missing, and it is not looked up again.
             if (imgCache.TryGetValue(key, out hit)) { if (hit.Item2 != null) curLib[name] = hit.Item2; continue; }
@@ -339,7 +339,7 @@ static partial class Gui
                 }
                 catch { }
             }
-            imgCache[key] = System.Tuple.Create(0L, img);   // absent too, so a missing texture is not searched again
+            imgCache[key] = Tuple.Create(0L, img);   // absent too, so a missing texture is not searched again
             if (img != null) curLib[name] = img;
         }
     }
@@ -355,7 +355,7 @@ static partial class Gui
         // is used. A cached entry is reused only while the stamp matches, so adding, removing or
         // saving the PNG reloads it.
         try { if (File.Exists(file)) stamp = File.GetLastWriteTimeUtc(file).Ticks; } catch { }
-        System.Tuple<long, MdlFile.Img> hit;
+        Tuple<long, MdlFile.Img> hit;
         if (imgCache.TryGetValue(ck, out hit) && hit.Item1 == stamp) return hit.Item2;
         MdlFile.Img img = null;
         try
@@ -370,7 +370,7 @@ static partial class Gui
         }
         catch { }
         // A failed decode is cached as null too, until the stamp changes.
-        imgCache[ck] = System.Tuple.Create(stamp, img);
+        imgCache[ck] = Tuple.Create(stamp, img);
         return img;
     }
 

@@ -122,7 +122,7 @@ static partial class Gui {
     static readonly string kDefaultSkip = "broken|damage|serious|angry|sad|surprise|lod[1-9]|sword|weapon|blade|katana";
     static Dictionary<string, MdlFile.Img> impTexCache = new Dictionary<string, MdlFile.Img>(StringComparer.OrdinalIgnoreCase);
     static int impLastMode = -1;
-    static List<Gui.PackInfo> allModels = new List<Gui.PackInfo>();
+    static List<PackInfo> allModels = new List<PackInfo>();
 
     static readonly string[] kPlayerModels = new string[] { "NIER030", "NIER031", "NIER040" };
     static readonly string[][] kKindDirs = new string[][] {

@@ -70,8 +70,8 @@ static Panel aePanel;
     static Dictionary<int, float[]> edStrokeBox;
     static float edFlatY;
     /// <summary>
-    /// This is created at type load, unlike the other collections here, so it is never null even
-    /// before any model is opened.
+    /// This is created at type load, unlike the other collections here, so it is not null before
+    /// any model is opened. Opening a model sets it to null until its images are reloaded.
     /// </summary>
     static Dictionary<string, MdlFile.Img> edImgCache = new Dictionary<string, MdlFile.Img>();
     static bool edVisPending, edLoading;
@@ -85,7 +85,7 @@ static Panel aePanel;
     static NumericUpDown impSpread, impLegs, impArms;
     static ComboBox impMoveOf;
     static float impCrotch, impCx;
-    static bool impHaveCrotch, impFollowSetting;
+    static bool impHaveCrotch, impOptionSetting;
     static DataGridView impTex;
     static PictureBox impPreview, impAtlas;
     static Button impPick, impBuild, impInstall, impOpen;
@@ -93,7 +93,7 @@ static Panel aePanel;
     static string impOut;
     static GlView impView;
     static CheckBox impFatherBody, impFatherSkel;
-    static NumericUpDown[] impXform = new NumericUpDown[14];
+    static NumericUpDown[] impXform;
     static bool impXformSetting;
     static Outfit.Alignment impAlign;
     static float[] impFatherTris, impFatherLines;
