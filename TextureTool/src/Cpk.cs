@@ -101,13 +101,13 @@ public class Cpk
 			string name = str(Be.U32(t, p + 1));
 			p += 5;
 			ulong num = 0;
-			string val2 = null;
+			string strVal = null;
 			if ((type & 0xF0) == 0x30) { // STORAGE_CONSTANT: valor no schema
 				Tuple<ulong, string, int> v = val(type, p);
-				num = v.Item1; val2 = v.Item2;
+				num = v.Item1; strVal = v.Item2;
 				p += v.Item3;
 			}
-			schema.Add(Tuple.Create(type, name, num, val2));
+			schema.Add(Tuple.Create(type, name, num, strVal));
 		}
 		for (uint r = 0; r < nRows; r++) {
 			int q = row0Off + (int)r * rowLen;
@@ -207,7 +207,7 @@ public class Cpk
 		int inPos = src.Length - 0x100 - 1;
 		int outEnd = 0x100 + uncSize - 1;
 		int pool = 0, left = 0;
-		Func<int, int> rb = n => {
+		Func<int, int> readBits = n => {
 			int v = 0;
 			for (int done = 0; done < n; ) {
 				if (left == 0) {
@@ -225,33 +225,33 @@ public class Cpk
 			return v;
 		};
 		int outPos = 0;
-		int[] tbls = new int[]{2, 3, 5, 8};
+		int[] lenBits = new int[]{2, 3, 5, 8};
 		while (outPos < uncSize) {
-			if (rb(1) != 0) {
-				int run = rb(13) + 3;
-				int run2 = 3, v = 0;
-				bool clen = false;
-				for (int i = 0; i < 4 && !clen; i++) {
-					v = rb(tbls[i]);
-					run2 += v;
-					if (v != (1 << tbls[i]) - 1) {
-						clen = true;
+			if (readBits(1) != 0) {
+				int backDist = readBits(13) + 3;
+				int len = 3, v = 0;
+				bool lenDone = false;
+				for (int i = 0; i < 4 && !lenDone; i++) {
+					v = readBits(lenBits[i]);
+					len += v;
+					if (v != (1 << lenBits[i]) - 1) {
+						lenDone = true;
 					}
 				}
-				if (!clen) {
+				if (!lenDone) {
 					do {
-						v = rb(8);
-						run2 += v;
+						v = readBits(8);
+						len += v;
 					} while (v == 255);
 				}
-				if (run > outPos) {
+				if (backDist > outPos) {
 					throw new Exception("CRILAYLA invalido");
 				}
-				for (int v2 = 0; v2 < run2 && outPos < uncSize; outPos++, v2++) {
-					result[outEnd - outPos] = result[outEnd - outPos + run];
+				for (int v2 = 0; v2 < len && outPos < uncSize; outPos++, v2++) {
+					result[outEnd - outPos] = result[outEnd - outPos + backDist];
 				}
 			} else {
-				result[outEnd - (outPos++)] = (byte)rb(8);
+				result[outEnd - (outPos++)] = (byte)readBits(8);
 			}
 		}
 		return result;

@@ -71,69 +71,69 @@ public class EditModel {
             // no HEAP o cabecalho do VXST traz os offsets da lista de indice (+24), do
             // layout dos vertices (+28) e do buffer de vertices (+44)
             int b = heap.HeaderBase + (int)vx[i].Off;
-            uint vo = U(m.Mdv, b + 24), io = U(m.Mdv, b + 28), va = U(m.Mdv, b + 44);
-            HeapRec ii, vb, vv;
+            uint ixOff = U(m.Mdv, b + 24), arOff = U(m.Mdv, b + 28), vxOff = U(m.Mdv, b + 44);
+            HeapRec ixRec, vb, vxar;
             // A VXST whose offsets do not lead to an IXBF and a VXBF is skipped entirely, so its
             // part is neither edited nor rewritten.
-            if (!byOff.TryGetValue(vo, out ii) || ii.Tag != "IXBF") continue;
-            if (!byOff.TryGetValue(va, out vb) || vb.Tag != "VXBF") continue;
-            byOff.TryGetValue(io, out vv);
+            if (!byOff.TryGetValue(ixOff, out ixRec) || ixRec.Tag != "IXBF") continue;
+            if (!byOff.TryGetValue(vxOff, out vb) || vb.Tag != "VXBF") continue;
+            byOff.TryGetValue(arOff, out vxar);
             VBuf buf;
             // Buffers are keyed by their data start in the .MDP, so several VXST headers pointing
             // at the same vertex data share one VBuf. Hdrs keeps every header so all of them are
             // moved on save.
             if (!bufs.TryGetValue(vb.C, out buf)) {
-                buf = new VBuf { Hdr = (int)va, C = (int)vb.C };
+                buf = new VBuf { Hdr = (int)vxOff, C = (int)vb.C };
                 bufs[vb.C] = buf;
             }
-            if (!buf.Hdrs.Contains((int)va)) buf.Hdrs.Add((int)va);
+            if (!buf.Hdrs.Contains((int)vxOff)) buf.Hdrs.Add((int)vxOff);
             IBuf ibuf;
-            if (!idxs.TryGetValue(ii.C, out ibuf)) {
-                ibuf = new IBuf { Hdr = (int)vo, C = (int)ii.C, V = buf };
+            if (!idxs.TryGetValue(ixRec.C, out ibuf)) {
+                ibuf = new IBuf { Hdr = (int)ixOff, C = (int)ixRec.C, V = buf };
                 // indices: faixas; 65535 reinicia o contador e a ordem dos vertices alterna
-                int n = (int)ii.D / 2;
-                int p = (int)ii.C;
+                int n = (int)ixRec.D / 2;
+                int p = (int)ixRec.C;
                 var idx = new int[n];
                 for (int k = 0; k < n; k++) idx[k] = Be.U16(m.Pix, p + k * 2);
-                int a = -1, c2 = -1, cnt = 0;
+                int p0 = -1, p1 = -1, run = 0;
                 foreach (int id in idx) {
                     // After a restart the next two indices only refill the window.
-                    if (id == 65535) { cnt = 0; continue; }
-                    if (cnt >= 2 && a != c2 && c2 != id && a != id) {
-                        if ((cnt & 1) == 0) { ibuf.Tris.Add(a); ibuf.Tris.Add(c2); ibuf.Tris.Add(id); }
-                        else { ibuf.Tris.Add(c2); ibuf.Tris.Add(a); ibuf.Tris.Add(id); }
+                    if (id == 65535) { run = 0; continue; }
+                    if (run >= 2 && p0 != p1 && p1 != id && p0 != id) {
+                        if ((run & 1) == 0) { ibuf.Tris.Add(p0); ibuf.Tris.Add(p1); ibuf.Tris.Add(id); }
+                        else { ibuf.Tris.Add(p1); ibuf.Tris.Add(p0); ibuf.Tris.Add(id); }
                     }
-                    a = c2; c2 = id; cnt++;
+                    p0 = p1; p1 = id; run++;
                 }
                 // Orig and OrigBytes let Build write an untouched list back byte for byte, keeping
                 // the original strip layout and any repeated indices.
                 ibuf.Orig = new List<int>(ibuf.Tris);
                 ibuf.OrigBytes = new byte[n * 2];
                 Array.Copy(m.Pix, p, ibuf.OrigBytes, 0, ibuf.OrigBytes.Length);
-                idxs[ii.C] = ibuf; buf.Users.Add(ibuf);
+                idxs[ixRec.C] = ibuf; buf.Users.Add(ibuf);
             }
             // quantidade de indices guardada no cabecalho: sera ajustada ao salvar se os indices mudarem
             ibuf.Streams.Add(b);
-            if (!ibuf.Hdrs.Contains((int)vo)) ibuf.Hdrs.Add((int)vo);
-            if (vv != null && buf.UvOffset < 0) {
-                var l = m.md.Layout(heap, vv);
+            if (!ibuf.Hdrs.Contains((int)ixOff)) ibuf.Hdrs.Add((int)ixOff);
+            if (vxar != null && buf.UvOffset < 0) {
+                var l = m.md.Layout(heap, vxar);
                 // The first header of the buffer that has a layout decides the UV: usage 5, index
                 // 0, format 31 or 32.
                 var uv = l.FirstOrDefault(a => a.Usage == 5 && a.Index == 0 && (a.Format == 31 || a.Format == 32));
                 if (uv != null) buf.UvOffset = uv.Offset;
             }
-            if (vv != null && buf.Layout == null) {
-                buf.Layout = m.md.Layout(heap, vv);
+            if (vxar != null && buf.Layout == null) {
+                buf.Layout = m.md.Layout(heap, vxar);
                 buf.Sig = string.Join(";", buf.Layout.Select(a => a.Usage + "." + a.Index + "@" + a.Offset + "f" + a.Format));
             }
             // material da parte: pelo indice do IXBF na lista de partes
-            int vi = ix.IndexOf(ii);
+            int vi = ix.IndexOf(ixRec);
             if (buf.Mat < 0 && vi >= 0 && vi < pinfo.Count) buf.Mat = pinfo[vi].Item1;
             // When the part info's second value is nonzero, this header does not mark the buffer
             // as drawn and gives it no texture. Another header of the same buffer can still do
             // both.
-            bool sk = vi >= 0 && vi < pinfo.Count && pinfo[vi].Item2 != 0;
-            if (!sk) {
+            bool laterVariation = vi >= 0 && vi < pinfo.Count && pinfo[vi].Item2 != 0;
+            if (!laterVariation) {
                 buf.Drawn = true;
                 if (buf.Tex == null && vi >= 0 && vi < pinfo.Count && pinfo[vi].Item1 >= 0 && pinfo[vi].Item1 < mtex.Count && mtex[pinfo[vi].Item1].Count > 0)
                     buf.Tex = MdlFile.ColorTexture(mtex[pinfo[vi].Item1]);
@@ -141,10 +141,9 @@ public class EditModel {
         }
         // stride: maior tamanho de bloco de vertices dividido pela quantidade de vertices usada nos indices
         foreach (VBuf buf in bufs.Values) {
-            var l = buf.Hdrs;
             // Hdrs values are always keys of byOff, because a VBuf is created only after the VXBF
             // lookup succeeded.
-            int layStride = l.Max(a => (int)byOff[(uint)a].D);
+            int maxBytes = buf.Hdrs.Max(a => (int)byOff[(uint)a].D);
             int maxi = 0;
             foreach (IBuf ib in buf.Users) foreach (int t in ib.Tris) if (t > maxi) maxi = t;
             // Stride is the largest block size divided by (highest index + 1), at least 12 bytes
@@ -152,7 +151,7 @@ public class EditModel {
             // gives stride 32. Vertices past the highest index are not kept, and a buffer with no
             // triangles gets count 1.
             int count = maxi + 1;
-            buf.Stride = Math.Max(12, layStride / Math.Max(1, count));
+            buf.Stride = Math.Max(12, maxBytes / Math.Max(1, count));
             buf.Data = new byte[count * buf.Stride];
             // The copy is clipped at the end of Pix, and any remainder stays zero.
             Array.Copy(m.Pix, buf.C, buf.Data, 0, Math.Min(buf.Data.Length, m.Pix.Length - buf.C));
@@ -430,7 +429,7 @@ public class EditModel {
         if (uv != null) SetUv(b, n, uv[0], uv[1]);
         return n;
     }
-    void Grow(VBuf b, int extra) {
+    void GrowData(VBuf b, int extra) {
         var d = new byte[(b.Count + extra) * b.Stride];
         Array.Copy(b.Data, d, b.Data.Length);
         b.Data = d;
@@ -818,7 +817,7 @@ public class EditModel {
         // Only the original vertices are searched, so new vertices never copy one another. The
         // cost is new × old distance checks.
         for (int i = 0; i < baseN; i++) { float[] q = Pos(b, i); old[i*3]=q[0]; old[i*3+1]=q[1]; old[i*3+2]=q[2]; }
-        Grow(b, nv);
+        GrowData(b, nv);
         var added = new List<int>(nv);
         for (int k = 0; k < nv; k++) {
             float bx = pos[k*3], by = pos[k*3+1], bz = pos[k*3+2];
@@ -855,7 +854,7 @@ public class EditModel {
         // The search covers every usable vertex of every source part.
         if (probe.Count == 0) throw new Exception("sem vertices de origem");
         int baseN = b.Count, nv = pos.Length / 3;
-        Grow(b, nv);
+        GrowData(b, nv);
         var added = new List<int>(nv);
         for (int k = 0; k < nv; k++) {
             float bx = pos[k*3], by = pos[k*3+1], bz = pos[k*3+2];
@@ -880,9 +879,9 @@ public class EditModel {
 
     // grava pesos (4 x u8, somando 255) e indices de osso (4 x u8, joints 1-based gravados a partir de 0)
     public void SetBones(VBuf b, int v, int[] joints, float[] w) {
-        MdlFile.VAttr ja = b.Layout == null ? null : b.Layout.FirstOrDefault(a => a.Usage == 1);
-        MdlFile.VAttr ii = b.Layout == null ? null : b.Layout.FirstOrDefault(a => a.Usage == 2);
-        if (ja == null || ii == null) return;
+        MdlFile.VAttr weightAttr = b.Layout == null ? null : b.Layout.FirstOrDefault(a => a.Usage == 1);
+        MdlFile.VAttr jointAttr = b.Layout == null ? null : b.Layout.FirstOrDefault(a => a.Usage == 2);
+        if (weightAttr == null || jointAttr == null) return;
         // Only the first four joints count, and w needs at least as many entries.
         float sum = 0; for (int i = 0; i < joints.Length && i < 4; i++) sum += w[i];
         var bytes = new int[4]; int total = 0, big = 0;
@@ -897,9 +896,9 @@ public class EditModel {
         bytes[big] += 255 - total;   // o que arredondou de menos/a mais vai no slot mais pesado
         int o = v * b.Stride;
         for (int i = 0; i < 4; i++) {
-            b.Data[o + ja.Offset + i] = (byte)bytes[i];
+            b.Data[o + weightAttr.Offset + i] = (byte)bytes[i];
             // Slots with a zero weight write joint 0.
-            b.Data[o + ii.Offset + i] = (byte)(i < joints.Length && bytes[i] > 0 ? joints[i] - 1 : 0);
+            b.Data[o + jointAttr.Offset + i] = (byte)(i < joints.Length && bytes[i] > 0 ? joints[i] - 1 : 0);
         }
     }
 
@@ -989,8 +988,8 @@ public class EditModel {
         var one = snap as Tuple<int, byte[], List<List<int>>>;
         // Index lists are counted at 4 bytes per entry.
         if (one != null) return one.Item2.Length + one.Item3.Sum(l => l.Count * 4L);
-        var old = snap as List<Tuple<byte[], List<List<int>>>>;
-        if (old != null) return old.Sum(t => t.Item1.Length + t.Item2.Sum(l => l.Count * 4L));
+        var all = snap as List<Tuple<byte[], List<List<int>>>>;
+        if (all != null) return all.Sum(t => t.Item1.Length + t.Item2.Sum(l => l.Count * 4L));
         return 0;
     }
     // parte de um rascunho de parte unica; -1 nos demais
@@ -1114,7 +1113,7 @@ public class EditModel {
                 GrowBounds(mdv, heap.HeaderBase + (int)Be.U32(mdv, s + 4), ib.V);
             }
         }
-        if (limit > 0 && mdp.Length > limit) mdp = Program.FitMdpPublic(mdv, mdp, limit, log);
+        if (limit > 0 && mdp.Length > limit) mdp = Program.FitMdp(mdv, mdp, limit, log);
         return Tuple.Create(mdv, mdp);
     }
 

@@ -47,9 +47,9 @@ public class GlView : Control
 
     public int Triangles { get { return parts.Sum(p => p == null || p.F == null ? 0 : p.F.Length / 3); } }
 
-    // norm (the callers' numbering of the parts) is always 0..n-1 and needs nothing here.
+    // bufs (the callers' numbering of the parts) is always 0..n-1 and needs nothing here.
     public void SetScene(List<MdlFile.MeshPart> parts, Dictionary<string, MdlFile.Img> imgs, bool keepCamera,
-        List<int> norm = null, bool keepState = false)
+        List<int> bufs = null, bool keepState = false)
     {
         if (!keepState || parts.Count != this.parts.Count) hidden = new bool[parts.Count];
         this.parts = new List<MdlFile.MeshPart>(parts);

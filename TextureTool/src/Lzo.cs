@@ -10,7 +10,7 @@ public static class Lzo
 
     public static byte[] Decompress1X(byte[] src, int pos, out int endPos, int expected = 0)
     {
-        var o = new System.Collections.Generic.List<byte>(expected > 0 ? expected : 64 * 1024);
+        var o = new List<byte>(expected > 0 ? expected : 64 * 1024);
         int ip = pos;
         int state = 0;
         int t = src[ip];
@@ -102,17 +102,16 @@ public static class Lzo
             int rec = (int)recL;
             int dst = (int)Be.U32(d, rec);
             int expBytes = (int)Be.U32(d, rec + 4);
-            int crc = (int)Be.U32(d, rec + 8);
+            int packedLen = (int)Be.U32(d, rec + 8);
             if (expBytes <= 0 || dst < 0 || (long)dst + expBytes > outSize) continue;
-            if (crc >= expBytes)
+            if (packedLen >= expBytes)
             {
                 // el tamaño del stream no es menor que el crudo: se intenta
                 // descomprimir y, si no da exactamente expBytes, se copia
                 // tal cual
                 try
                 {
-                    int ee;
-                    var raw = Decompress1X(d, rec + 12, out ee, expBytes);
+                    var raw = Decompress1X(d, rec + 12, out _, expBytes);
                     if (raw.Length == expBytes)
                     {
                         Array.Copy(raw, 0, o, dst, expBytes);
@@ -264,7 +263,7 @@ public static class Lzo
         int stride = (int)Be.U32(like, 8);
         var blocks = new List<byte[]>();
         var offsets = new List<int>();
-        var tops = new List<int>();
+        var rawLens = new List<int>();
         int o = 0;
         while (o < data.Length)
         {
@@ -280,7 +279,7 @@ public static class Lzo
             }
             blocks.Add(c);
             offsets.Add(o);
-            tops.Add(rawLen);   // bytes crudos que abarca el bloque
+            rawLens.Add(rawLen);   // bytes crudos que abarca el bloque
             if (Environment.GetEnvironmentVariable("NT_LZODBG") != null)
                 Console.WriteLine("  bloco " + blocks.Count + " @" + o.ToString("X") + " " + rawLen.ToString("X") + " -> " + c.Length.ToString("X"));
             o += rawLen;
@@ -289,14 +288,14 @@ public static class Lzo
         Array.Copy(like, 0, outc, 0, 32);   // cabecera del contenedor original
         Be.Put32(outc, 12, (uint)blocks.Count);
         Be.Put32(outc, 16, (uint)data.Length);
-        int maxTop = 0;
-        foreach (int t in tops) maxTop = Math.Max(maxTop, t);
-        Be.Put32(outc, 20, (uint)maxTop);   // el bloque mas grande
+        int maxRawLen = 0;
+        foreach (int t in rawLens) maxRawLen = Math.Max(maxRawLen, t);
+        Be.Put32(outc, 20, (uint)maxRawLen);   // el bloque mas grande
         for (int n = 0; n < blocks.Count; n++)
         {
             int rec = n == 0 ? 32 : n * stride;
             Be.Put32(outc, rec, (uint)offsets[n]);
-            Be.Put32(outc, rec + 4, (uint)tops[n]);
+            Be.Put32(outc, rec + 4, (uint)rawLens[n]);
             Be.Put32(outc, rec + 8, (uint)blocks[n].Length);
             blocks[n].CopyTo(outc, rec + 12);
         }

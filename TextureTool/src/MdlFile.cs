@@ -134,10 +134,10 @@ public class MdlFile
         int pi = 0;
         foreach (Heap h in Heaps)
         {
-            List<HeapRec> idx = h.Recs.Where(r => r.Tag == "IXBF").ToList(), vtx = h.Recs.Where(r => r.Tag == "VXBF").ToList(), var = h.Recs.Where(r => r.Tag == "VXAR").ToList();
-            // vari is the global index of this heap's first part across all heaps, which is how
+            List<HeapRec> idx = h.Recs.Where(r => r.Tag == "IXBF").ToList(), vtx = h.Recs.Where(r => r.Tag == "VXBF").ToList(), vxar = h.Recs.Where(r => r.Tag == "VXAR").ToList();
+            // partBase is the global index of this heap's first part across all heaps, which is how
             // PartInfo numbers parts.
-            int vari = pi;
+            int partBase = pi;
             // Advanced before the loop, so parts skipped below still use up their global index.
             pi += Math.Min(idx.Count, vtx.Count);
             for (int pn = 0; pn < idx.Count && pn < vtx.Count; pn++)
@@ -158,17 +158,17 @@ public class MdlFile
                 // components.
                 if (!Fits(Pix.Length, off, bytes) || stride < 12) continue;
                 VAttr uv = null;
-                if (pn < var.Count)
-                    uv = Layout(h, var[pn]).FirstOrDefault(a => a.Usage == 5 && a.Index == 0 && (a.Format == 31 || a.Format == 32));
+                if (pn < vxar.Count)
+                    uv = Layout(h, vxar[pn]).FirstOrDefault(a => a.Usage == 5 && a.Index == 0 && (a.Format == 31 || a.Format == 32));
                 // Half2 texture coordinates read 4 bytes at Offset, and those must fall inside one
                 // vertex.
                 if (uv != null && (uv.Offset < 0 || uv.Offset + 4 > stride)) uv = null;
                 string tex = null;
-                if (vari + pn < pmat.Count && pmat[vari + pn] >= 0 && pmat[vari + pn] < mats.Count && mats[pmat[vari + pn]].Count > 0)
-                    tex = mats[pmat[vari + pn]][0];
+                if (partBase + pn < pmat.Count && pmat[partBase + pn] >= 0 && pmat[partBase + pn] < mats.Count && mats[pmat[partBase + pn]].Count > 0)
+                    tex = mats[pmat[partBase + pn]][0];
                 var fo = new StringBuilder();
                 var inv = CultureInfo.InvariantCulture;
-                fo.AppendLine("# " + Name + " part " + pn + " (" + nv + " vertices, stride " + stride + ", material " + (vari + pn < pmat.Count ? pmat[vari + pn] : -1) + ", texture " + tex + ", layout " + (pn < var.Count ? string.Join(";", Layout(h, var[pn]).Select(a => a.Usage + "." + a.Index + "@" + a.Offset + "f" + a.Format)) : "none") + ")");
+                fo.AppendLine("# " + Name + " part " + pn + " (" + nv + " vertices, stride " + stride + ", material " + (partBase + pn < pmat.Count ? pmat[partBase + pn] : -1) + ", texture " + tex + ", layout " + (pn < vxar.Count ? string.Join(";", Layout(h, vxar[pn]).Select(a => a.Usage + "." + a.Index + "@" + a.Offset + "f" + a.Format)) : "none") + ")");
                 if (tex != null)
                 {
                     // Every textured part points at the same shared .mtl file.
@@ -217,7 +217,7 @@ public class MdlFile
                 // Flushes the final run, since the buffer need not end with a restart marker.
                 flush();
                 // Named by the global part number, so parts of different heaps get their own files.
-                files.Add(new KeyValuePair<string, string>(Name + "_" + (vari + pn) + ".obj", fo.ToString()));
+                files.Add(new KeyValuePair<string, string>(Name + "_" + (partBase + pn) + ".obj", fo.ToString()));
             }
         }
         // The .mtl is emitted only when at least one part had a texture.
@@ -233,20 +233,20 @@ public class MdlFile
         foreach (Heap h in Heaps)
         {
             List<HeapRec> idx = h.Recs.Where(r => r.Tag == "IXBF").ToList(), vtx = h.Recs.Where(r => r.Tag == "VXBF").ToList();
-            int vari = pi;
+            int partBase = pi;
             pi += Math.Min(idx.Count, vtx.Count);
             for (int n = 0; n < idx.Count && n < vtx.Count; n++)
             {
                 // Uses the same vertex count and stride derivation as ExportObj. The tuple's part
                 // number is global across heaps, as in ExportObj's file names.
-                int i = (int)idx[n].D / 2, ioff = (int)idx[n].C;
-                if (i <= 0 || !Fits(Pix.Length, ioff, i * 2L)) continue;
+                int count = (int)idx[n].D / 2, ioff = (int)idx[n].C;
+                if (count <= 0 || !Fits(Pix.Length, ioff, count * 2L)) continue;
                 int nv = 0;
-                for (int k = 0; k < i; k++) { int t = Be.U16(Pix, ioff + k * 2); if (t != 65535 && t > nv) nv = t; }
+                for (int k = 0; k < count; k++) { int t = Be.U16(Pix, ioff + k * 2); if (t != 65535 && t > nv) nv = t; }
                 nv++;
                 int stride = (int)vtx[n].D / nv, off = (int)vtx[n].C;
                 if (!Fits(Pix.Length, off, (int)vtx[n].D) || stride < 12) continue;
-                parts.Add(Tuple.Create(vari + n, off, nv, stride));
+                parts.Add(Tuple.Create(partBase + n, off, nv, stride));
             }
         }
         return parts;
@@ -263,20 +263,20 @@ public class MdlFile
         int pi = 0;
         foreach (Heap h in Heaps)
         {
-            List<HeapRec> idx = h.Recs.Where(r => r.Tag == "IXBF").ToList(), vtx = h.Recs.Where(r => r.Tag == "VXBF").ToList(), var = h.Recs.Where(r => r.Tag == "VXAR").ToList();
-            int vari = pi;
+            List<HeapRec> idx = h.Recs.Where(r => r.Tag == "IXBF").ToList(), vtx = h.Recs.Where(r => r.Tag == "VXBF").ToList(), vxar = h.Recs.Where(r => r.Tag == "VXAR").ToList();
+            int partBase = pi;
             pi += Math.Min(idx.Count, vtx.Count);
             for (int pn = 0; pn < idx.Count && pn < vtx.Count; pn++)
             {
-                int k = vari + pn;
+                int k = partBase + pn;
                 // Item2 is the VARI index, so only parts of the first variation are kept.
                 if (k < info.Count && info[k].Item2 != 0) continue;
                 string tex = null;
                 if (k < info.Count && info[k].Item1 >= 0 && info[k].Item1 < mats.Count && mats[info[k].Item1].Count > 0)
                     tex = ColorTexture(mats[info[k].Item1]);
                 // Parts with no colour texture or no VXAR layout are left out of the preview.
-                if (tex == null || pn >= var.Count) continue;
-                var attrs = Layout(h, var[pn]);
+                if (tex == null || pn >= vxar.Count) continue;
+                var attrs = Layout(h, vxar[pn]);
                 VAttr uv = attrs.FirstOrDefault(a => a.Usage == 5 && a.Index == 0 && (a.Format == 31 || a.Format == 32));
                 if (uv == null) continue;
                 // Bone weights and bone indices are read as 4 bytes each, which is why they are
@@ -386,10 +386,10 @@ public class MdlFile
     // texture with mip selection (UVs are repeat-wrapped).
     public static byte[] Render(List<MeshPart> parts, Dictionary<string, Img> tex, int W, int H, double yaw, double pitch, double zoom, double panX = 0, double panY = 0)
     {
-        byte[] rgb = new byte[W * H * 4];
+        byte[] rgba = new byte[W * H * 4];
         // Opaque dark grey background.
-        for (int i = 0; i < rgb.Length; i += 4) { rgb[i] = 30; rgb[i + 1] = 30; rgb[i + 2] = 34; rgb[i + 3] = 255; }
-        if (parts.Count == 0) return rgb;
+        for (int i = 0; i < rgba.Length; i += 4) { rgba[i] = 30; rgba[i + 1] = 30; rgba[i + 2] = 34; rgba[i + 3] = 255; }
+        if (parts.Count == 0) return rgba;
         double[] ctr = new double[3]; double dia;
         Extent(parts, ctr, out dia);
         double cx = ctr[0], cy = ctr[1], cz = ctr[2];
@@ -449,22 +449,22 @@ public class MdlFile
                 // The light does not depend on winding.
                 if (nl >= 1e-9f) shade = 0.3f + 0.7f * Math.Abs(nz) / nl;
                 float z0 = sz[a], z1 = sz[b], z2 = sz[c];
-                for (int py = ry0; py <= ry1; py++)
+                for (int y = ry0; y <= ry1; y++)
                 {
                     // Barycentrics at the left edge of the row. Dividing by the signed area makes
                     // the inside test work for either winding.
-                    float w0 = ((by - cy2) * (rx0 - cx2) + (cx2 - bx) * (py - cy2)) / area;
-                    float w1 = ((cy2 - ay) * (rx0 - cx2) + (ax - cx2) * (py - cy2)) / area;
-                    for (int pxx = rx0; pxx <= rx1; pxx++, w0 += it, w1 += jt)
+                    float w0 = ((by - cy2) * (rx0 - cx2) + (cx2 - bx) * (y - cy2)) / area;
+                    float w1 = ((cy2 - ay) * (rx0 - cx2) + (ax - cx2) * (y - cy2)) / area;
+                    for (int x = rx0; x <= rx1; x++, w0 += it, w1 += jt)
                     {
                         float w2 = 1 - w0 - w1;
                         if (w0 < 0 || w1 < 0 || w2 < 0) continue;
                         float z = w0 * z0 + w1 * z1 + w2 * z2;
-                        int idx = py * W + pxx;
+                        int idx = y * W + x;
                         // Larger z is nearer, which is why depth starts at -1e9. An equal depth
                         // overwrites.
                         if (z < depth[idx]) continue;
-                        byte r3 = (byte)(170 * shade), g3 = (byte)(170 * shade), b3 = (byte)(180 * shade);
+                        byte r = (byte)(170 * shade), g = (byte)(170 * shade), bl = (byte)(180 * shade);
                         // Texels replace the shaded grey outright, so textured pixels are not
                         // shaded.
                         if (src != null)
@@ -472,22 +472,22 @@ public class MdlFile
                             double u = w0 * u0 + w1 * u1 + w2 * u2, v = w0 * v0 + w1 * v1 + w2 * v2;
                             // Repeat wrapping keeps only the fraction of u and v. For example,
                             // 1.25 becomes 0.25 and -0.25 becomes 0.75.
-                            int px = (int)Math.Floor((u - Math.Floor(u)) * srcW), py2 = (int)Math.Floor((v - Math.Floor(v)) * srcH);
+                            int tx = (int)Math.Floor((u - Math.Floor(u)) * srcW), ty = (int)Math.Floor((v - Math.Floor(v)) * srcH);
                             // The fraction can round up to 1.0, which would index one past the
                             // last texel.
-                            if (px >= srcW) px = srcW - 1; if (py2 >= srcH) py2 = srcH - 1;
-                            int ti = (py2 * srcW + px) * 4;
+                            if (tx >= srcW) tx = srcW - 1; if (ty >= srcH) ty = srcH - 1;
+                            int ti = (ty * srcW + tx) * 4;
                             // Texels with alpha below 64 are cut out without writing depth, so
                             // geometry behind them stays visible.
                             if (src[ti + 3] < 64) continue;
-                            r3 = src[ti]; g3 = src[ti + 1]; b3 = src[ti + 2];
+                            r = src[ti]; g = src[ti + 1]; bl = src[ti + 2];
                         }
-                        depth[idx] = z; rgb[idx * 4] = r3; rgb[idx * 4 + 1] = g3; rgb[idx * 4 + 2] = b3; rgb[idx * 4 + 3] = 255;
+                        depth[idx] = z; rgba[idx * 4] = r; rgba[idx * 4 + 1] = g; rgba[idx * 4 + 2] = bl; rgba[idx * 4 + 3] = 255;
                     }
                 }
             }
         }
-        return rgb;
+        return rgba;
     }
 
     // Render's frame of the parts: the centre of their bounds and their largest side. GlView frames
@@ -778,20 +778,20 @@ public class MdlFile
         {
             var idx = h.Recs.Where(r => r.Tag == "IXBF").ToList();
             var vtx = h.Recs.Where(r => r.Tag == "VXBF").ToList();
-            var var = h.Recs.Where(r => r.Tag == "VXAR").ToList();
+            var vxar = h.Recs.Where(r => r.Tag == "VXAR").ToList();
             // Parts also need a VXAR here, so this loop can stop earlier than the export loops.
-            for (int n = 0; n < idx.Count && n < vtx.Count && n < var.Count; n++)
+            for (int n = 0; n < idx.Count && n < vtx.Count && n < vxar.Count; n++)
             {
-                var attrs = Layout(h, var[n]);
+                var attrs = Layout(h, vxar[n]);
                 var bi = attrs.FirstOrDefault(a => a.Usage == 2);
                 var bw = attrs.FirstOrDefault(a => a.Usage == 1);
                 // pi is advanced on every skip path, so part numbers keep counting through skipped
                 // parts.
                 if (bi == null) { sb.AppendLine("  part " + pi + ": sem indices"); pi++; continue; }
-                int i = (int)idx[n].D / 2, ioff = (int)idx[n].C;
-                if (!Fits(Pix.Length, ioff, i * 2L)) { pi++; continue; }
+                int count = (int)idx[n].D / 2, ioff = (int)idx[n].C;
+                if (!Fits(Pix.Length, ioff, count * 2L)) { pi++; continue; }
                 int nv = 0;
-                for (int k = 0; k < i; k++) { int v = Be.U16(Pix, ioff + k * 2); if (v != 65535 && v > nv) nv = v; }
+                for (int k = 0; k < count; k++) { int v = Be.U16(Pix, ioff + k * 2); if (v != 65535 && v > nv) nv = v; }
                 nv++;
                 int stride = (int)vtx[n].D / nv, off = (int)vtx[n].C;
                 if (!Fits(Pix.Length, off, (int)vtx[n].D) || stride < 12 || bi.Offset < 0 || bi.Offset + 4 > stride

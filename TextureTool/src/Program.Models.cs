@@ -7,7 +7,7 @@ using System.Text;
 
 static partial class Program {
     // Menor ajuste que cabe no heap de video (dados grandes voam e o modelo some).
-    static byte[] FitMdp(byte[] mdv, byte[] plain, int limit, Action<string> Log)
+    internal static byte[] FitMdp(byte[] mdv, byte[] plain, int limit, Action<string> Log)
     {
         // The limit is at least 16 MiB, but NT_MDP_LIMIT replaces it outright; zero or a negative
         // value means no limit.
@@ -149,16 +149,16 @@ static partial class Program {
                 List<MdlFile.VAttr> attrs = q.Layout(h, decls[k]);
                 MdlFile.VAttr positions = attrs.FirstOrDefault(a => a.Usage == 0);
                 MdlFile.VAttr weights = attrs.FirstOrDefault(a => a.Usage == 1);
-                MdlFile.VAttr sb = attrs.FirstOrDefault(a => a.Usage == 2);
+                MdlFile.VAttr boneIds = attrs.FirstOrDefault(a => a.Usage == 2);
                 // A vertex buffer shared by several parts is handled once; a second pass would
                 // remap the ids again and shift twice. Parts with no bone-index attribute are
                 // skipped.
-                if (sb == null || !done.Add(vbs[k].C)) continue;
+                if (boneIds == null || !done.Add(vbs[k].C)) continue;
                 // D is a byte length, so D/2 is the number of 16-bit indices.
-                int triCount = (int)idxs[k].D / 2;
+                int indexCount = (int)idxs[k].D / 2;
                 int start = (int)idxs[k].C;
                 int maxIdx = 0;
-                for (int t = 0; t < triCount; t++)
+                for (int t = 0; t < indexCount; t++)
                 {
                     int ix = Be.U16(plain, start + t * 2);
                     if (ix != 65535 && ix > maxIdx) maxIdx = ix;
@@ -177,7 +177,7 @@ static partial class Program {
                     // Media ponderada do deslocamento dos ossos; os ids passam pelo mapa.
                     for (int i = 0; i < 4; i++)
                     {
-                        int id = plain[baseAt + sb.Offset + i];
+                        int id = plain[baseAt + boneIds.Offset + i];
                         // Ids outside the map stay as they are and add no weight.
                         if (id >= map.Length) continue;
                         // Without a weight attribute, the first slot takes the full weight.
@@ -186,7 +186,7 @@ static partial class Program {
                         sy += wt * shift[id][1];
                         sz += wt * shift[id][2];
                         sw += wt;
-                        plain[baseAt + sb.Offset + i] = (byte)map[id];
+                        plain[baseAt + boneIds.Offset + i] = (byte)map[id];
                     }
                     if (positions != null && positions.Format == 57 && sw > 0)
                     {
@@ -223,7 +223,7 @@ static partial class Program {
 
     internal static string BuildModels(Cpk[] cpks, string pngDir, string outDir)
     {
-        int models = 0, texs2 = 0;
+        int models = 0, textures = 0;
         string modDir = Path.Combine(outDir, "TEXMOD");
         foreach (Cpk cpk in cpks)
         {
@@ -237,17 +237,17 @@ static partial class Program {
                 CpkEntry mdp;
                 if (!byPath.TryGetValue(mdv.Dir + "/" + stem + ".MDP", out mdp)) continue;
                 MdlFile m = MdlFile.Load(stem, cpk.Read(mdv), cpk.Read(mdp));
-                Pack2D p2 = m.Textures();
+                Pack2D pack = m.Textures();
                 int n = 0;
-                foreach (Tex2D t2 in p2.Textures)
+                foreach (Tex2D t in pack.Textures)
                 {
-                    string png = Path.Combine(dir, Safe(t2.Name) + ".png");
-                    if (!t2.Supported || !File.Exists(png)) continue;
+                    string png = Path.Combine(dir, Safe(t.Name) + ".png");
+                    if (!t.Supported || !File.Exists(png)) continue;
                     int pw, ph;
                     byte[] pngPix = PngIo.Load(png, out pw, out ph);
                     // Needs at least 256 bytes because TexKey reads that many.
-                    if (pw != t2.Width || ph != t2.Height || t2.DataSize < 256 || t2.DataOffset + t2.DataSize > p2.Pix.Length) continue;
-                    byte[] before = p2.Decode(t2);
+                    if (pw != t.Width || ph != t.Height || t.DataSize < 256 || t.DataOffset + t.DataSize > pack.Pix.Length) continue;
+                    byte[] before = pack.Decode(t);
                     bool same = true;
                     // Fully transparent pixels are compared on alpha only, so a change in their
                     // colour alone counts as untouched.
@@ -255,21 +255,21 @@ static partial class Program {
                         if (before[i + 3] != pngPix[i + 3] ||
                             (before[i + 3] != 0 && (before[i] != pngPix[i] || before[i + 1] != pngPix[i + 1] || before[i + 2] != pngPix[i + 2]))) same = false;
                     if (same) continue; // nao mexida: deixa o jogo usar a dele
-                    // The key must be taken from the game's bytes before Encode overwrites p2.Pix.
-                    ulong key = TexKey(p2.Pix, t2.DataOffset, t2.Width, t2.Height, t2.Format);
-                    p2.Encode(t2, pngPix);
-                    byte[] data = new byte[t2.DataSize];
-                    Array.Copy(p2.Pix, t2.DataOffset, data, 0, data.Length);
+                    // The key must be taken from the game's bytes before Encode overwrites pack.Pix.
+                    ulong key = TexKey(pack.Pix, t.DataOffset, t.Width, t.Height, t.Format);
+                    pack.Encode(t, pngPix);
+                    byte[] data = new byte[t.DataSize];
+                    Array.Copy(pack.Pix, t.DataOffset, data, 0, data.Length);
                     Directory.CreateDirectory(modDir);
                     File.WriteAllBytes(Path.Combine(modDir, key.ToString("x16") + ".bin"), data);
                     n++;
                 }
                 if (n == 0) continue;
                 Console.WriteLine(mdv.Dir + "/" + stem + ": " + n + " textura(s) de modelo");
-                models++; texs2 += n;
+                models++; textures += n;
             }
         }
-        return models + " modelo(s), " + texs2 + " textura(s)";
+        return models + " modelo(s), " + textures + " textura(s)";
     }
 
     [STAThread]
@@ -298,11 +298,11 @@ static partial class Program {
         // The hash set spans every pack, so a shader is written only with the first model or file
         // that holds it.
         using (SHA1 sha = SHA1.Create())
-        foreach (Cpk pack in cpks)
+        foreach (Cpk cpk in cpks)
         {
             Dictionary<string, CpkEntry> byPath = new Dictionary<string, CpkEntry>(StringComparer.OrdinalIgnoreCase);
-            foreach (CpkEntry f in pack.Files) byPath[f.Path] = f;
-            foreach (CpkEntry entry in pack.Files)
+            foreach (CpkEntry f in cpk.Files) byPath[f.Path] = f;
+            foreach (CpkEntry entry in cpk.Files)
             {
                 // modelo = dois arquivos V+P com o mesmo nome (lidos pelo V); o resto e varrido direto
                 bool isV = entry.Name.EndsWith("V", StringComparison.OrdinalIgnoreCase) && byPath.ContainsKey(entry.Path.Substring(0, entry.Path.Length - 1) + "P");
@@ -313,7 +313,7 @@ static partial class Program {
                     if (!byPath.TryGetValue(entry.Path.Substring(0, entry.Path.Length - 1) + "P", out pEntry)) continue;
                     try
                     {
-                        MdlFile q = MdlFile.Load(stem, pack.Read(entry), pack.Read(pEntry));
+                        MdlFile q = MdlFile.Load(stem, cpk.Read(entry), cpk.Read(pEntry));
                         MemoryStream parts = new MemoryStream();
                         foreach (Heap h in q.Heaps)
                             foreach (HeapRec r in h.Recs)
@@ -347,7 +347,7 @@ static partial class Program {
                 if (isP) continue;
                 try
                 {
-                    byte[] raw = pack.Read(entry);
+                    byte[] raw = cpk.Read(entry);
                     if (Lzo.IsContainer(raw)) raw = Lzo.Unpack(raw);
                     MemoryStream all = new MemoryStream();
                     for (int i = 0; i + 36 <= raw.Length; i += 4)
@@ -359,8 +359,7 @@ static partial class Program {
                         if (bytecodeLen < 36 || i + bytecodeLen > raw.Length) continue;
                         byte[] blob = new byte[bytecodeLen];
                         Array.Copy(raw, i, blob, 0, bytecodeLen);
-                        string key = Convert.ToBase64String(sha.ComputeHash(blob));
-                        if (seen.Add(key)) { all.Write(blob, 0, blob.Length); shaders++; }
+                        if (seen.Add(Convert.ToBase64String(sha.ComputeHash(blob)))) { all.Write(blob, 0, blob.Length); shaders++; }
                         // Jumps past the blob; the loop adds the last 4.
                         i += (int)bytecodeLen - 4;
                     }
@@ -382,9 +381,9 @@ static partial class Program {
         if (AnimHook == null) return done;
         // The cache key is the model name plus output length, so two outputs of equal length for
         // one model share one AnimHook result.
-        string cached = pair[0] + "|" + done.Length;
+        string cacheKey = pair[0] + "|" + done.Length;
         byte[] v;
-        if (!AnimHookDone.TryGetValue(cached, out v)) AnimHookDone[cached] = v = AnimHook(done, pair[0]);
+        if (!AnimHookDone.TryGetValue(cacheKey, out v)) AnimHookDone[cacheKey] = v = AnimHook(done, pair[0]);
         return v;
     }
     static byte[] RetargetedCore(byte[] target, byte[] source, string[] pair)
@@ -429,7 +428,7 @@ static partial class Program {
     // do modelo; o quadril usa a escala da altura do quadril.
     internal static byte[] OwnProportions(byte[] mdv, Skeleton orig, Action<string> log)
     {
-        float hipScale = 1f; bool first_ = true;
+        float hipScale = 1f; bool first = true;
         var origAt = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         // With duplicate names, the first index wins.
         for (int i = 0; i < orig.Names.Length; i++) if (!origAt.ContainsKey(orig.Names[i])) origAt[orig.Names[i]] = i;
@@ -437,13 +436,13 @@ static partial class Program {
         byte[] mdv2 = MapMotions(mdv, (sk, m, file) =>
         {
             // The hip scale is measured once, against the skeleton of the first animation visited.
-            if (first_)
+            if (first)
             {
-                first_ = false;
-                float usedUp = 0;
+                first = false;
+                float ground = 0;
                 int[] uMap = Humanoid.Map(sk), oMap = Humanoid.Map(orig);
                 if (uMap[0] >= 0 && oMap[0] >= 0)
-                    hipScale = Humanoid.HipHeight(sk, uMap, out usedUp) / Humanoid.HipHeight(orig, oMap, out usedUp);
+                    hipScale = Humanoid.HipHeight(sk, uMap, out ground) / Humanoid.HipHeight(orig, oMap, out ground);
                 // Ratios outside 0.2..5 fall back to 1.
                 if (hipScale < 0.2f || hipScale > 5f) hipScale = 1f;
             }

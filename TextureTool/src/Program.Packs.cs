@@ -9,8 +9,8 @@ using System.Linq;
 internal static partial class Program {
  static bool Img(string f){return Regex.IsMatch(f,@"\.(png|jpg|jpeg|dds|bmp|tga)$",RegexOptions.IgnoreCase);}
  static string VExt="2DV",PExt="2DP";
- internal static System.Collections.Generic.Dictionary<string,byte[]> AnimHookDone=new System.Collections.Generic.Dictionary<string,byte[]>();
- internal static System.Collections.Generic.Dictionary<string,System.Tuple<int,int>> HitWindows=new System.Collections.Generic.Dictionary<string,System.Tuple<int,int>>(StringComparer.OrdinalIgnoreCase);
+ internal static Dictionary<string,byte[]> AnimHookDone=new Dictionary<string,byte[]>();
+ internal static Dictionary<string,Tuple<int,int>> HitWindows=new Dictionary<string,Tuple<int,int>>(StringComparer.OrdinalIgnoreCase);
  internal static Dictionary<string,byte[]> SwapSource=new Dictionary<string,byte[]>();
  static IEnumerable<PackRef> AllPacks(Cpk[] cpks,string filter){
   foreach(Cpk cpk in cpks){
@@ -18,9 +18,8 @@ internal static partial class Program {
    var dic=cpk.Files.ToDictionary(f=>f.Path,f=>f,StringComparer.OrdinalIgnoreCase);
    foreach(var f in cpk.Files){
     if(!f.Name.EndsWith("."+VExt,StringComparison.OrdinalIgnoreCase))continue;
-    // Strips the four characters of "." plus VExt, so "hero.2DV" gives "hero". This breaks if VExt
-    // changes length.
-    string baseN=f.Name.Substring(0,f.Name.Length-4);
+    // Strips "." plus VExt, so "hero.2DV" gives "hero".
+    string baseN=f.Name.Substring(0,f.Name.Length-("."+VExt).Length);
     if(filter!=null&&!PackMatch(f.Dir,baseN,filter))continue;
     CpkEntry fp;
     if(!dic.TryGetValue(f.Dir+"/"+baseN+"."+PExt,out fp))continue;
@@ -34,7 +33,7 @@ internal static partial class Program {
   }
  }
  // Program.Packs walks AllPacks one CPK at a time and filters by the same test.
- static class Emb{internal static IEnumerable<PackRef> List(Cpk cpk){return AllPacks(new[]{cpk},null);}}
+ static class EmbeddedPacks{internal static IEnumerable<PackRef> List(Cpk cpk){return AllPacks(new[]{cpk},null);}}
  static bool Filter(PackRef pk,string filter){return PackMatch(pk.Dir,pk.Pack.Name,filter);}
  static bool PackMatch(string dir,string name,string filter){return (dir+"/"+name).IndexOf(filter,StringComparison.OrdinalIgnoreCase)>=0;}
 }

@@ -135,7 +135,7 @@ internal static partial class Program
         List<Tuple<string, double[]>> s = CjfJoints(sMdv), t = CjfJoints(tMdv);
         if (s == null || t == null) {
             byte[][] dbg = KpkItems(sMdv, 0, sMdv.Length);
-            Console.WriteLine("   sem lista de juntas (CJF) " + (s == null) + " " + (t == null) + " top " + (dbg == null ? -1 : dbg.Length) + " len " + sMdv.Length + " " + System.Text.Encoding.ASCII.GetString(sMdv, 0, 4));
+            Console.WriteLine("   sem lista de juntas (CJF) " + (s == null) + " " + (t == null) + " top " + (dbg == null ? -1 : dbg.Length) + " len " + sMdv.Length + " " + Encoding.ASCII.GetString(sMdv, 0, 4));
             return null;
         }
         // Target joint 0 is never a destination.
@@ -174,8 +174,8 @@ internal static partial class Program
                     "   {0} -> {1}: {2:F3} {3:F3} {4:F3} -> {5:F3} {6:F3} {7:F3}",
                     s[k].Item1, dest, q[0], q[1], q[2], d[0], d[1], d[2]));
         }
-        int[] spar = CjfParents(sMdv);
-        if (spar != null && si.TryGetValue("Head", out int head))
+        int[] sParents = CjfParents(sMdv);
+        if (sParents != null && si.TryGetValue("Head", out int head))
         {
             int rigid = 0;
             // descendentes da cabeca seguem o deslocamento dela
@@ -183,7 +183,7 @@ internal static partial class Program
             {
                 if (i == head) continue;
                 int p = i, hops = 0;
-                while (p > 0 && p < spar.Length && p != head && hops++ < 64) p = spar[p];
+                while (p > 0 && p < sParents.Length && p != head && hops++ < 64) p = sParents[p];
                 // Joints under the head take the head's shift so the face moves as one piece. The
                 // head itself keeps its own shift.
                 if (p == head) { shift[i - 1] = shift[head - 1]; rigid++; }
@@ -213,12 +213,12 @@ internal static partial class Program
             // 0xFFFF, a joint that is its own parent, and a parent out of range all count as root.
             return (p != 0xFFFF && p != j && p < N) ? p : -1; };
         double[][] world = new double[N][];
-        Func<int, double[]> rw = null;
-        rw = j => {
+        Func<int, double[]> worldOf = null;
+        worldOf = j => {
             if (world[j] != null) return world[j];
             int p = parentOf(j);
             int o = loc + j * 48;
-            double[] pWorld = p < 0 ? null : rw(p);
+            double[] pWorld = p < 0 ? null : worldOf(p);
             // posicao pedida: translacao local que leva a junta ao ponto dado, no espaco do pai
             float[] wp;
             // The root and joints not named in place keep their stored translation.
@@ -261,9 +261,9 @@ internal static partial class Program
             world[j] = m2;
             return m2;
         };
-        // rw memoizes, so each joint is built once and its parent is built first whatever the
+        // worldOf memoizes, so each joint is built once and its parent is built first whatever the
         // index order.
-        for (int i = 0; i < N; i++) rw(i);
+        for (int i = 0; i < N; i++) worldOf(i);
 
         for (int i = 0; i < N; i++)
         {
@@ -465,10 +465,5 @@ internal static partial class Program
         // Only 0xFFFF becomes -1; other values are kept even when out of range.
         for (int j = 0; j < N; j++) { int raw = (cjf[par + 2 * j] << 8) | cjf[par + 2 * j + 1]; p[j] = raw == 0xFFFF ? -1 : raw; }
         return p;
-    }
-
-    internal static byte[] FitMdpPublic(byte[] mdv, byte[] plain, int limit, Action<string> Log)
-    {
-        return FitMdp(mdv, plain, limit, Log);
     }
 }

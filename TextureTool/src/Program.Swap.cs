@@ -15,12 +15,12 @@ static partial class Program {
       var outer=KpkItems(target,0,target.Length); var ins=KpkItems(source,0,source.Length);
       // Any missing level returns the input array untouched, as does the catch below.
       if(outer==null||ins==null||outer.Length<3||ins.Length<3||outer[2]==null||ins[2]==null) return target;
-      var inG=KpkItems(outer[2],0,outer[2].Length); var inA=KpkItems(ins[2],0,ins[2].Length);
-      Func<byte[][],byte[]> mdt=l=>l.FirstOrDefault(x=>x!=null&&x.Length>68&&x[0]=='C'&&x[1]=='J'&&x[2]=='F');
-      Skeleton mG=Skeleton.Read(mdt(inG)), mA=Skeleton.Read(mdt(inA)); if(mG==null||mA==null) return target;
-      int gKpk=Array.FindIndex(inG,x=>x!=null&&x.Length>8&&Encoding.ASCII.GetString(x,0,4)=="KPKy");
-      int aKpk=Array.FindIndex(inA,x=>x!=null&&x.Length>8&&Encoding.ASCII.GetString(x,0,4)=="KPKy"); if(gKpk<0||aKpk<0) return target;
-      var gChild=KpkItems(inG[gKpk],0,inG[gKpk].Length); var src=KpkItems(inA[aKpk],0,inA[aKpk].Length);
+      var gameSub=KpkItems(outer[2],0,outer[2].Length); var srcSub=KpkItems(ins[2],0,ins[2].Length);
+      Func<byte[][],byte[]> cjfOf=l=>l.FirstOrDefault(x=>x!=null&&x.Length>68&&x[0]=='C'&&x[1]=='J'&&x[2]=='F');
+      Skeleton gameSk=Skeleton.Read(cjfOf(gameSub)), srcSk=Skeleton.Read(cjfOf(srcSub)); if(gameSk==null||srcSk==null) return target;
+      int gameAnimIdx=Array.FindIndex(gameSub,x=>x!=null&&x.Length>8&&Encoding.ASCII.GetString(x,0,4)=="KPKy");
+      int srcAnimIdx=Array.FindIndex(srcSub,x=>x!=null&&x.Length>8&&Encoding.ASCII.GetString(x,0,4)=="KPKy"); if(gameAnimIdx<0||srcAnimIdx<0) return target;
+      var gameAnims=KpkItems(gameSub[gameAnimIdx],0,gameSub[gameAnimIdx].Length); var src=KpkItems(srcSub[srcAnimIdx],0,srcSub[srcAnimIdx].Length);
       var srcMot=new Dictionary<string,Motion>(StringComparer.OrdinalIgnoreCase);
       // Motions are keyed by the text after the first '_', e.g. "xx_at_slash_01" -> "at_slash_01".
       // A later duplicate replaces an earlier one.
@@ -39,26 +39,26 @@ static partial class Program {
       // Aliases only fill names the source lacks; a real source motion always wins.
       foreach(var kv in alias) if(!srcMot.ContainsKey(kv.Key)){ Motion m; if(srcMot.TryGetValue(kv.Value,out m)) srcMot[kv.Key]=m; }
       // origem com duas espadas que golpeiam juntas: a do jogo (RIGHTWEAPON) segue a que golpeia
-      bool dualSrc=DualWield(mA.Names,mG.Names);
+      bool dualSrc=DualWield(srcSk.Names,gameSk.Names);
       if(dualSrc) Console.WriteLine("   duas espadas: a do jogo (RIGHTWEAPON) segue a que golpeia; as da origem ficam nas maos");
       int n=0; int inBytes=0,outBytes=0;
-      for(int i=0;i<gChild.Length;i++){
-        var gm=Motion.Read(gChild[i]); int u=gm==null?-1:gm.Name.IndexOf('_');
+      for(int i=0;i<gameAnims.Length;i++){
+        var gm=Motion.Read(gameAnims[i]); int u=gm==null?-1:gm.Name.IndexOf('_');
         // Names starting with "add_" are never replaced.
         if(u>0&&srcMot.TryGetValue(gm.Name.Substring(u+1),out var sm)&&!gm.Name.Substring(u+1).StartsWith("add_",StringComparison.OrdinalIgnoreCase)){
           bool atk=gm.Name.Substring(u+1).StartsWith("at_",StringComparison.OrdinalIgnoreCase);
           // The anchor is the integer middle of the hit window, e.g. (10,17) -> 13. It is -1 for
           // non-attacks and for attacks without a window.
           int hitFrame=(atk&&HitWindows.TryGetValue(gm.Name.Substring(u+1),out var hw))?(hw.Item1+hw.Item2)/2:-1;
-          int rc; byte[] retimed=Anim.Convert(gChild[i],mG,gm,mA,sm,atk?Anim.AttackWarp(mG,gm,mA,sm,hitFrame):null,dualSrc,out rc);
-          inBytes+=gChild[i].Length; outBytes+=retimed.Length; gChild[i]=retimed; n++;
+          int rc; byte[] retimed=Anim.Convert(gameAnims[i],gameSk,gm,srcSk,sm,atk?Anim.AttackWarp(gameSk,gm,srcSk,sm,hitFrame):null,dualSrc,out rc);
+          inBytes+=gameAnims[i].Length; outBytes+=retimed.Length; gameAnims[i]=retimed; n++;
         }
       }
-      LastOwnAnims=n; Console.WriteLine("   animacoes proprias: "+n+" de "+gChild.Length+" ("+inBytes/1024+" -> "+outBytes/1024+" KB)");
+      LastOwnAnims=n; Console.WriteLine("   animacoes proprias: "+n+" de "+gameAnims.Length+" ("+inBytes/1024+" -> "+outBytes/1024+" KB)");
       if(n==0) return target; // nenhuma animacao casou: fica o original
       // The packs are rebuilt from the inside out: motions, then the model pack, then the outer
       // file.
-      inG[gKpk]=Kpk(gChild); outer[2]=Kpk(inG); return Kpk(outer);
+      gameSub[gameAnimIdx]=Kpk(gameAnims); outer[2]=Kpk(gameSub); return Kpk(outer);
     } catch(Exception ex){ Console.WriteLine("   animacoes proprias: erro "+ex.Message); return target; }
   }
   // fonte do cpk - a copia da origem quando o arquivo do jogo e de uma variante
@@ -84,11 +84,11 @@ static partial class Program {
         anySwapped|=swapped!=null;
         // The MDP is remapped only after the MDV of the same pair was swapped, which relies on
         // ".MDV" coming before ".MDP", and only when target and source differ.
-        if(ext==".MDP"){ if(anySwapped&&!string.Equals(ts[0],ts[1],StringComparison.OrdinalIgnoreCase)){ CpkEntry cl=c.Files.FirstOrDefault(x=>string.Equals(x.Path,dirName+"/"+ts[0]+".MDV",StringComparison.OrdinalIgnoreCase)), cc=c.Files.FirstOrDefault(x=>string.Equals(x.Path,dirName+"/"+ts[1]+".MDV",StringComparison.OrdinalIgnoreCase)); if(cl!=null&&cc!=null){ var sMdv=Src(c,cc); int[] ridx=BoneMap(sMdv,Retargeted(c.Read(cl),sMdv,ts),out var rdef); if(ridx!=null) swapped=BodySwapMdp(sMdv,Src(c,sm),ridx,rdef);
+        if(ext==".MDP"){ if(anySwapped&&!string.Equals(ts[0],ts[1],StringComparison.OrdinalIgnoreCase)){ CpkEntry targetEntry=c.Files.FirstOrDefault(x=>string.Equals(x.Path,dirName+"/"+ts[0]+".MDV",StringComparison.OrdinalIgnoreCase)), sourceEntry=c.Files.FirstOrDefault(x=>string.Equals(x.Path,dirName+"/"+ts[1]+".MDV",StringComparison.OrdinalIgnoreCase)); if(targetEntry!=null&&sourceEntry!=null){ var sMdv=Src(c,sourceEntry); int[] map=BoneMap(sMdv,Retargeted(c.Read(targetEntry),sMdv,ts),out var shift); if(map!=null) swapped=BodySwapMdp(sMdv,Src(c,sm),map,shift);
           // The game's own MDP bounds the fit: its big-endian word at 16 when it is an LZO
           // container, otherwise its length. When FitMdp returns a new array, the MDV already on
           // disk is written again from swappedMdv.
-          if(swapped!=null&&swappedMdv!=null){ var gameMdp=c.Read(tm); int cap=Lzo.IsContainer(gameMdp)?(int)Be.U32(gameMdp,16):gameMdp.Length; var gP=Lzo.IsContainer(swapped)?Lzo.Unpack(swapped):swapped; var rP=FitMdp(swappedMdv,gP,cap,Log); if(!ReferenceEquals(rP,gP)){ swapped=Lzo.IsContainer(swapped)?Lzo.Pack(rP,swapped):rP; File.WriteAllBytes(swappedMdvPath,swappedMdv); } } } } }
+          if(swapped!=null&&swappedMdv!=null){ var gameMdp=c.Read(tm); int cap=Lzo.IsContainer(gameMdp)?(int)Be.U32(gameMdp,16):gameMdp.Length; var plain=Lzo.IsContainer(swapped)?Lzo.Unpack(swapped):swapped; var fitted=FitMdp(swappedMdv,plain,cap,Log); if(!ReferenceEquals(fitted,plain)){ swapped=Lzo.IsContainer(swapped)?Lzo.Pack(fitted,swapped):fitted; File.WriteAllBytes(swappedMdvPath,swappedMdv); } } } } }
         // A swapped file gets both names, so it does not overwrite the plain copy of the source.
         if(swapped!=null){ body=swapped; nsz=nex=swapped.Length; rel="SWAP\\"+ts[1]+"-EM-"+ts[0]+ext; }
         File.WriteAllBytes(Path.Combine(modDir,rel),body);

@@ -37,7 +37,7 @@ internal static partial class Program
     /// <summary>
     /// Enumera os pacotes embutidos nos CPKs, filtrados por `filter` (null = todos).
     /// </summary>
-    internal static IEnumerable<PackRef> Packs(Cpk[] cpks, string filter) { foreach (var cpk in cpks) foreach (var pk in Emb.List(cpk)) if (filter == null || Filter(pk, filter)) yield return pk; }
+    internal static IEnumerable<PackRef> Packs(Cpk[] cpks, string filter) { foreach (var cpk in cpks) foreach (var pk in EmbeddedPacks.List(cpk)) if (filter == null || Filter(pk, filter)) yield return pk; }
 
     internal static string Safe(string s) { foreach (var c in Path.GetInvalidFileNameChars()) s = s.Replace(c, '_'); return s; }
 
@@ -146,9 +146,9 @@ internal static partial class Program
             new HashSet<string>(cjf.Skip(1).Select(x => x.Item1), StringComparer.OrdinalIgnoreCase)); }
         mod[iN] = MixNodt(ma[iN], mb[iN]); if (mod[iN] == null) return null;   // malha da origem + esqueleto do alvo
         // Slot 3 comes from the target when both have it; the other slots stay the source's.
-        var spr = (byte[][])b.Clone(); if (a.Length > 3 && spr.Length > 3) spr[3] = a[3];
+        var mid = (byte[][])b.Clone(); if (a.Length > 3 && mid.Length > 3) mid[3] = a[3];
         // Rebuilds from the inside out, so every level's offsets and sizes are recomputed by Kpk.
-        spr[1] = Kpk(mod); var stage = (byte[][])A.Clone(); stage[1] = Kpk(spr);
+        mid[1] = Kpk(mod); var stage = (byte[][])A.Clone(); stage[1] = Kpk(mid);
         return Kpk(stage);
     }
     // Remonta um .mdl (NODT) com o esqueleto de `target` e a geometria de `source`.
@@ -176,7 +176,7 @@ internal static partial class Program
             if (Encoding.ASCII.GetString(source, p, 4) == "NODE" && Be.U32(source, p + 4) > 84) nodes.Add(p);
             else if (Encoding.ASCII.GetString(source, p, 4) == "NODE") nodes.Clear();
         bool npcSets = Environment.GetEnvironmentVariable("NT_NPCSETS") != null;   // NT_NPCSETS=1 monta o vetor
-        // Without the variable, or with no large NODE run, the last NODE is used as before.
+        // Without the variable, or with no large NODE run, the last NODE alone is used.
         if (nodes.Count == 0 || !npcSets) { nodes.Clear(); nodes.Add(sg); }
         sg = nodes[0];
         // The copy runs from the first polygon node to the end of the source, so chunks after it
@@ -197,15 +197,15 @@ internal static partial class Program
             uint i = Be.U32(geom, so);
             // Indices outside the source list, such as 0xFFFFFFFF, are left unchanged.
             if (i >= (uint)sStr.Count) return;                            // sem nome ou fora da lista da origem
-            string name = sStr[(int)i], mk;
-            if (groupMap.TryGetValue(name, out mk)) { name = mk; mapped = true; }
-            int t1 = tStr.FindIndex(s => string.Equals(s, name, StringComparison.OrdinalIgnoreCase));
+            string name = sStr[(int)i], mappedName;
+            if (groupMap.TryGetValue(name, out mappedName)) { name = mappedName; mapped = true; }
+            int targetIdx = tStr.FindIndex(s => string.Equals(s, name, StringComparison.OrdinalIgnoreCase));
             // A mapped name the target lacks fails the whole merge at the ok check below.
-            if (t1 < 0 && mapped) { ok = false; return; }                 // nome pedido que o alvo não tem
+            if (targetIdx < 0 && mapped) { ok = false; return; }                 // nome pedido que o alvo não tem
             // The new index is the current tStr count. AppendStrings later adds `extra` in this
             // same order after the target's names, so the index stays valid.
-            if (t1 < 0) { t1 = tStr.Count; tStr.Add(name); extra.Add(name); }
-            Be.Put32(geom, so, (uint)t1);
+            if (targetIdx < 0) { targetIdx = tStr.Count; tStr.Add(name); extra.Add(name); }
+            Be.Put32(geom, so, (uint)targetIdx);
         };
         Action<int> rename = so => renameAs(so, false);
 
@@ -260,11 +260,11 @@ internal static partial class Program
         var head = new byte[92]; Array.Copy(geom, starts[0], head, 0, 92);
         Be.Put32(head, 8, baseStrl); Be.Put32(head, 12, 0xFFFFFFFF);
         Be.Put32(head, 20, Be.U32(target, tg + 20));                 // skinning TRAN completo
-        var nm = new byte[8]; Encoding.ASCII.GetBytes("INST").CopyTo(nm, 0);
+        var instHeader = new byte[8]; Encoding.ASCII.GetBytes("INST").CopyTo(instHeader, 0);
         // The NODE size is 84 header bytes + 8 for the INST header + merged, which gives 92 +
         // merged.Count.
-        Be.Put32(nm, 4, (uint)merged.Count); Be.Put32(head, 4, (uint)(92 + merged.Count));
-        var geomNew = new List<byte>(head); geomNew.AddRange(nm); geomNew.AddRange(merged);
+        Be.Put32(instHeader, 4, (uint)merged.Count); Be.Put32(head, 4, (uint)(92 + merged.Count));
+        var geomNew = new List<byte>(head); geomNew.AddRange(instHeader); geomNew.AddRange(merged);
         if (dropped > 0) Console.WriteLine("   " + dropped + " grupo(s) de pecas que o alvo nao conhece removidos (pecas sempre desenhadas)");
         // With a single node, geom keeps its original layout and only the renamed indices change.
         if (dropped > 0 || starts.Count > 1) geom = geomNew.ToArray();
@@ -319,19 +319,19 @@ internal static partial class Program
     // que o jogo sabe animar. Nomes que a string-list da malha ainda não tem são acrescentados.
     static byte[] RenameMissingBones(byte[] m, HashSet<string> known)
     {
-        var strs = MeshStrings(m); var extraB = new List<string>();
+        var strs = MeshStrings(m); var nearestNames = new List<string>();
         // Bones with no name are skipped. Only the nearest replacement names are collected here.
-        foreach (var b in MeshBones(m)) { if (b.Item2 == "") continue; if (!known.Contains(b.Item2)) { string near1 = Nearest(b.Item2, known); extraB.Add(near1); } }
-        if (extraB.Count == 0) return m;
-        // 2) acrescenta na string-list os nomes que ela ainda não tem
-        var add = extraB.Distinct(StringComparer.OrdinalIgnoreCase).Where(w => !strs.Any(s => string.Equals(s, w, StringComparison.OrdinalIgnoreCase))).ToList();
+        foreach (var b in MeshBones(m)) { if (b.Item2 == "") continue; if (!known.Contains(b.Item2)) { nearestNames.Add(Nearest(b.Item2, known)); } }
+        if (nearestNames.Count == 0) return m;
+        // acrescenta na string-list os nomes que ela ainda não tem
+        var add = nearestNames.Distinct(StringComparer.OrdinalIgnoreCase).Where(w => !strs.Any(s => string.Equals(s, w, StringComparison.OrdinalIgnoreCase))).ToList();
         // Re-read after appending so the index lookups below include the new names.
         if (add.Count > 0) { m = AppendStrings(m, add); strs = MeshStrings(m); }
-        // 3) reescreve os índices dos ossos faltando
+        // reescreve os índices dos ossos faltando
         int changed = 0;
         foreach (var b in MeshBones(m))
-        { if (b.Item2 == "" || known.Contains(b.Item2)) continue; string near1 = Nearest(b.Item2, known);
-          int gi = strs.FindIndex(s => string.Equals(s, near1, StringComparison.OrdinalIgnoreCase)); if (gi < 0) continue;
+        { if (b.Item2 == "" || known.Contains(b.Item2)) continue; string nearest = Nearest(b.Item2, known);
+          int gi = strs.FindIndex(s => string.Equals(s, nearest, StringComparison.OrdinalIgnoreCase)); if (gi < 0) continue;
           Be.Put32(m, b.Item1, (uint)gi); changed++; }
         Console.WriteLine("   ossos sem par no esqueleto renomeados para o mais proximo: " + changed);
         return m;

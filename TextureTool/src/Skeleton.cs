@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Windows.Forms;
 
-// Skeleton (.cjf) and motion (.cmo) files as found in nier automata.
+// Skeleton (.cjf) and motion (CMF) files as found in nier automata.
 public class Skeleton
 {
     public String[] Names;        // per joint node name
@@ -80,7 +80,7 @@ public class Skeleton
     }
 }
 
-// .cmo motion driving a .cjf. Rotation tracks are quaternions quantized to
+// CMF motion driving a .cjf. Rotation tracks are quaternions quantized to
 // 16 bits (/32767), translation tracks floats.
 public class Motion
 {

@@ -76,7 +76,7 @@ public class Tex2D
         {
             int blockBytes = Format == 18 || Format == 60 ? 8 : Format == 6 ? 4 : 16;
             // Rows use the pitch, never less than the width, at 4 bytes per texel.
-            if (Format == 6) { return Pitch32() * Height * 4; }
+            if (Format == 6) { return RowTexels() * Height * 4; }
             // Sizes round up to whole 4x4 blocks, so a 10x6 DXT1 image takes 3*2*8 = 48 bytes.
             int bw = (Width + 3) / 4;
             int bh = (Height + 3) / 4;
@@ -84,7 +84,7 @@ public class Tex2D
         }
     }
 
-    int Pitch32()
+    int RowTexels()
     {
         return Math.Max(Pitch, Width);
     }
