@@ -172,7 +172,7 @@ static partial class Gui {
         var rotRow = EdRow(p);
         NumericUpDown ang = EdNum(rotRow, 15, -360, 360, 1, 1, 60);
         for (int a = 0; a < 3; a++) foreach (int d in new[] { 1, -1 })
-            { int ax = a, sg = d; EdBtn(rotRow, () => (sg > 0 ? "↻" : "↺") + "XYZ"[ax], () => EdRotate(ax, sg * (double)ang.Value * Math.PI / 180), 40); }
+            { int ax = a; EdBtn(rotRow, () => (d > 0 ? "↻" : "↺") + "XYZ"[ax], () => EdRotate(ax, d * (double)ang.Value * Math.PI / 180), 40); }
         EdLbl(p, () => E("Escalar (%)", "Scale (%)", "Escalar (%)"), true);
         var scaRow = EdRow(p);
         NumericUpDown[] sc = new NumericUpDown[3];
